@@ -378,7 +378,7 @@ namespace Winemaking.Features.Fermentation
             // The press rules for additives apply, so that no item the press could not make
             // gets into the world by hand-editing a save.
             AdditiveProblem problem = PressRules.CheckAdditives(d.Total, d.Adds);
-            if (problem != AdditiveProblem.Ok)
+            if (problem != AdditiveProblem.None)
             {
                 error = "additives [" + AdditiveCounts.Spec(d.Adds) + "] break the rules (" + problem + ") for " + d.Total + " fruits";
                 return false;
