@@ -7,7 +7,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class StatusEffect : ScriptableObject
+public partial class StatusEffect : ScriptableObject
 {
     public enum StatusAttribute { None = 0, ColdResistance = 1, DoubleImpactDamage = 2, SailingPower = 4 }
     public string m_name = "";
@@ -83,7 +83,7 @@ public class StatusEffect : ScriptableObject
     public virtual void OnDamaged(HitData hit, Character attacker) { }
 }
 
-public class SE_Stats : StatusEffect
+public partial class SE_Stats : StatusEffect
 {
     public float m_healthRegenMultiplier = 1f;
     public float m_staminaRegenMultiplier = 1f;
@@ -119,7 +119,7 @@ public class SE_Stats : StatusEffect
 
 /// <summary>Poison: the damage it is given is dealt in ticks of m_damageInterval over a time that
 /// grows with the damage (m_baseTTL + m_TTLPerDamage × damage^m_TTLPower).</summary>
-public class SE_Poison : StatusEffect
+public partial class SE_Poison : StatusEffect
 {
     public float m_damageInterval = 1f;
     public float m_baseTTL = 2f;
@@ -154,7 +154,7 @@ public class SE_Poison : StatusEffect
     }
 }
 
-public class SEMan
+public partial class SEMan
 {
     public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
     public static readonly int s_statusEffectPoison = "Poison".GetStableHashCode();
@@ -233,7 +233,7 @@ public class SEMan
     public void ModifyDamageMods(ref HitData.DamageModifiers m) { foreach (StatusEffect s in m_statusEffects) s.ModifyDamageMods(ref m); }
 }
 
-public class HitData
+public partial class HitData
 {
     public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4, Chop = 8, Pickaxe = 16, Fire = 32, Frost = 64, Lightning = 128, Poison = 256, Spirit = 512 }
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
@@ -315,7 +315,7 @@ public class HitData
     public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
 }
 
-public class Skills : MonoBehaviour
+public partial class Skills : MonoBehaviour
 {
     public enum SkillType
     {
@@ -343,7 +343,7 @@ public class Skills : MonoBehaviour
     }
 }
 
-public class Character : MonoBehaviour
+public partial class Character : MonoBehaviour
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned }
 
@@ -507,7 +507,7 @@ public class Character : MonoBehaviour
     }
 }
 
-public static class ZDOVars
+public static partial class ZDOVars
 {
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class ItemDrop : MonoBehaviour
+public partial class ItemDrop : MonoBehaviour
 {
     [Serializable]
     public class ItemData
@@ -172,7 +172,7 @@ public class ItemDrop : MonoBehaviour
     public string GetHoverName() => m_itemData.m_shared.m_name;
 }
 
-public class ObjectDB : MonoBehaviour
+public partial class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance { get; internal set; }
     public List<GameObject> m_items = new();
@@ -198,7 +198,7 @@ public class ObjectDB : MonoBehaviour
             .Select(d => d.m_itemData).ToList();
 }
 
-public class Recipe : ScriptableObject
+public partial class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
     public int m_amount = 1;
@@ -208,7 +208,7 @@ public class Recipe : ScriptableObject
     public Piece.Requirement[] m_resources = Array.Empty<Piece.Requirement>();
 }
 
-public class Inventory
+public partial class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new();
     private readonly string m_name;

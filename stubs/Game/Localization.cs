@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-public class Localization
+public partial class Localization
 {
     private static Localization _instance;
     public static Localization instance => _instance ??= new Localization();
@@ -65,7 +65,7 @@ public class Localization
     private static bool IsWordChar(char c) => char.IsLetterOrDigit(c) || c == '_';
 }
 
-public static class StringExtensionMethods
+public static partial class StringExtensionMethods
 {
     /// <summary>A hash that is the same in every process (FNV-1a over the UTF-16 code units).</summary>
     public static int GetStableHashCode(this string str)

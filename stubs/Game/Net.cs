@@ -24,7 +24,7 @@ public struct ZDOID : IEquatable<ZDOID>
     public override string ToString() => UserID + ":" + ID;
 }
 
-public class ZDO
+public partial class ZDO
 {
     public enum ObjectType : sbyte { Default, Prioritized, Solid, Terrain }
 
@@ -134,7 +134,7 @@ public struct Vector2i : IEquatable<Vector2i>
     public override string ToString() => $"({x}, {y})";
 }
 
-public class ZDOMan
+public partial class ZDOMan
 {
     public static ZDOMan instance { get; internal set; }
     private readonly Dictionary<ZDOID, ZDO> m_objects = new();
@@ -180,7 +180,7 @@ public class ZDOMan
 }
 
 /// <summary>A real binary buffer: every Write has its Read, in order.</summary>
-public class ZPackage
+public partial class ZPackage
 {
     private MemoryStream m_stream = new();
     private BinaryWriter m_writer;
@@ -303,7 +303,7 @@ internal sealed class RpcMethod
     }
 }
 
-public class ZRoutedRpc
+public partial class ZRoutedRpc
 {
     public const long Everybody = 0L;
     public static ZRoutedRpc instance { get; internal set; }
@@ -336,7 +336,7 @@ public class ZRoutedRpc
     }
 }
 
-public class ZNetPeer
+public partial class ZNetPeer
 {
     public long m_uid;
     public string m_playerName;
@@ -344,7 +344,7 @@ public class ZNetPeer
     public Vector3 m_refPos;
 }
 
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance { get; internal set; }
     public static string m_world = "host";
@@ -368,7 +368,7 @@ public class ZNet : MonoBehaviour
     public static bool IsInitialized() => instance != null;
 }
 
-public class ZNetView : MonoBehaviour
+public partial class ZNetView : MonoBehaviour
 {
     public bool m_persistent = true;
     public bool m_distant;
@@ -440,7 +440,7 @@ public class ZNetView : MonoBehaviour
     }
 }
 
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance { get; internal set; }
     public List<GameObject> m_prefabs = new();

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Humanoid : Character
+public partial class Humanoid : Character
 {
     [NonSerialized] protected Inventory m_inventory = new("Inventory", null, 8, 4);
     [NonSerialized] public ItemDrop.ItemData m_rightItem;
@@ -236,7 +236,7 @@ public partial class Player : Humanoid
     }
 }
 
-public class MessageHud : MonoBehaviour
+public partial class MessageHud : MonoBehaviour
 {
     public enum MessageType { TopLeft = 1, Center = 2 }
     public static MessageHud instance { get; internal set; }

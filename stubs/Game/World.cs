@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance { get; internal set; }
     public static int m_worldLevel;
@@ -15,7 +15,7 @@ public class Game : MonoBehaviour
     public Player GetPlayerProfile() => Player.m_localPlayer;
 }
 
-public class EnvMan : MonoBehaviour
+public partial class EnvMan : MonoBehaviour
 {
     public static EnvMan instance { get; internal set; }
     public long m_dayLengthSec = 1200L;
@@ -33,7 +33,7 @@ public class EnvMan : MonoBehaviour
     public float m_windIntensity = 0.5f;
 }
 
-public class Heightmap : MonoBehaviour
+public partial class Heightmap : MonoBehaviour
 {
     [Flags]
     public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895 }
@@ -49,7 +49,7 @@ public class Heightmap : MonoBehaviour
     public bool IsCultivated(Vector3 point) => false;
 }
 
-public class ZoneSystem : MonoBehaviour
+public partial class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance { get; internal set; }
     public const float c_ZoneSize = 64f;
@@ -63,7 +63,7 @@ public class ZoneSystem : MonoBehaviour
     public static int SectorIndex(Vector2i zone) => zone.y * 10000 + zone.x;
 }
 
-public class EffectList
+public partial class EffectList
 {
     [Serializable]
     public class EffectData
@@ -86,19 +86,19 @@ public class EffectList
     public bool HasEffects() => m_effectPrefabs.Any(e => e.m_enabled && e.m_prefab != null);
 }
 
-public class PieceTable : MonoBehaviour
+public partial class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new();
     public bool m_useCategories = true;
     public bool m_canRemovePieces = true;
 }
 
-public class CraftingStation : MonoBehaviour
+public partial class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
 }
 
-public class Piece : MonoBehaviour
+public partial class Piece : MonoBehaviour
 {
     public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
     public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
@@ -184,7 +184,7 @@ public class Piece : MonoBehaviour
         pieces.AddRange(s_allPieces.Where(x => x != null && Vector3.Distance(x.transform.position, p) < radius));
 }
 
-public static class Utils
+public static partial class Utils
 {
     public static string GetPrefabName(GameObject go) => GetPrefabName(go.name);
     public static string GetPrefabName(string name)

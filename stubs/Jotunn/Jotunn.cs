@@ -261,7 +261,7 @@ namespace Jotunn.Entities
 
 namespace Jotunn.Managers
 {
-    public class PrefabManager
+    public partial class PrefabManager
     {
         public static PrefabManager Instance { get; } = new();
         public static event Action OnVanillaPrefabsAvailable;
@@ -341,7 +341,7 @@ namespace Jotunn.Managers
         public CustomPrefab(GameObject prefab, bool fixReference) { Prefab = prefab; }
     }
 
-    public class ItemManager
+    public partial class ItemManager
     {
         public static ItemManager Instance { get; } = new();
         public static event Action OnItemsRegistered;
@@ -383,7 +383,7 @@ namespace Jotunn.Managers
         }
     }
 
-    public class PieceManager
+    public partial class PieceManager
     {
         public static PieceManager Instance { get; } = new();
         public static event Action OnPiecesRegistered;
@@ -427,7 +427,7 @@ namespace Jotunn.Managers
         }
     }
 
-    public class LocalizationManager
+    public partial class LocalizationManager
     {
         public static LocalizationManager Instance { get; } = new();
         private readonly CustomLocalization m_local = new();
@@ -440,7 +440,7 @@ namespace Jotunn.Managers
     }
 
     /// <summary>Renders a prefab into an icon: a blank sprite of the asked size (nothing is drawn here).</summary>
-    public class RenderManager
+    public partial class RenderManager
     {
         public static RenderManager Instance { get; } = new();
 
@@ -472,7 +472,7 @@ namespace Jotunn.Managers
         public HashSet<string> UpdatedPluginGUIDs { get; set; } = new();
     }
 
-    public class SynchronizationManager
+    public partial class SynchronizationManager
     {
         public static SynchronizationManager Instance { get; } = new();
         public static event EventHandler<ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized;

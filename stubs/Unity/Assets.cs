@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public class Shader : Object
+    public partial class Shader : Object
     {
         private static readonly Dictionary<string, Shader> Shaders = new();
         private static readonly Dictionary<string, int> Ids = new();
@@ -16,7 +16,7 @@ namespace UnityEngine
         internal static string NameOf(int id) => Ids.FirstOrDefault(kv => kv.Value == id).Key;
     }
 
-    public class Material : Object
+    public partial class Material : Object
     {
         private readonly Dictionary<string, object> _props = new();
         private readonly HashSet<string> _keywords = new();
@@ -65,7 +65,7 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
 
-    public class Texture : Object
+    public partial class Texture : Object
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
@@ -74,7 +74,7 @@ namespace UnityEngine
         public int anisoLevel;
     }
 
-    public class Texture2D : Texture
+    public partial class Texture2D : Texture
     {
         private Color[] _pixels;
         public TextureFormat format;
@@ -129,7 +129,7 @@ namespace UnityEngine
 
     /// <summary>A render target that holds pixels: Graphics.Blit copies a texture's pixels in,
     /// Texture2D.ReadPixels reads them back.</summary>
-    public class RenderTexture : Texture
+    public partial class RenderTexture : Texture
     {
         internal Color[] pixels;
         public RenderTexture(int w, int h, int depth) { width = w; height = h; pixels = new Color[w * h]; }
@@ -141,7 +141,7 @@ namespace UnityEngine
         public static void ReleaseTemporary(RenderTexture t) { }
     }
 
-    public static class Graphics
+    public static partial class Graphics
     {
         public static void Blit(Texture source, RenderTexture dest)
         {
@@ -151,7 +151,7 @@ namespace UnityEngine
 
     public enum SpriteMeshType { FullRect, Tight }
 
-    public class Sprite : Object
+    public partial class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
@@ -165,7 +165,7 @@ namespace UnityEngine
 
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 
-    public class Mesh : Object
+    public partial class Mesh : Object
     {
         private Vector3[] _vertices = Array.Empty<Vector3>();
         private readonly List<int[]> _submeshes = new() { Array.Empty<int>() };
@@ -211,7 +211,7 @@ namespace UnityEngine
         public void Optimize() { }
     }
 
-    public class MeshFilter : Component
+    public partial class MeshFilter : Component
     {
         public Mesh sharedMesh;
         public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
@@ -219,7 +219,7 @@ namespace UnityEngine
 
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
 
-    public class Renderer : Component
+    public partial class Renderer : Component
     {
         private Material[] _materials = Array.Empty<Material>();
         public bool enabled = true;
@@ -255,7 +255,7 @@ namespace UnityEngine
         private MaterialPropertyBlock _block;
     }
 
-    public class MaterialPropertyBlock
+    public partial class MaterialPropertyBlock
     {
         private readonly Dictionary<int, object> _v = new();
         public void SetColor(string n, Color c) => _v[Shader.PropertyToID(n)] = c;
@@ -270,8 +270,8 @@ namespace UnityEngine
         internal void CopyFrom(MaterialPropertyBlock b) { _v.Clear(); foreach (var kv in b._v) _v[kv.Key] = kv.Value; }
     }
 
-    public class MeshRenderer : Renderer { }
-    public class ParticleSystemRenderer : Renderer
+    public partial class MeshRenderer : Renderer { }
+    public partial class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode;
         public Material trailMaterial;
@@ -279,8 +279,8 @@ namespace UnityEngine
         public Mesh mesh;
     }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; public Transform[] bones = Array.Empty<Transform>(); public Transform rootBone; }
-    public class LineRenderer : Renderer
+    public partial class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; public Transform[] bones = Array.Empty<Transform>(); public Transform rootBone; }
+    public partial class LineRenderer : Renderer
     {
         public int positionCount;
         public float startWidth, endWidth, widthMultiplier = 1f;
@@ -292,7 +292,7 @@ namespace UnityEngine
         public Vector3 GetPosition(int i) => _p[i];
     }
 
-    public class LODGroup : Component
+    public partial class LODGroup : Component
     {
         private LOD[] _lods = Array.Empty<LOD>();
         public bool enabled = true;
@@ -309,7 +309,7 @@ namespace UnityEngine
         public LOD(float h, Renderer[] r) { screenRelativeTransitionHeight = h; renderers = r; }
     }
 
-    public class Collider : Component
+    public partial class Collider : Component
     {
         public bool enabled = true;
         public bool isTrigger;
@@ -318,17 +318,17 @@ namespace UnityEngine
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
     }
-    public class PhysicsMaterial : Object { public float dynamicFriction, staticFriction, bounciness; }
-    public class BoxCollider : Collider { public Vector3 center; public Vector3 size = Vector3.one; }
-    public class SphereCollider : Collider { public Vector3 center; public float radius = 0.5f; }
-    public class CapsuleCollider : Collider { public Vector3 center; public float radius = 0.5f; public float height = 2f; public int direction = 1; }
-    public class MeshCollider : Collider { public Mesh sharedMesh; public bool convex; }
+    public partial class PhysicsMaterial : Object { public float dynamicFriction, staticFriction, bounciness; }
+    public partial class BoxCollider : Collider { public Vector3 center; public Vector3 size = Vector3.one; }
+    public partial class SphereCollider : Collider { public Vector3 center; public float radius = 0.5f; }
+    public partial class CapsuleCollider : Collider { public Vector3 center; public float radius = 0.5f; public float height = 2f; public int direction = 1; }
+    public partial class MeshCollider : Collider { public Mesh sharedMesh; public bool convex; }
 
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
     public enum RigidbodyConstraints { None = 0, FreezeAll = 126 }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
 
-    public class Rigidbody : Component
+    public partial class Rigidbody : Component
     {
         public Vector3 velocity;
         public Vector3 linearVelocity { get => velocity; set => velocity = value; }
@@ -357,7 +357,7 @@ namespace UnityEngine
     public enum LightType { Spot, Directional, Point, Area }
     public enum LightShadows { None, Hard, Soft }
 
-    public class Light : Behaviour
+    public partial class Light : Behaviour
     {
         public LightType type = LightType.Point;
         public Color color = Color.white;
@@ -366,7 +366,7 @@ namespace UnityEngine
         public int cullingMask = -1;
     }
 
-    public class Animator : Behaviour
+    public partial class Animator : Behaviour
     {
         private readonly Dictionary<string, object> _p = new();
         public float speed = 1f;

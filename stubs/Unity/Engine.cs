@@ -9,7 +9,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public static class Engine
+    public static partial class Engine
     {
         private static readonly HashSet<Object> Awoke = new(ReferenceEqualityComparer.Instance);
         private static readonly HashSet<Object> Started = new(ReferenceEqualityComparer.Instance);
@@ -186,7 +186,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Time
+    public static partial class Time
     {
         public static float time { get; private set; }
         public static double timeAsDouble => time;
@@ -216,7 +216,7 @@ namespace UnityEngine
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
 
-    public static class Debug
+    public static partial class Debug
     {
         /// <summary>What was logged, newest last.</summary>
         public static readonly List<string> Messages = new();
@@ -235,7 +235,7 @@ namespace UnityEngine
 
     public enum RuntimePlatform { WindowsPlayer, LinuxPlayer, OSXPlayer, WindowsEditor, LinuxServer }
 
-    public static class Application
+    public static partial class Application
     {
         public static bool isBatchMode => false;
         public static bool isPlaying => true;
@@ -255,7 +255,7 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
-    public static class SystemInfo
+    public static partial class SystemInfo
     {
         /// <summary>Not Null, so the plug-in runs its client code.</summary>
         public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Vulkan;

@@ -366,7 +366,7 @@ namespace UnityEngine
         public static Color32 Lerp(Color32 x, Color32 y, float t) => Color.Lerp(x, y, t);
     }
 
-    public static class ColorUtility
+    public static partial class ColorUtility
     {
         public static string ToHtmlStringRGB(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}"; }
         public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}{k.a:X2}"; }
@@ -384,7 +384,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Mathf
+    public static partial class Mathf
     {
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
@@ -505,7 +505,7 @@ namespace UnityEngine
     }
 
     /// <summary>UnityEngine.Random: a seedable xorshift generator with Unity's ranges.</summary>
-    public static class Random
+    public static partial class Random
     {
         public struct State { public int s0, s1, s2, s3; }
         private static uint _a = 0x9E3779B9u, _b = 0x243F6A88u, _c = 0xB7E15162u, _d = 0x12345678u;

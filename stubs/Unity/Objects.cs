@@ -17,7 +17,7 @@ namespace UnityEngine
 
     public enum Space { World, Self }
 
-    public class Object
+    public partial class Object
     {
         private string _name = "";
         internal bool destroyed;
@@ -76,7 +76,7 @@ namespace UnityEngine
 
     public enum FindObjectsSortMode { None, InstanceID }
 
-    public class GameObject : Object
+    public partial class GameObject : Object
     {
         internal static readonly List<GameObject> All = new();
         internal readonly List<Component> components = new();
@@ -120,6 +120,16 @@ namespace UnityEngine
 
         private Component AddComponentInternal(Type t, bool transform)
         {
+            // A RectTransform (or other Transform) takes the place of the plain Transform, as in Unity.
+            if (!transform && typeof(Transform).IsAssignableFrom(t))
+            {
+                if (components[0].GetType() == t) return components[0];
+                var rt = (Transform)Activator.CreateInstance(t, true);
+                rt.gameObject = this;
+                rt.ReplaceOf(this.transform);
+                components[0] = rt;
+                return rt;
+            }
             var c = (Component)Activator.CreateInstance(t, true);
             c.gameObject = this;
             c.name = name;
@@ -212,7 +222,7 @@ namespace UnityEngine
 
     public struct Scene { public string name; public bool IsValid() => true; }
 
-    public class Component : Object
+    public partial class Component : Object
     {
         [NonSerialized] internal GameObject _gameObject;
         public GameObject gameObject { get => _gameObject; internal set => _gameObject = value; }
@@ -242,7 +252,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
+    public partial class Behaviour : Component
     {
         private bool _enabled = true;
         public bool enabled
@@ -259,7 +269,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
         public void Invoke(string method, float time) => InvokeRepeating(method, time, -1f);
         public void InvokeRepeating(string method, float time, float repeatRate) => Engine.AddInvoke(this, method, time, repeatRate);
@@ -275,7 +285,7 @@ namespace UnityEngine
         public static void print(object message) => Debug.Log(message);
     }
 
-    public class ScriptableObject : Object
+    public partial class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
         public static ScriptableObject CreateInstance(Type t)
@@ -287,7 +297,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed partial class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
         internal readonly Stack<IEnumerator> stack = new();
@@ -295,30 +305,30 @@ namespace UnityEngine
         internal IEnumerator root;
     }
 
-    public class YieldInstruction { }
-    public class CustomYieldInstruction : IEnumerator
+    public partial class YieldInstruction { }
+    public partial class CustomYieldInstruction : IEnumerator
     {
         public virtual bool keepWaiting => false;
         public object Current => null;
         public bool MoveNext() => keepWaiting;
         public void Reset() { }
     }
-    public sealed class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
+    public sealed partial class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
+    public sealed partial class WaitForSecondsRealtime : CustomYieldInstruction
     {
         private readonly float _until;
         public WaitForSecondsRealtime(float time) { _until = Time.realtimeSinceStartup + time; }
         public override bool keepWaiting => Time.realtimeSinceStartup < _until;
     }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitUntil : CustomYieldInstruction
+    public sealed partial class WaitForEndOfFrame : YieldInstruction { }
+    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
+    public sealed partial class WaitUntil : CustomYieldInstruction
     {
         private readonly Func<bool> _p;
         public WaitUntil(Func<bool> p) { _p = p; }
         public override bool keepWaiting => !_p();
     }
-    public sealed class WaitWhile : CustomYieldInstruction
+    public sealed partial class WaitWhile : CustomYieldInstruction
     {
         private readonly Func<bool> _p;
         public WaitWhile(Func<bool> p) { _p = p; }
@@ -351,7 +361,7 @@ namespace UnityEngine
             GameObject copy = CopyTree(srcGo, map);
             copy.name = srcGo.name + "(Clone)";
             foreach (KeyValuePair<object, object> kv in map.ToArray())
-                if (kv.Key is Component src && src is not Transform) CopyFields(src, (Component)kv.Value, map);
+                if (kv.Key is Component src) CopyFields(src, (Component)kv.Value, map);
             Transform t = copy.transform, st = srcGo.transform;
             if (parent != null)
             {

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public partial class Transform : Component, IEnumerable
     {
         internal readonly List<Transform> children = new();
         private Transform _parent;
@@ -15,6 +15,17 @@ namespace UnityEngine
         public bool hasChanged;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
+
+        /// <summary>Takes the place of another transform of the same object in the hierarchy.</summary>
+        internal void ReplaceOf(Transform old)
+        {
+            localPosition = old.localPosition; localRotation = old.localRotation; localScale = old.localScale;
+            _parent = old._parent;
+            if (_parent != null) _parent.children[_parent.children.IndexOf(old)] = this;
+            foreach (Transform c in old.children) { c._parent = this; children.Add(c); }
+            old.children.Clear();
+            old._parent = null;
+        }
         public Transform root { get { Transform t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
