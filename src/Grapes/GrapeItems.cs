@@ -144,8 +144,8 @@ internal static class GrapeItems
 
     /// <summary>Cutting leaves: recolored sapling material, scaled by (0.2, 0.75); created once.</summary>
     private static Material CuttingLeafMaterial(Material saplingMat)
-        => _cuttingLeaf ??= Visuals.Recolored(saplingMat, hueShift: 0.27f, saturation: 0.6f, scale: new Vector2(0.2f, 0.75f),
-            debugName: "winemaking_cutting_leaf");
+        => _cuttingLeaf ??= Visuals.Recolored(saplingMat, hue: 0.27f, saturation: 0.6f, valueRange: new Vector2(0.2f, 0.75f),
+            name: "winemaking_cutting_leaf");
 
     /// <summary>Bud cluster mesh — Vineberry/attach from the Jotunn cache.</summary>
     public static Mesh VineberryClusterMesh()

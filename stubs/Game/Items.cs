@@ -117,6 +117,9 @@ public partial class ItemDrop : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
             m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
+        // An instance shares its prefab's shared data, as the game's items do.
+        ItemDrop prefab = m_itemData.m_dropPrefab != null ? m_itemData.m_dropPrefab.GetComponent<ItemDrop>() : null;
+        if (prefab != null && prefab != this) m_itemData.m_shared = prefab.m_itemData.m_shared;
         if (m_nview != null && m_nview.IsValid())
         {
             ZDO zdo = m_nview.GetZDO();

@@ -312,7 +312,7 @@ namespace Jotunn.Managers
         public GameObject GetPrefab(string name) =>
             Prefabs.TryGetValue(name, out GameObject p) ? p : Cache.GetPrefab<GameObject>(name);
 
-        internal static void RaiseVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
+        public static void RaiseVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
 
         internal void RegisterToScene(ZNetScene scene)
         {

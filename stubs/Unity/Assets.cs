@@ -221,7 +221,7 @@ namespace UnityEngine
 
     public partial class Renderer : Component
     {
-        private Material[] _materials = Array.Empty<Material>();
+        [SerializeField] private Material[] _materials = Array.Empty<Material>();
         public bool enabled = true;
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
         public bool receiveShadows = true;
@@ -294,7 +294,7 @@ namespace UnityEngine
 
     public partial class LODGroup : Component
     {
-        private LOD[] _lods = Array.Empty<LOD>();
+        [SerializeField] private LOD[] _lods = Array.Empty<LOD>();
         public bool enabled = true;
         public int lodCount => _lods.Length;
         public LOD[] GetLODs() => (LOD[])_lods.Clone();

@@ -254,7 +254,7 @@ namespace UnityEngine
 
     public partial class Behaviour : Component
     {
-        private bool _enabled = true;
+        [SerializeField] private bool _enabled = true;
         public bool enabled
         {
             get => _enabled;

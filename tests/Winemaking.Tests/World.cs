@@ -49,3 +49,35 @@ namespace Winemaking.Tests
         }
     }
 }
+
+namespace Winemaking.Tests
+{
+    internal static class Config
+    {
+        public static BepInEx.Configuration.ConfigFile File =>
+            System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<WinemakingPlugin>(Host.Plugins)).Config;
+
+        public static BepInEx.Configuration.ConfigEntry<T> Entry<T>(string section, string key)
+        {
+            World.Boot();
+            Assert.True(File.TryGetEntry(section, key, out BepInEx.Configuration.ConfigEntry<T> entry), section + "." + key);
+            return entry;
+        }
+
+        /// <summary>Sets an entry for the length of a test, then puts the old value back.</summary>
+        public static System.IDisposable Set<T>(string section, string key, T value)
+        {
+            var entry = Entry<T>(section, key);
+            T old = entry.Value;
+            entry.Value = value;
+            return new Restore(() => entry.Value = old);
+        }
+
+        private sealed class Restore : System.IDisposable
+        {
+            private readonly System.Action _undo;
+            public Restore(System.Action undo) { _undo = undo; }
+            public void Dispose() => _undo();
+        }
+    }
+}
