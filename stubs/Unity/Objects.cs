@@ -130,6 +130,9 @@ namespace UnityEngine
                 components[0] = rt;
                 return rt;
             }
+            // Components a type requires come first, as Unity adds them.
+            foreach (RequireComponent r in t.GetCustomAttributes(typeof(RequireComponent), true))
+                if (GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             var c = (Component)Activator.CreateInstance(t, true);
             c.gameObject = this;
             c.name = name;
@@ -340,7 +343,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string h) { } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string t) { } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float a, float b) { } }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public RequireComponent(Type t) { } }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public Type m_Type0; public RequireComponent(Type t) { m_Type0 = t; } }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public DefaultExecutionOrder(int order) { } }
     [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
