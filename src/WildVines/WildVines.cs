@@ -1,6 +1,7 @@
 using Jotunn.Managers;
 using UnityEngine;
 using Winemaking.Core;
+using Winemaking.Features.Grapes;
 
 namespace Winemaking.Features.WildVines;
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using BepInEx.Configuration;
+using HarmonyLib;
 using Winemaking.Core;
 
 namespace Winemaking.Features.WildVines;

@@ -36,6 +36,7 @@ public static class Host
         ZRoutedRpc.instance = new ZRoutedRpc();
         ZNet.instance = Main.AddComponent<ZNet>();
         ZNetScene.instance = Main.AddComponent<ZNetScene>();
+        WorldGenerator.instance = new WorldGenerator("HostWorld".GetStableHashCode());
         ObjectDB.instance = Main.AddComponent<ObjectDB>();
         Catalog.Build(ObjectDB.instance, ZNetScene.instance);
         PrefabManager.RaiseVanillaPrefabsAvailable();
@@ -89,6 +90,32 @@ public static class Host
         if (Player.m_localPlayer == null) Player.m_localPlayer = player;
         player.OnSpawned(true);
         return player;
+    }
+
+    /// <summary>Generates a zone as the game does when it first comes near: its flat ground (a
+    /// terrain collider at the ground height), then its location (ZoneSystem.PlaceLocations), here
+    /// the named one put at the zone's centre. In Ghost mode the objects are made for their ZDOs
+    /// only and then destroyed. Returns the zone's clear areas.</summary>
+    public static List<ZoneSystem.ClearArea> GenerateZone(Vector2s zone, string location = null, ZoneSystem.SpawnMode mode = ZoneSystem.SpawnMode.Full)
+    {
+        Vector3 center = ZoneSystem.GetZonePos(zone);
+        center.y = ZoneSystem.instance.GetGroundHeight(center);
+        var ground = new GameObject($"Zone {zone}", typeof(Heightmap)) { layer = LayerMask.NameToLayer("terrain") };
+        ground.transform.position = center;
+        var box = ground.AddComponent<BoxCollider>();
+        box.size = new Vector3(ZoneSystem.c_ZoneSize, 10f, ZoneSystem.c_ZoneSize);
+        box.center = new Vector3(0f, -5f, 0f);
+        if (location != null)
+            ZoneSystem.instance.m_locationInstances[zone] = new ZoneSystem.LocationInstance { m_location = Catalog.Location(location), m_position = center };
+        var clearAreas = new List<ZoneSystem.ClearArea>();
+        var spawned = new List<GameObject>();
+        ZoneSystem.instance.PlaceLocations(zone, center, ground.transform, ground.GetComponent<Heightmap>(), clearAreas, mode, spawned);
+        if (mode == ZoneSystem.SpawnMode.Ghost)
+        {
+            foreach (GameObject go in spawned) Object.Destroy(go);
+            Object.Destroy(ground);
+        }
+        return clearAreas;
     }
 
     /// <summary>Frames of dt seconds; the world clock moves with them.</summary>

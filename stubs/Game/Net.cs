@@ -385,9 +385,10 @@ public partial class ZNetView : MonoBehaviour
     public static void StartGhostInit() => m_ghostInit = true;
     public static void FinishGhostInit() => m_ghostInit = false;
 
-    private void Awake()
+    /// <summary>Under ghost init the object gets its ZDO but stays out of the scene's instances.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Awake()
     {
-        if (m_ghostInit) { m_ghost = true; return; }
         if (m_useZDO != null) { m_zdo = m_useZDO; m_useZDO = null; }
         else
         {
@@ -398,6 +399,7 @@ public partial class ZNetView : MonoBehaviour
             m_zdo.SetRotation(transform.rotation);
             if (m_syncInitialScale) m_zdo.Set("scale", transform.localScale);
         }
+        if (m_ghostInit) { m_ghost = true; return; }
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }
 

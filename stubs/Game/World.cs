@@ -60,7 +60,6 @@ public partial class ZoneSystem : MonoBehaviour
     public static Vector3 GetZonePos(Vector2i id) => new(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
     public float GetGroundHeight(Vector3 p) => 32f;
     public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
-    public static int SectorIndex(Vector2i zone) => zone.y * 10000 + zone.x;
 }
 
 public partial class EffectList
