@@ -377,7 +377,7 @@ public partial class Character : MonoBehaviour
 
     protected virtual void OnDestroy() => s_characters.Remove(this);
 
-    protected virtual void Update()
+    public virtual void Update()
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         m_seman.Update(Time.deltaTime);

@@ -50,6 +50,7 @@ public static class Host
         Main.AddComponent<EnvMan>();
         Main.AddComponent<ZoneSystem>();
         Main.AddComponent<MessageHud>();
+        Main.AddComponent<Hud>();
         Game.instance = Main.GetComponent<Game>();
         EnvMan.instance = Main.GetComponent<EnvMan>();
         ZoneSystem.instance = Main.GetComponent<ZoneSystem>();

@@ -109,9 +109,6 @@ public partial class ItemDrop : MonoBehaviour
     public bool m_autoDestroy = true;
     private ZNetView m_nview;
 
-    /// <summary>Called with each new item data the game makes (from a drop or into an inventory).</summary>
-    public static Action<ItemData> OnCreateNew;
-
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
@@ -312,7 +309,7 @@ public partial class Inventory
         item.m_variant = variant;
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName;
-        ItemDrop.OnCreateNew?.Invoke(item);
+        ItemDrop.OnCreateNew(item);
         return AddItem(item) ? m_inventory.LastOrDefault(i => Stacks(i, item)) ?? item : null;
     }
 

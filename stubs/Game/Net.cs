@@ -426,6 +426,7 @@ public partial class ZNetView : MonoBehaviour
     {
         if (!IsValid()) return;
         ZRoutedRpc.instance?.Sent.Add(name);
+        if (target != ZRoutedRpc.Everybody && target != ZDOMan.GetSessionID()) { ZRoutedRpc.instance?.Outbox.Add((target, name, args)); return; }
         HandleRPC(name, ZDOMan.GetSessionID(), RpcMethod.Pack(args));
     }
 

@@ -92,11 +92,12 @@ public partial class Player : Humanoid
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected override void Update()
+    public override void Update()
     {
         base.Update();
         if (m_nview == null || !m_nview.IsOwner()) return;
         UpdateFood(Time.deltaTime, false);
+        if (this == m_localPlayer) UpdatePlacement(true, Time.deltaTime);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -43,10 +43,10 @@ public partial class Heightmap : MonoBehaviour
     /// <summary>The biome the host's world has at a point (the host sets the map).</summary>
     public static Func<Vector3, Biome> BiomeAt = _ => Biome.Meadows;
     public static Biome FindBiome(Vector3 point) => BiomeAt(point);
-    public static Heightmap FindHeightmap(Vector3 point) => null;
+    public static Heightmap FindHeightmap(Vector3 point) => Terrain;
     public static void ForceGenerateAll() { }
     public Biome GetBiome(Vector3 point, float oceanLevel = 30f, bool waterAlwaysOcean = false) => BiomeAt(point);
-    public bool IsCultivated(Vector3 point) => false;
+    public bool IsCultivated(Vector3 point) => CultivatedAt(point);
 }
 
 public partial class ZoneSystem : MonoBehaviour
