@@ -1,5 +1,5 @@
-// The game's vanilla prefabs that planting reads: the wooden fence (icon, place effect, wear), the
-// raspberry bush (pick effect), the workbench, the vine sapling's piece, and wood and core wood.
+// The game's vanilla prefabs that planting reads: the workbench, the vine sapling's piece, and wood
+// and core wood (the wooden fence and the raspberry bush are in Catalog.WildVines.cs).
 using UnityEngine;
 
 public static partial class Catalog
@@ -8,14 +8,6 @@ public static partial class Catalog
     {
         Item("Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material);
         Item("RoundLog", "$item_roundlog", ItemDrop.ItemData.ItemType.Material);
-
-        GameObject fence = Prefab("wood_fence");
-        var piece = fence.AddComponent<Piece>();
-        piece.m_name = "$piece_woodfence";
-        piece.m_icon = Sprite.Create(new Texture2D(64, 64) { name = "wood_fence" }, new Rect(0, 0, 64, 64), Vector2.zero);
-        fence.AddComponent<WearNTear>();
-
-        Prefab("RaspberryBush").AddComponent<Pickable>();
 
         GameObject bench = Prefab("piece_workbench");
         bench.AddComponent<Piece>().m_name = "$piece_workbench";

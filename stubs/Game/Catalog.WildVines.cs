@@ -25,6 +25,8 @@ public static partial class Catalog
 
         Prefab("LocationProxy").AddComponent<LocationProxy>();
         GameObject fence = Solid(Prefab("wood_fence"), "$piece_woodfence", new Vector3(2f, 1.2f, 0.2f));
+        fence.GetComponent<Piece>().m_icon = Sprite.Create(new Texture2D(64, 64) { name = "wood_fence" }, new Rect(0, 0, 64, 64), Vector2.zero);
+        fence.AddComponent<WearNTear>();
         GameObject wall = Solid(Prefab("stone_wall_4x2"), "$piece_stonewall4x2", new Vector3(4f, 2f, 1f));
 
         Location("WoodFarm1", 12f, true,

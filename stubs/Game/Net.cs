@@ -382,6 +382,8 @@ public partial class ZNetView : MonoBehaviour
     internal static bool m_ghostInit;
     private bool m_ghost;
 
+    /// <summary>Set while the game makes a placement ghost.</summary>
+    public static bool m_forceDisableInit;
     public static void StartGhostInit() => m_ghostInit = true;
     public static void FinishGhostInit() => m_ghostInit = false;
 
@@ -389,6 +391,8 @@ public partial class ZNetView : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Awake()
     {
+        // A placement ghost is a plain copy: no ZDO, not in the scene.
+        if (m_forceDisableInit) return;
         if (m_useZDO != null) { m_zdo = m_useZDO; m_useZDO = null; }
         else
         {

@@ -26,16 +26,16 @@ public interface Interactable
 /// <summary>The Hud's crosshair: each frame it shows the hover text of what the player aims at.</summary>
 public partial class Hud : MonoBehaviour
 {
-    /// <summary>A text label (the game's is a TextMeshPro text; nothing is drawn here).</summary>
-    public sealed class Label
-    {
-        public string text { get; set; } = "";
-    }
-
     public static Hud instance { get; private set; }
-    public Label m_hoverName = new();
+    public TMPro.TMP_Text m_hoverName;
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        instance = this;
+        var label = new GameObject("HoverName");
+        label.transform.SetParent(transform, false);
+        m_hoverName = label.AddComponent<TMPro.TextMeshProUGUI>();
+    }
 
     private void Update()
     {
@@ -125,9 +125,9 @@ public partial class Player
         if (m_placementGhost == null || Utils.GetPrefabName(m_placementGhost) != selected.name)
         {
             if (m_placementGhost != null) Object.Destroy(m_placementGhost);
-            ZNetView.StartGhostInit();
+            ZNetView.m_forceDisableInit = true;
             m_placementGhost = Object.Instantiate(selected.gameObject);
-            ZNetView.FinishGhostInit();
+            ZNetView.m_forceDisableInit = false;
             m_placementGhost.name = selected.name;
             foreach (Collider c in m_placementGhost.GetComponentsInChildren<Collider>(true)) c.enabled = false;
         }
@@ -239,13 +239,12 @@ public partial class Heightmap
 
 public partial class WorldGenerator
 {
-    public static WorldGenerator instance { get; } = new();
     public Heightmap.Biome GetBiome(Vector3 point) => Heightmap.BiomeAt(point);
 }
 
 public partial class Plant : MonoBehaviour { }
 
-public partial class Pickable : MonoBehaviour
+public partial class Pickable
 {
     public EffectList m_pickEffector = new();
 }
