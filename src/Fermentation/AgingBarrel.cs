@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using Jotunn.Managers;
 using Winemaking.Features.Press;
-using Winemaking.Features.Winery;
 using UnityEngine;
 
 namespace Winemaking.Features.Fermentation

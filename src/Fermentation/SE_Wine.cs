@@ -112,10 +112,10 @@ namespace Winemaking.Features.Fermentation
             if (!string.IsNullOrEmpty(m_tooltip))
             {
                 // Tailwind Sail shows its own effect text in place of the recipe's.
-                sb.Append(m_jokeKind == (int)JokeEffect.TailwindSail ? TailwindSailText.EffectToken : m_tooltip).Append('\n');
+                sb.Append(m_jokeKind == (int)JokeEffect.Fart ? TailwindSailText.EffectToken : m_tooltip).Append('\n');
             }
             WineText.AppendBonusLines(sb, m_staminaPct, m_healthPct, m_eitrPct);
-            if (m_jokeKind == (int)JokeEffect.TailwindSail)
+            if (m_jokeKind == (int)JokeEffect.Fart)
             {
                 TailwindSailText.AppendLines(sb, m_wineStars);
             }

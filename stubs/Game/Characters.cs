@@ -174,14 +174,15 @@ public partial class SEMan
     public bool HaveStatusEffect(int hash) => GetStatusEffect(hash) != null;
     public bool HaveStatusEffectCategory(string cat) => m_statusEffects.Any(s => s.m_category.Length > 0 && s.m_category == cat);
 
-    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, long attackerId = -1)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, short variant = 0)
     {
         StatusEffect template = ObjectDB.instance?.GetStatusEffect(nameHash);
         return template == null ? null : AddStatusEffect(template, resetTime, itemLevel, skillLevel);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, long attackerId = -1)
+    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, short variant = 0)
     {
         StatusEffect have = GetStatusEffect(statusEffect.NameHash());
         if (have != null)
@@ -442,7 +443,7 @@ public partial class Character : MonoBehaviour
     /// <summary>A hit on this character, as its owner applies it: resistances scale each type;
     /// poison, fire and spirit go on as damage over time.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Damage(HitData hit) => ApplyDamage(hit, true, true);
+    public void Damage(HitData hit) => RPC_Damage(ZDOMan.GetSessionID(), hit);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)

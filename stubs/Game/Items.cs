@@ -85,7 +85,7 @@ public partial class ItemDrop : MonoBehaviour
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, int worldLevel, int stackOverride = -1)
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool appending = false)
         {
             var sb = new System.Text.StringBuilder();
             sb.Append(item.m_shared.m_description);
