@@ -12,6 +12,35 @@ using Winemaking.Features.Fermentation;
 
 namespace Winemaking.Features.Spoilage
 {
+    /// <summary>Испорченные вина: тексты и статусы, которые они оставляют.</summary>
+    internal sealed class SpoilageFeature : Feature
+    {
+        public override void AddTranslations(Dictionary<string, string> en, Dictionary<string, string> ru)
+        {
+            SpoilageTexts.Add(en, ru);
+        }
+
+        public override void RegisterPrefabs()
+        {
+            // The statuses a spoiled wine leaves are known to the game by name; each drink adds
+            // its own copy with the numbers of its stars.
+            string[,] statuses =
+            {
+                { SpoilageEffects.HeavyName, "$winemaking_spoilage_se_heavy" },
+                { SpoilageEffects.SlowName, "$winemaking_spoilage_se_slow" },
+                { SpoilageEffects.SluggishName, "$winemaking_spoilage_se_sluggish" },
+                { SpoilageEffects.MalaiseName, "$winemaking_spoilage_se_malaise" },
+            };
+            for (int i = 0; i < statuses.GetLength(0); i++)
+            {
+                var se = ScriptableObject.CreateInstance<SE_Stats>();
+                se.name = statuses[i, 0];
+                se.m_name = statuses[i, 1];
+                ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(se, false));
+            }
+        }
+    }
+
     /// <summary>
     /// Таблица порчи: восемь видов испорченного вина и сила расплаты по звёздам (0–3).
     /// Гнилое — рвота и яд; горькое — яд; тяжёлое — меньше переносимый вес; туманное — слепота;
