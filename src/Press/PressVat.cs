@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using Winemaking.Content;
 using Winemaking.Core;
 
 namespace Winemaking.Features.Press

@@ -409,7 +409,7 @@ public partial class Character : MonoBehaviour
     public virtual bool InAttack() => false;
     public virtual bool IsSitting() => false;
     public virtual bool IsAttached() => false;
-    public Collider GetLastGroundCollider() => null;
+    public Collider GetLastGroundCollider() => m_lastGroundCollider;
     public Vector3 GetVelocity() => Vector3.zero;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;
     public float GetRadius() => 0.5f;

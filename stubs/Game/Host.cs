@@ -50,6 +50,8 @@ public static class Host
         Main.AddComponent<EnvMan>();
         Main.AddComponent<ZoneSystem>();
         Main.AddComponent<MessageHud>();
+        Main.AddComponent<ClutterSystem>();
+        new GameObject("InventoryGui", typeof(RectTransform)).AddComponent<InventoryGui>();
         Game.instance = Main.GetComponent<Game>();
         EnvMan.instance = Main.GetComponent<EnvMan>();
         ZoneSystem.instance = Main.GetComponent<ZoneSystem>();

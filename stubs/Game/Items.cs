@@ -10,7 +10,7 @@ using UnityEngine;
 public partial class ItemDrop : MonoBehaviour
 {
     [Serializable]
-    public class ItemData
+    public partial class ItemData
     {
         public enum ItemType
         {
@@ -85,7 +85,7 @@ public partial class ItemDrop : MonoBehaviour
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, int worldLevel, int stackOverride = -1)
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool appending = false)
         {
             var sb = new System.Text.StringBuilder();
             sb.Append(item.m_shared.m_description);
@@ -281,12 +281,13 @@ public partial class Inventory
         return true;
     }
 
-    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool allowMerge = true)
     {
         ItemDrop.ItemData at = GetItemAt(x, y);
         if (at != null)
         {
-            if (!Stacks(at, item) || at.m_stack + amount > at.m_shared.m_maxStackSize) return false;
+            if (!allowMerge || !Stacks(at, item) || at.m_stack + amount > at.m_shared.m_maxStackSize) return false;
             at.m_stack += amount;
         }
         else
@@ -316,6 +317,7 @@ public partial class Inventory
         return AddItem(item) ? m_inventory.LastOrDefault(i => Stacks(i, item)) ?? item : null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         if (!m_inventory.Remove(item)) return false;
@@ -323,6 +325,7 @@ public partial class Inventory
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemoveItem(ItemDrop.ItemData item, int amount)
     {
         if (!m_inventory.Contains(item)) return false;
@@ -332,8 +335,10 @@ public partial class Inventory
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
     {
         foreach (ItemDrop.ItemData i in m_inventory.Where(i => i.m_shared.m_name == name && (itemQuality < 0 || i.m_quality == itemQuality)).ToList())
@@ -347,37 +352,42 @@ public partial class Inventory
         Changed();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveAll() { m_inventory.Clear(); Changed(); }
 
-    public bool MoveItemToThis(Inventory from, ItemDrop.ItemData item)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
     {
         if (!CanAddItem(item)) return false;
         AddItem(item);
-        from.RemoveItem(item);
+        fromInventory.RemoveItem(item);
         return true;
     }
 
-    public bool MoveItemToThis(Inventory from, ItemDrop.ItemData item, int amount, int x, int y)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
         if (!AddItem(item, amount, x, y)) return false;
-        from.RemoveItem(item, amount);
+        fromInventory.RemoveItem(item, amount);
         return true;
     }
 
-    public void MoveAll(Inventory from)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void MoveAll(Inventory fromInventory)
     {
-        foreach (ItemDrop.ItemData item in from.GetAllItems().ToList())
-            if (AddItem(item)) from.RemoveItem(item);
+        foreach (ItemDrop.ItemData item in fromInventory.GetAllItems().ToList())
+            if (AddItem(item)) fromInventory.RemoveItem(item);
     }
 
-    public int StackAll(Inventory from, bool animation = false)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public int StackAll(Inventory fromInventory, bool message = false)
     {
         int moved = 0;
-        foreach (ItemDrop.ItemData item in from.GetAllItems().ToList())
+        foreach (ItemDrop.ItemData item in fromInventory.GetAllItems().ToList())
         {
             if (!m_inventory.Any(i => Stacks(i, item)) || !CanAddItem(item)) continue;
             AddItem(item);
-            from.RemoveItem(item);
+            fromInventory.RemoveItem(item);
             moved++;
         }
         return moved;
@@ -406,6 +416,7 @@ public partial class Inventory
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load(ZPackage pkg)
     {
         m_inventory.Clear();

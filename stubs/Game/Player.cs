@@ -23,7 +23,9 @@ public partial class Humanoid : Character
     {
         if (item == null || !item.IsEquipable()) return false;
         item.m_equipped = true;
-        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility) m_utilityItem = item; else m_rightItem = item;
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility) m_utilityItem = item;
+        else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Legs) SetLegItem(item);
+        else m_rightItem = item;
         return true;
     }
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
@@ -33,6 +35,7 @@ public partial class Humanoid : Character
         if (m_rightItem == item) m_rightItem = null;
         if (m_leftItem == item) m_leftItem = null;
         if (m_utilityItem == item) m_utilityItem = null;
+        if (m_legItem == item) SetLegItem(null);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void ShowPickupMessage(ItemDrop.ItemData item, int amount) =>

@@ -148,6 +148,7 @@ namespace Jotunn.Configs
         public string Category { get; set; }
         public string CraftingStation { get; set; }
         public bool? AllowedInDungeons { get; set; }
+        public string[] Usage { get; set; }
         public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
 
         public void Apply(GameObject prefab)
