@@ -49,7 +49,7 @@ public static partial class Catalog
         foreach (string material in new[] { "FineWood", "RoundLog", "BronzeNails", "Dandelion", "Thistle" })
             Item(material, "$item_" + material.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Material);
         foreach (string food in new[] { "Raspberry", "Blueberries", "Cloudberry", "Honey" })
-            Item(food, "$item_" + food.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Consumable);
+            Visual(Item(food, "$item_" + food.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Consumable).gameObject, "model", new Vector3(0.1f, 0.1f, 0.1f), food + "_mat");
         Item("ArmorLeatherLegs", "$item_legs_leather", ItemDrop.ItemData.ItemType.Legs, 1);
     }
 }

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class Game : MonoBehaviour
@@ -178,6 +179,7 @@ public partial class Piece : MonoBehaviour
     public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0L;
     public bool IsCreator() => m_creator == Player.m_localPlayer?.GetPlayerID();
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanBeRemoved() => m_canBeRemoved;
     public void SetInvalidPlacementHeightlight(bool enabled) { }
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) =>
