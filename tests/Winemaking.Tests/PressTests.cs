@@ -317,7 +317,7 @@ namespace Winemaking.Tests
             press.Start();
             Assert.False(piece.CanBeRemoved());
 
-            press.Go.GetComponent<WearNTear>().Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 1000f } });
+            press.Go.GetComponent<WearNTear>().Destroy();
             Assert.True(press.Go == null);
             var dropped = Object.FindObjectsOfType<ItemDrop>().GroupBy(d => Utils.GetPrefabName(d.gameObject)).ToDictionary(g => g.Key, g => g.Sum(d => d.m_itemData.m_stack));
             Assert.Equal(new Dictionary<string, int> { [Grape] = 12, ["Resin"] = 1, ["Dandelion"] = 1 }, dropped);
