@@ -10,7 +10,7 @@ public static partial class Catalog
 
     private static void VanillaWine()
     {
-        foreach (string material in new[] { "FineWood", "BronzeNails", "IronNails" })
+        foreach (string material in new[] { "FineWood", "BronzeNails", "IronNails", "RoundLog" })
             if (!Have(material)) Item(material, "$item_" + material.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Material);
 
         if (!Have("fermenter"))
@@ -19,9 +19,13 @@ public static partial class Catalog
             var piece = fermenter.AddComponent<Piece>();
             piece.m_name = "$piece_fermenter";
             piece.m_comfort = 1;
-            fermenter.AddComponent<WearNTear>();
+            var wear = fermenter.AddComponent<WearNTear>();
             fermenter.AddComponent<Fermenter>();
             GameObject model = Visual(fermenter, "fermenter/model", new Vector3(1.2f, 1.4f, 1.2f), "fermenter_mat");
+            wear.m_new = model;
+            wear.m_worn = Visual(fermenter, "fermenter/worn", new Vector3(1.2f, 1.4f, 1.2f), "fermenter_mat");
+            wear.m_broken = Visual(fermenter, "fermenter/broken", new Vector3(1.2f, 0.8f, 1.2f), "fermenter_mat");
+            wear.m_fragmentRoots = new[] { model };
             fermenter.AddComponent<LODGroup>().SetLODs(new[] { new LOD(0.1f, new Renderer[] { model.GetComponent<MeshRenderer>() }) });
             Child(fermenter, "fermenter/bubbles").AddComponent<ParticleSystem>();
         }
@@ -52,6 +56,7 @@ public static partial class Catalog
         {
             ItemDrop mead = Item("MeadBaseHealthMinor", "$item_mead_hp_minor", ItemDrop.ItemData.ItemType.Consumable, 10);
             mead.m_itemData.m_shared.m_consumeStatusEffect = Se<SE_Stats>("Potion_health_minor", "$item_mead_hp_minor", 10f);
+            mead.m_itemData.m_shared.m_food = 1f;
             Visual(mead.gameObject, "stew", new Vector3(0.3f, 0.3f, 0.3f), "mead_mat");
         }
 

@@ -9,7 +9,6 @@ public partial class Character
     /// <summary>Set while a creature has this character as its target.</summary>
     [System.NonSerialized] public bool m_targeted;
 
-    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L;
     public bool IsTargeted() => m_targeted;
 
     /// <summary>A hit arriving at the character's owner.</summary>
@@ -19,11 +18,6 @@ public partial class Character
         if (m_nview == null || !m_nview.IsOwner()) return;
         ApplyDamage(hit, true, true);
     }
-}
-
-public partial class Inventory
-{
-    public bool AddItem(ItemDrop.ItemData item, Vector2i pos) => AddItem(item, item.m_stack, pos.x, pos.y);
 }
 
 public partial class EnvMan

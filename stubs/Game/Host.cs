@@ -26,6 +26,9 @@ public static class Host
         if (Started) return;
         Started = true;
         Engine.ThrowErrors = true;
+        // A new session's config folder: nothing a previous run saved is read back.
+        BepInEx.Paths.ConfigPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "winemaking-host", System.Environment.ProcessId.ToString(), "config");
+        if (System.IO.Directory.Exists(BepInEx.Paths.ConfigPath)) System.IO.Directory.Delete(BepInEx.Paths.ConfigPath, true);
         Localization.instance.SetLanguage("English");
         Chainloader.PluginInfos[Jotunn.Main.ModGuid] = new PluginInfo { Metadata = new BepInPlugin(Jotunn.Main.ModGuid, "Jotunn", "2.20.0") };
         LoadPlugins(pluginAssemblies);
@@ -52,6 +55,8 @@ public static class Host
         Main.AddComponent<ZoneSystem>();
         Main.AddComponent<MessageHud>();
         Main.AddComponent<Hud>();
+        Main.AddComponent<ClutterSystem>();
+        new GameObject("InventoryGui", typeof(RectTransform)).AddComponent<InventoryGui>();
         Game.instance = Main.GetComponent<Game>();
         EnvMan.instance = Main.GetComponent<EnvMan>();
         ZoneSystem.instance = Main.GetComponent<ZoneSystem>();

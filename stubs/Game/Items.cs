@@ -10,7 +10,7 @@ using UnityEngine;
 public partial class ItemDrop : MonoBehaviour
 {
     [Serializable]
-    public class ItemData
+    public partial class ItemData
     {
         public enum ItemType
         {
@@ -278,12 +278,13 @@ public partial class Inventory
         return true;
     }
 
-    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool allowMerge = true)
     {
         ItemDrop.ItemData at = GetItemAt(x, y);
         if (at != null)
         {
-            if (!Stacks(at, item) || at.m_stack + amount > at.m_shared.m_maxStackSize) return false;
+            if (!allowMerge || !Stacks(at, item) || at.m_stack + amount > at.m_shared.m_maxStackSize) return false;
             at.m_stack += amount;
         }
         else
@@ -313,6 +314,7 @@ public partial class Inventory
         return AddItem(item) ? m_inventory.LastOrDefault(i => Stacks(i, item)) ?? item : null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         if (!m_inventory.Remove(item)) return false;
@@ -320,6 +322,7 @@ public partial class Inventory
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemoveItem(ItemDrop.ItemData item, int amount)
     {
         if (!m_inventory.Contains(item)) return false;
@@ -329,8 +332,10 @@ public partial class Inventory
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
     {
         foreach (ItemDrop.ItemData i in m_inventory.Where(i => i.m_shared.m_name == name && (itemQuality < 0 || i.m_quality == itemQuality)).ToList())
@@ -344,37 +349,42 @@ public partial class Inventory
         Changed();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveAll() { m_inventory.Clear(); Changed(); }
 
-    public bool MoveItemToThis(Inventory from, ItemDrop.ItemData item)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
     {
         if (!CanAddItem(item)) return false;
         AddItem(item);
-        from.RemoveItem(item);
+        fromInventory.RemoveItem(item);
         return true;
     }
 
-    public bool MoveItemToThis(Inventory from, ItemDrop.ItemData item, int amount, int x, int y)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
         if (!AddItem(item, amount, x, y)) return false;
-        from.RemoveItem(item, amount);
+        fromInventory.RemoveItem(item, amount);
         return true;
     }
 
-    public void MoveAll(Inventory from)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void MoveAll(Inventory fromInventory)
     {
-        foreach (ItemDrop.ItemData item in from.GetAllItems().ToList())
-            if (AddItem(item)) from.RemoveItem(item);
+        foreach (ItemDrop.ItemData item in fromInventory.GetAllItems().ToList())
+            if (AddItem(item)) fromInventory.RemoveItem(item);
     }
 
-    public int StackAll(Inventory from, bool animation = false)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public int StackAll(Inventory fromInventory, bool message = false)
     {
         int moved = 0;
-        foreach (ItemDrop.ItemData item in from.GetAllItems().ToList())
+        foreach (ItemDrop.ItemData item in fromInventory.GetAllItems().ToList())
         {
             if (!m_inventory.Any(i => Stacks(i, item)) || !CanAddItem(item)) continue;
             AddItem(item);
-            from.RemoveItem(item);
+            fromInventory.RemoveItem(item);
             moved++;
         }
         return moved;
@@ -403,6 +413,7 @@ public partial class Inventory
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load(ZPackage pkg)
     {
         m_inventory.Clear();
