@@ -54,7 +54,12 @@ public static class Host
         Main.AddComponent<EnvMan>();
         Main.AddComponent<ZoneSystem>();
         Main.AddComponent<MessageHud>();
-        Main.AddComponent<Hud>();
+        // The hud lives on the game's GUI canvas.
+        var gui = new GameObject("GUI", typeof(RectTransform));
+        gui.AddComponent<Canvas>();
+        var hud = new GameObject("hud", typeof(RectTransform));
+        hud.transform.SetParent(gui.transform, false);
+        hud.AddComponent<Hud>();
         Main.AddComponent<ClutterSystem>();
         new GameObject("InventoryGui", typeof(RectTransform)).AddComponent<InventoryGui>();
         Game.instance = Main.GetComponent<Game>();

@@ -229,12 +229,7 @@ namespace Winemaking.Tests
         public void BlindnessClosesTheScreenToACircleAndOpensItAgain()
         {
             Player player = Sober();
-            var gui = new GameObject("GUI", typeof(RectTransform));
-            gui.AddComponent<Canvas>();
-            var hud = new GameObject("hud", typeof(RectTransform));
-            hud.transform.SetParent(gui.transform, false);
-            hud.AddComponent<Hud>();
-            BlindnessOverlay overlay = gui.GetComponentInChildren<BlindnessOverlay>();
+            BlindnessOverlay overlay = Hud.instance.transform.root.GetComponentInChildren<BlindnessOverlay>();
             Assert.NotNull(overlay);
 
             Assert.NotNull(ObjectDB.instance.GetStatusEffect(SE_Blind.Hash).m_icon);
@@ -260,7 +255,6 @@ namespace Winemaking.Tests
             Blindness.Apply(player, 60f, 0.3f);
             Blindness.Remove(player);
             Assert.False(player.GetSEMan().HaveStatusEffect(SE_Blind.Hash));
-            Object.Destroy(gui);
         }
     }
 }
