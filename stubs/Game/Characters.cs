@@ -328,7 +328,14 @@ public partial class Skills : MonoBehaviour
 
     private readonly Dictionary<SkillType, float> m_levels = new();
     private readonly Dictionary<SkillType, float> m_accumulator = new();
-    public float GetSkillLevel(SkillType t) => m_levels.TryGetValue(t, out float l) ? l : 0f;
+    /// <summary>The learnt level with the status effects' skill modifiers.</summary>
+    public float GetSkillLevel(SkillType t)
+    {
+        float level = Learnt(t);
+        GetComponent<Character>()?.GetSEMan()?.ModifySkillLevel(t, ref level);
+        return level;
+    }
+    private float Learnt(SkillType t) => m_levels.TryGetValue(t, out float l) ? l : 0f;
     public float GetSkillFactor(SkillType t) => GetSkillLevel(t) / 100f;
     public void SetSkillLevel(SkillType t, float level) => m_levels[t] = Mathf.Clamp(level, 0f, 100f);
     public float GetAccumulator(SkillType t) => m_accumulator.TryGetValue(t, out float a) ? a : 0f;
@@ -336,10 +343,10 @@ public partial class Skills : MonoBehaviour
     public void RaiseSkill(SkillType t, float factor)
     {
         m_accumulator[t] = GetAccumulator(t) + factor;
-        while (GetAccumulator(t) >= 1f && GetSkillLevel(t) < 100f)
+        while (GetAccumulator(t) >= 1f && Learnt(t) < 100f)
         {
             m_accumulator[t] -= 1f;
-            SetSkillLevel(t, GetSkillLevel(t) + 1f);
+            SetSkillLevel(t, Learnt(t) + 1f);
         }
     }
 }
@@ -440,27 +447,18 @@ public partial class Character : MonoBehaviour
         return mods;
     }
 
-    /// <summary>A hit on this character, as its owner applies it: resistances scale each type;
-    /// poison, fire and spirit go on as damage over time.</summary>
+    /// <summary>A hit on this character, sent to its owner (RPC_Damage).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit) => RPC_Damage(ZDOMan.GetSessionID(), hit);
 
+    /// <summary>The hit's damage, resistances already applied, taken from health.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         if (IsDead()) return;
-        HitData.DamageModifiers mods = GetDamageModifiers();
-        HitData.DamageTypes d = hit.m_damage;
-        float F(float v, HitData.DamageType t) => v * HitData.DamageModifiers.Factor(mods.GetModifier(t));
-        float direct = d.m_damage + F(d.m_blunt, HitData.DamageType.Blunt) + F(d.m_slash, HitData.DamageType.Slash)
-            + F(d.m_pierce, HitData.DamageType.Pierce) + F(d.m_chop, HitData.DamageType.Chop) + F(d.m_pickaxe, HitData.DamageType.Pickaxe)
-            + F(d.m_frost, HitData.DamageType.Frost) + F(d.m_lightning, HitData.DamageType.Lightning);
+        float direct = hit.GetTotalDamage();
         m_lastCombatTimer = 0f;
         if (direct > 0f) SetHealth(GetHealth() - direct);
-        float poison = F(d.m_poison, HitData.DamageType.Poison), fire = F(d.m_fire, HitData.DamageType.Fire), spirit = F(d.m_spirit, HitData.DamageType.Spirit);
-        if (poison > 0f) AddPoisonDamage(poison);
-        if (fire > 0f) AddFireDamage(fire);
-        if (spirit > 0f) AddSpiritDamage(spirit);
         OnDamaged(hit);
     }
 

@@ -12,12 +12,20 @@ public partial class Character
     public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L;
     public bool IsTargeted() => m_targeted;
 
-    /// <summary>A hit arriving at the character's owner.</summary>
+    /// <summary>A hit arriving at the character's owner: resistances scale each type, physical
+    /// damage staggers, poison, fire and spirit leave the hit and go on as damage over time.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_nview == null || !m_nview.IsOwner()) return;
+        hit.ApplyResistance(GetDamageModifiers());
+        HitData.DamageTypes d = hit.m_damage;
+        hit.m_damage.m_poison = hit.m_damage.m_fire = hit.m_damage.m_spirit = 0f;
+        AddStaggerDamage((d.m_blunt + d.m_slash + d.m_pierce) * hit.m_staggerMultiplier);
         ApplyDamage(hit, true, true);
+        AddPoisonDamage(d.m_poison);
+        AddFireDamage(d.m_fire);
+        AddSpiritDamage(d.m_spirit);
     }
 }
 

@@ -97,6 +97,7 @@ public partial class Player : Humanoid
         base.Update();
         if (m_nview == null || !m_nview.IsOwner()) return;
         UpdateFood(Time.deltaTime, false);
+        UpdateEnvStatusEffects(Time.deltaTime);
         if (this == m_localPlayer) UpdatePlacement(true, Time.deltaTime);
     }
 
@@ -124,8 +125,9 @@ public partial class Player : Humanoid
     public float GetSkillLevel(Skills.SkillType t) => m_skills.GetSkillLevel(t);
     public void RaiseSkill(Skills.SkillType skill, float value = 1f)
     {
-        m_seman.ModifyRaiseSkill(skill, ref value);
-        m_skills.RaiseSkill(skill, value);
+        float multiplier = 1f;
+        m_seman.ModifyRaiseSkill(skill, ref multiplier);
+        m_skills.RaiseSkill(skill, value * multiplier);
     }
     public float GetMaxCarryWeight() => GetMaxCarryWeightBonus(m_maxCarryWeight);
     public override float GetMaxHealth() => m_baseHP + m_foods.Sum(f => f.m_health);
