@@ -188,10 +188,12 @@ namespace UnityEngine
 
     public static partial class Time
     {
-        public static float time { get; private set; }
-        public static double timeAsDouble => time;
+        // Kept as doubles, as Unity does, so long runs lose no precision in the float views.
+        private static double _time, _unscaledTime;
+        public static float time => (float)_time;
+        public static double timeAsDouble => _time;
         public static float deltaTime { get; private set; } = 0.02f;
-        public static float unscaledTime { get; private set; }
+        public static float unscaledTime => (float)_unscaledTime;
         public static float unscaledDeltaTime { get; private set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime => time;
@@ -205,13 +207,13 @@ namespace UnityEngine
         internal static void Advance(float dt)
         {
             unscaledDeltaTime = dt;
-            unscaledTime += dt;
+            _unscaledTime += dt;
             deltaTime = dt * timeScale;
-            time += deltaTime;
+            _time += deltaTime;
             frameCount++;
         }
 
-        internal static void Reset() { time = 0; unscaledTime = 0; frameCount = 0; timeScale = 1f; }
+        internal static void Reset() { _time = 0; _unscaledTime = 0; frameCount = 0; timeScale = 1f; }
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
