@@ -60,7 +60,7 @@ namespace Winemaking.Features.JokeWines
         private AudioSource _voice;
         private int _singK = -1, _stopK = -1;
         private long _voicePhrase = long.MinValue;
-        private float _fade = -1f;
+        private float _fade = -1f, _fadeFrom;
         internal static int VoicesStarted, VoicesLate, VoicesStopped;
         internal int VoicePart = -1;
         internal static string LastPlan = "";
@@ -460,6 +460,7 @@ namespace Winemaking.Features.JokeWines
                 if (_voice != null && _voice.isPlaying && _fade < 0f && (!active || _stopK == _voicePhrase || _singK != _voicePhrase))
                 {
                     _fade = 0.35f;
+                    _fadeFrom = _voice.volume;
                     VoicesStopped++;
                 }
                 return;
@@ -531,7 +532,7 @@ namespace Winemaking.Features.JokeWines
             if (_fade < 0f || _voice == null) return;
             _fade -= Time.deltaTime;
             if (_fade <= 0f) { _voice.Stop(); _fade = -1f; }
-            else _voice.volume *= Mathf.Clamp01(_fade / 0.35f);
+            else _voice.volume = _fadeFrom * Mathf.Clamp01(_fade / 0.35f);
         }
     }
 }

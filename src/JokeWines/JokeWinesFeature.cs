@@ -64,7 +64,7 @@ namespace Winemaking.Features.JokeWines
             ReducedParticles = config.BindConfig(ClientSection, "ReducedParticles", false,
                 Texts.Cfg(
                     "Fewer joke wine particles for this player (Firefly wine sparks, Tailwind puffs): half as many. Changes only what this player sees; other players and the effect itself are not affected.",
-                    "Меньше частиц шуточных вин у этого игрока (искры «Вина светлячка», клубки «Попутного ветра») — вдвое. Меняет только то, что видит этот игрок; другие игроки и сам эффект не затрагиваются."));
+                    "Меньше частиц шуточных вин у этого игрока (искры «Вина светлячка», клубки «Попутного ветра») — вдвое. Меняет только то, что видит этот игрок; другие игроки и сам эффект не затрагиваются."), false);
         }
 
         /// <summary>

@@ -364,7 +364,7 @@ public partial class Character : MonoBehaviour
     [NonSerialized] public float m_lastCombatTimer = 999f;
     private int m_level = 1;
 
-    protected virtual void Awake()
+    public virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_seman = new SEMan(this);

@@ -76,7 +76,8 @@ public partial class Player : Humanoid
     private long m_playerID;
     private Skills m_skills;
 
-    protected override void Awake()
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Awake()
     {
         base.Awake();
         s_players.Add(this);
