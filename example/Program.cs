@@ -6,12 +6,12 @@ using System.Reflection;
 using Jotunn.Managers;
 using UnityEngine;
 
-BepInEx.Logging.Logger.LineLogged += line => { if (line.Contains("Vines and Wine")) Console.WriteLine(line); };
+BepInEx.Logging.Logger.LineLogged += line => { if (line.Contains("Vines and Wine")) System.Console.WriteLine(line); };
 Host.Start(Assembly.Load("Winemaking"));
 Host.SpawnPlayer(new Vector3(0f, 32f, 0f), "Example");
 Host.Step(10);
 
-Console.WriteLine("prefabs:        " + string.Join(", ", PrefabManager.Instance.Prefabs.Keys.OrderBy(k => k)));
-Console.WriteLine("items:          " + string.Join(", ", ItemManager.Instance.Items.Select(i => i.ItemPrefab.name)));
-Console.WriteLine("pieces:         " + string.Join(", ", PieceManager.Instance.Pieces.Select(p => p.PiecePrefab.name + " (" + p.PieceTable + ")")));
-Console.WriteLine("status effects: " + string.Join(", ", ItemManager.Instance.StatusEffects.Select(s => s.StatusEffect.name)));
+System.Console.WriteLine("prefabs:        " + string.Join(", ", PrefabManager.Instance.Prefabs.Keys.OrderBy(k => k)));
+System.Console.WriteLine("items:          " + string.Join(", ", ItemManager.Instance.Items.Select(i => i.ItemPrefab.name)));
+System.Console.WriteLine("pieces:         " + string.Join(", ", PieceManager.Instance.Pieces.Select(p => p.PiecePrefab.name + " (" + p.PieceTable + ")")));
+System.Console.WriteLine("status effects: " + string.Join(", ", ItemManager.Instance.StatusEffects.Select(s => s.StatusEffect.name)));

@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Winemaking.Core.Wg;
 using Winemaking.Ui;
 
 namespace Winemaking.Features.WinemakerTable;

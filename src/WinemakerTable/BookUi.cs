@@ -9,6 +9,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Winemaking.Core;
 using Winemaking.Features.Fermentation;
+using Winemaking.Ui;
 
 namespace Winemaking.Features.WinemakerTable
 {

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using Winemaking.Core.Wg;
 using Winemaking.Features.Grapes;
 using Winemaking.Features.WildVines;
-using Winemaking.Features.WineEffects;
 using Winemaking.Ui;
 using Random = UnityEngine.Random;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Winemaking.Core;
-using Winemaking.Core.Wg;
 using Winemaking.Features.Fermentation;
 using Winemaking.Features.Grapes;
 using Winemaking.Features.Planting;

@@ -85,7 +85,7 @@ public partial class ItemDrop : MonoBehaviour
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, int worldLevel, int stackOverride = -1)
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool appending = false)
         {
             var sb = new System.Text.StringBuilder();
             sb.Append(item.m_shared.m_description);
@@ -172,6 +172,7 @@ public partial class ItemDrop : MonoBehaviour
         return drop;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverName() => m_itemData.m_shared.m_name;
 }
 
@@ -383,6 +384,7 @@ public partial class Inventory
         return moved;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Changed() => m_onChanged?.Invoke();
 
     public void Save(ZPackage pkg)
@@ -406,6 +408,7 @@ public partial class Inventory
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load(ZPackage pkg)
     {
         m_inventory.Clear();

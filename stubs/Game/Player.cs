@@ -34,9 +34,6 @@ public partial class Humanoid : Character
         if (m_leftItem == item) m_leftItem = null;
         if (m_utilityItem == item) m_utilityItem = null;
     }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual void ShowPickupMessage(ItemDrop.ItemData item, int amount) =>
-        Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, amount, item.GetIcon());
 }
 
 public partial class Player : Humanoid

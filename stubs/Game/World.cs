@@ -178,6 +178,7 @@ public partial class Piece : MonoBehaviour
     public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0L;
     public bool IsCreator() => m_creator == Player.m_localPlayer?.GetPlayerID();
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool CanBeRemoved() => m_canBeRemoved;
     public void SetInvalidPlacementHeightlight(bool enabled) { }
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) =>

@@ -1,11 +1,14 @@
-// Stand-in for the one HarmonyX call that Lib.Harmony lacks: PatchAll(Type) patches the
-// [HarmonyPatch] methods of one class, handing on to Lib.Harmony's class processor.
+// Stand-in for HarmonyX's PatchAll(Type), which Lib.Harmony lacks: it patches the [HarmonyPatch]
+// methods of one class, handing on to Lib.Harmony's class processor (or RunOriginal, see there).
 using System;
 
 namespace HarmonyLib
 {
     public static class HarmonyExtensions
     {
-        public static void PatchAll(this Harmony harmony, Type type) => harmony.CreateClassProcessor(type).Patch();
+        public static void PatchAll(this Harmony harmony, Type type)
+        {
+            if (!RunOriginal.Patch(harmony, type)) harmony.CreateClassProcessor(type).Patch();
+        }
     }
 }

@@ -87,6 +87,12 @@ namespace Jotunn.Configs
         public const string Furniture = "Furniture";
     }
 
+    public static class PieceUsages
+    {
+        public static string Misc => "Misc";
+        public static string Crafting => "Crafting";
+    }
+
     public static class CraftingStations
     {
         public const string None = "";
@@ -148,6 +154,7 @@ namespace Jotunn.Configs
         public string Category { get; set; }
         public string CraftingStation { get; set; }
         public bool? AllowedInDungeons { get; set; }
+        public string[] Usage { get; set; }
         public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
 
         public void Apply(GameObject prefab)
