@@ -44,7 +44,7 @@ public static partial class Catalog
         gui.m_recipeDecription = GuiText("RecipeDescription", "GameBodyFont");
         Host.Main.AddComponent<Menu>();
         Host.Main.AddComponent<Chat>();
-        Console.instance = Host.Main.AddComponent<Console>();
+        Host.Main.AddComponent<Console>();
     }
 
     private static TMP_Text GuiText(string name, string font)

@@ -206,6 +206,7 @@ public partial class Console : MonoBehaviour
 {
     public static Console instance { get; internal set; }
     [NonSerialized] public bool m_visible;
+    private void Awake() => instance = this;
     public static bool IsVisible() => instance != null && instance.m_visible;
 }
 
@@ -218,19 +219,13 @@ public partial class Chat : MonoBehaviour
     public bool HasFocus() => m_focus;
 }
 
-/// <summary>The hotkey bar: each frame redraws its slot icons from the player's inventory.</summary>
+/// <summary>The hotkey bar: each frame redraws its slot icons (nothing is drawn here).</summary>
 public partial class HotkeyBar : MonoBehaviour
 {
-    [NonSerialized] public List<ItemDrop.ItemData> m_items = new();
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update() => UpdateIcons(Player.m_localPlayer);
 
-    public void UpdateIcons(Player player)
-    {
-        m_items.Clear();
-        if (player != null) m_items.AddRange(player.GetInventory().GetAllItems().Where(i => i.m_gridPos.y == 0));
-    }
+    public void UpdateIcons(Player player) { }
 }
 
 /// <summary>Sets an item model's style (its variant) on its material values.</summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
@@ -56,7 +55,7 @@ namespace Winemaking.Tests
             try
             {
                 string hover = table.GetHoverText();
-                Assert.StartsWith("Winemaker's table\nIn the book: 0 of " + Features.WinemakerTable.Lore.WineCount + " wines", hover);
+                Assert.StartsWith("Winemaker's table\nIn the book: 0 of " + Lore.WineCount + " wines", hover);
                 Assert.Contains("Open the book", hover);
                 Assert.DoesNotContain("dismantled", hover);
                 Assert.True(table.GetComponent<Piece>().CanBeRemoved());
@@ -97,7 +96,7 @@ namespace Winemaking.Tests
                 // The title spread: the stats, the three buttons (write is on: the player knows a
                 // wine the book lacks), the contents.
                 Assert.Contains("The Winemaker's Book", book.VisibleText);
-                Assert.Contains("Wines: " + Features.WinemakerTable.Lore.WineCount + " · You know: 1 · In the book: 0", book.VisibleText);
+                Assert.Contains("Wines: " + Lore.WineCount + " · You know: 1 · In the book: 0", book.VisibleText);
                 Assert.Equal(new[] { true, false, false }, book.TitleButtons.Select(b => b.interactable));
                 Assert.Equal("Write my recipes (+1)", book.TitleButtons[0].GetComponentInChildren<Text>().text);
                 Assert.Contains("Contents", book.VisibleText);
@@ -109,24 +108,30 @@ namespace Winemaking.Tests
                 // Page 3 is the book's own craft page, page 4 a craft note not yet in the table.
                 Assert.Contains(L("$winemaking_craft_title_book"), book.VisibleText);
                 Assert.Contains("This page appears once its craft note is put into the table.", book.VisibleText);
+                Assert.Equal(Color.white, Tables.PageTint(book, 0));
+                Assert.NotEqual(Color.white, Tables.PageTint(book, 1));
+                book.GetComponentsInChildren<Button>().Single(b => b.name == "button_→").onClick.Invoke();
+                Assert.Equal(2, book.Spread);
                 ZInput.Press("Right");
                 Host.Step(4);
                 ZInput.Scroll(-0.2f);
                 Host.Step(4);
                 ZInput.Press("JoyTabRight");
                 Host.Step();
-                Assert.Equal(4, book.Spread);
+                Assert.Equal(5, book.Spread);
                 ZInput.PressKey(KeyCode.LeftArrow);
                 Host.Step();
-                Assert.Equal(3, book.Spread);
+                Assert.Equal(4, book.Spread);
 
                 // The bookmark goes back to the contents, a contents row to its wine's page.
                 book.Bookmark.onClick.Invoke();
                 Assert.Equal(0, book.Spread);
-                string name = L(Features.WinemakerTable.Lore.Wine("meadow").Recipe.NameToken);
+                string name = L(Lore.Wine("meadow").Recipe.NameToken);
                 book.Links.Single(l => l.GetComponentInChildren<TMPro.TMP_Text>().text == name).onClick.Invoke();
                 string page = book.VisibleText;
+                WineLore meadow = Lore.Wine("meadow");
                 Assert.Contains(name, page);
+                foreach (int n in meadow.Counts.Where(n => n > 0)) Assert.Contains("<b>×" + n + "</b>", page);
                 Assert.Contains("ordinary wine", page);
                 Assert.Contains("Only in your journal — write it in?", page);
                 Assert.Contains("Recipe book not found yet", page);
@@ -186,6 +191,13 @@ namespace Winemaking.Tests
                 }
                 // The key that closed the book opened nothing behind it.
                 Assert.False(InventoryGui.IsVisible());
+                // Keys typed into the chat don't reach the book.
+                table.Interact(player, false, false);
+                Chat.instance.m_focus = true;
+                ZInput.Press("Use");
+                Host.Step(2);
+                Chat.instance.m_focus = false;
+                Assert.NotNull(BookUi.Current);
             }
             finally { Tables.Clean(table); }
         }
@@ -205,7 +217,7 @@ namespace Winemaking.Tests
                 BookUi.Current.TitleButtons[0].onClick.Invoke();
                 Assert.Equal("Recipes written into the book: 1", Said);
                 Assert.Equal("Recipes written into the book: 1", BookUi.Current.NoticeText);
-                WineLore meadow = Features.WinemakerTable.Lore.Wine("meadow");
+                WineLore meadow = Lore.Wine("meadow");
                 int day = EnvMan.instance.GetDay();
                 Assert.EndsWith($"\nr|{meadow.JournalKey}|meadow|{day}|Tester", Tables.Raw(table));
                 Assert.False(BookUi.Current.TitleButtons[0].interactable);
@@ -272,8 +284,8 @@ namespace Winemaking.Tests
                 Assert.Equal("Read the book (2 new)", BookUi.Current.TitleButtons[1].GetComponentInChildren<Text>().text);
                 BookUi.Current.TitleButtons[1].onClick.Invoke();
                 Assert.Equal("You read the book: 2 new recipes in your journal", Said);
-                Assert.True(Features.WinemakerTable.Lore.Knows(player, Features.WinemakerTable.Lore.Wine("meadow")));
-                Assert.True(Features.WinemakerTable.Lore.Knows(player, Features.WinemakerTable.Lore.Wine("forest")));
+                Assert.True(Lore.Knows(player, Lore.Wine("meadow")));
+                Assert.True(Lore.Knows(player, Lore.Wine("forest")));
                 Assert.False(BookUi.Current.TitleButtons[1].interactable);
             }
             finally
@@ -306,9 +318,16 @@ namespace Winemaking.Tests
                 string[] lines = Tables.Raw(table).Split('\n');
                 Assert.Equal("1", lines[0]);
                 Assert.StartsWith("b|forest|", lines[1]);
-                Assert.StartsWith("r|" + Features.WinemakerTable.Lore.Wine("forest").JournalKey + "|forest|", lines[2]);
+                Assert.StartsWith("r|" + Lore.Wine("forest").JournalKey + "|forest|", lines[2]);
                 Assert.StartsWith("n|meadow.1|", lines[3]);
-                Assert.True(Features.WinemakerTable.Lore.Knows(player, Features.WinemakerTable.Lore.Wine("forest")));
+                Assert.True(Lore.Knows(player, Lore.Wine("forest")));
+                // The recipe book shows its wine's epigraph, the note sits in its wine's margin.
+                Tables.Know(player, "meadow");
+                WineLore forest = Lore.Wine("forest"), meadow = Lore.Wine("meadow");
+                Assert.Contains(L(forest.EpigraphToken), Page(forest));
+                string margins = Page(meadow);
+                Assert.Contains("In the margins (1 of 1):", margins);
+                Assert.Contains(L("$winemaking_lore_note_meadow_1"), margins);
             }
             finally
             {
@@ -326,11 +345,11 @@ namespace Winemaking.Tests
             try
             {
                 ItemDrop.ItemData book = Tables.Give(player, LoreItems.BookPrefab, LoreItems.KeyRecipe, "meadow");
-                string name = L(Features.WinemakerTable.Lore.Wine("meadow").Recipe.NameToken);
+                string name = L(Lore.Wine("meadow").Recipe.NameToken);
                 Assert.False(player.CanConsumeItem(book));
                 Assert.False(player.ConsumeItem(inv, book));
                 Assert.Equal("Recipe learned: " + name, Said);
-                Assert.True(Features.WinemakerTable.Lore.Knows(player, Features.WinemakerTable.Lore.Wine("meadow")));
+                Assert.True(Lore.Knows(player, Lore.Wine("meadow")));
                 Assert.False(player.ConsumeItem(inv, book));
                 Assert.Equal("You already know this recipe: " + name, Said);
                 Assert.Contains(book, inv.GetAllItems());
@@ -354,7 +373,7 @@ namespace Winemaking.Tests
             Inventory inv = player.GetInventory();
             Assert.NotNull(ObjectDB.instance.GetItemPrefab(LoreItems.BookPrefab));
             Assert.NotNull(ObjectDB.instance.GetItemPrefab(LoreItems.NotePrefab));
-            WineLore meadow = Features.WinemakerTable.Lore.Wine("meadow");
+            WineLore meadow = Lore.Wine("meadow");
             string name = L(meadow.Recipe.NameToken);
             ItemDrop.ItemData book = Tables.Give(player, LoreItems.BookPrefab, LoreItems.KeyRecipe, "meadow");
             ItemDrop.ItemData note = Tables.Give(player, LoreItems.NotePrefab, LoreItems.KeyNote, "craft.press");
@@ -426,6 +445,188 @@ namespace Winemaking.Tests
         }
     }
 
+    public class TableRulesTests
+    {
+        public TableRulesTests() => Tables.Boot();
+
+        private static string Said => MessageHud.instance.Shown.Last().text;
+
+        [Fact]
+        public void TheBooksTextIsReadAndWrittenBackWithWhatItDoesNotKnow()
+        {
+            WinemakerTable table = Tables.Place();
+            ZDO zdo = table.GetComponent<ZNetView>().GetZDO();
+            string meadow = Lore.Wine("meadow").JournalKey;
+            string forest = Lore.Wine("forest").JournalKey;
+            try
+            {
+                // A saved book: a recipe, a note whose author holds a '|', a record of a later
+                // version, a malformed recipe line and a recipe whose mix no longer makes its wine.
+                zdo.Set(TableBook.Key, $"1\nr|{meadow}|meadow|3|Bjorn\nn|meadow.1|4|Ann|of|Vik\nq|later|record\nr|{forest}|forest|x|Ivar\nr|1-0-0-0-0-0-0|berrymeadow|5|Ann");
+                TableBook book = table.Book;
+                Assert.Equal(new[] { "meadow" }, book.Recipes.Keys);
+                Assert.Equal(("Bjorn", 3), (book.Recipes["meadow"].Author, book.Recipes["meadow"].Day));
+                Assert.Equal("Ann|of|Vik", book.Notes["meadow.1"].Author);
+                Assert.Equal(3, book.KeptCount);
+
+                // The kept forest line still counts as that record; a duplicate, a forged mix and
+                // nothing new are each answered.
+                Tables.WriteAs(table, "Bjorn", "meadow", "forest");
+                Assert.Equal("Nothing new for the book", Said);
+                Tables.WriteAs(table, "Bj|orn\n", "twilight");
+                Assert.Equal("Recipes written into the book: 1", Said);
+                Tables.WriteAs(table, "Loki", "berrymeadow=1-0-0-0-0-0-0");
+                Assert.StartsWith("The table's book does not know this record", Said);
+                int day = EnvMan.instance.GetDay();
+                string twilight = Lore.Wine("twilight").JournalKey;
+                Assert.Equal($"1\nr|{meadow}|meadow|3|Bjorn\nn|meadow.1|4|Ann|of|Vik\nq|later|record\nr|{forest}|forest|x|Ivar\nr|1-0-0-0-0-0-0|berrymeadow|5|Ann\nr|{twilight}|twilight|{day}|Bj orn",
+                    Tables.Raw(table));
+
+                // A book of an unknown format is kept as it is: nothing is written or filed into it.
+                zdo.Set(TableBook.Key, "2\nr|a|b|c|d");
+                Assert.True(table.Book.UnknownFormat);
+                Assert.False(table.CanBeRemoved);
+                Tables.WriteAs(table, "Bjorn", "meadow");
+                Assert.StartsWith("This table's book was kept by a newer version", Said);
+                Tables.Give(World.Player, LoreItems.NotePrefab, LoreItems.KeyNote, "meadow.1");
+                table.InsertNotes(World.Player);
+                Assert.StartsWith("This table's book was kept by a newer version", Said);
+                Assert.Equal(1, World.Player.GetInventory().NrOfItems());
+                Assert.Equal("2\nr|a|b|c|d", Tables.Raw(table));
+            }
+            finally
+            {
+                World.Player.GetInventory().RemoveAll();
+                zdo.Set(TableBook.Key, "");
+                Tables.Clean(table);
+            }
+        }
+
+        [Fact]
+        public void InsertingRefusesDuplicatesAndRecordsTheTableDoesNotKnow()
+        {
+            Player player = World.Player;
+            WinemakerTable table = Tables.Place();
+            try
+            {
+                Tables.Give(player, LoreItems.BookPrefab, LoreItems.KeyRecipe, "forest");
+                table.InsertNotes(player);
+                Tables.Give(player, LoreItems.BookPrefab, LoreItems.KeyRecipe, "forest");
+                int sent = ZRoutedRpc.instance.Sent.Count;
+                table.InsertNotes(player);
+                Assert.Equal("This recipe book is already in the table", Said);
+                Assert.Equal(sent, ZRoutedRpc.instance.Sent.Count);
+
+                // A request naming records this table does not know (another mod's note, a
+                // malformed kind) is refused for them.
+                var pkg = new ZPackage();
+                pkg.Write("Loki");
+                pkg.Write(2);
+                pkg.Write("n"); pkg.Write("othermod.note.1");
+                pkg.Write("x"); pkg.Write("meadow.1");
+                table.GetComponent<ZNetView>().InvokeRPC(WinemakerTable.RpcInsert, pkg);
+                Assert.StartsWith("The table's book does not know this record", Said);
+                Assert.Equal(2, Tables.Raw(table).Split('\n').Length - 1);
+            }
+            finally
+            {
+                player.GetInventory().RemoveAll();
+                Tables.Forget(player);
+                Tables.Clean(table);
+            }
+        }
+    }
+
+    public class ChestLootTests
+    {
+        public ChestLootTests() => Tables.Boot();
+
+        [Fact]
+        public void TheFirstOpeningOfALootChestRollsARecordAndACraftNoteOnce()
+        {
+            using var chance = Config.Set("RecipeLoot", "ChestChance", 1f);
+            using var craft = Config.Set("RecipeLoot", "CraftNoteChance", 1f);
+            Container chest = Tables.Chest("TreasureChest_meadows");
+            try
+            {
+                Tables.Open(chest);
+                List<ItemDrop.ItemData> items = chest.GetInventory().GetAllItems();
+                Assert.Equal(2, items.Count);
+                WineLore wine = LoreItems.BookWine(items[0]) ?? LoreItems.NoteOf(items[0])?.Wine;
+                Assert.Equal(1, wine.Tier);
+                Assert.Equal("craft.light", LoreItems.NoteIdOf(items[1]));
+                Assert.True(chest.m_nview.GetZDO().GetBool(ChestLoot.KeyRolled));
+
+                Tables.Open(chest);
+                Assert.Equal(2, chest.GetInventory().NrOfItems());
+            }
+            finally { Tables.Clean(chest); }
+        }
+
+        [Fact]
+        public void TheRollFollowsTheChestsBiomeTier()
+        {
+            using var chance = Config.Set("RecipeLoot", "ChestChance", 1f);
+            using var craft = Config.Set("RecipeLoot", "CraftNoteChance", 0f);
+            using var recipes = Config.Set("RecipeLoot", "RecipeShare", 1f);
+            using var own = Config.Set("RecipeLoot", "OwnShare", 1f);
+            using var past = Config.Set("RecipeLoot", "PastShare", 0f);
+            using var next = Config.Set("RecipeLoot", "NextShare", 0f);
+            Func<Vector3, Heightmap.Biome> map = Heightmap.BiomeAt;
+            try
+            {
+                // Plains: a recipe book of a Plains wine. Mountains have no wines of their own:
+                // a note (never a book) of the next tier's. No tier: nothing.
+                foreach (var (biome, book, tier) in new[] { (Heightmap.Biome.Plains, true, 5), (Heightmap.Biome.Mountain, false, 5), (Heightmap.Biome.None, false, 0) })
+                {
+                    Heightmap.BiomeAt = _ => biome;
+                    Container chest = Tables.Chest("TreasureChest_blackforest");
+                    Tables.Open(chest);
+                    ItemDrop.ItemData item = chest.GetInventory().GetAllItems().SingleOrDefault();
+                    Tables.Clean(chest);
+                    Assert.Equal(tier, item == null ? 0 : (LoreItems.BookWine(item) ?? LoreItems.NoteOf(item).Wine).Tier);
+                    Assert.Equal(book, LoreItems.IsBook(item));
+                }
+            }
+            finally { Heightmap.BiomeAt = map; }
+        }
+
+        [Fact]
+        public void OnlyListedChestsRollAndAFullChestDropsItsRecords()
+        {
+            using var chance = Config.Set("RecipeLoot", "ChestChance", 1f);
+            using var craft = Config.Set("RecipeLoot", "CraftNoteChance", 1f);
+            Container built = Tables.Chest("piece_chest_wood"), excluded = Tables.Chest("TreasureChest_meadows");
+            Container full = Tables.Chest("TreasureChest_blackforest");
+            try
+            {
+                using (Config.Set("RecipeLoot", "ExcludedContainers", "TreasureChest_meadows"))
+                {
+                    Tables.Open(built);
+                    Tables.Open(excluded);
+                }
+                Assert.Equal(0, built.GetInventory().NrOfItems() + excluded.GetInventory().NrOfItems());
+                using (Config.Set("RecipeLoot", "ExtraContainers", "piece_chest_wood"))
+                    Tables.Open(built);
+                Assert.Equal(2, built.GetInventory().NrOfItems());
+
+                for (int i = 0; i < 8; i++) full.GetInventory().AddItem("Wood", 50, 1, 0, 0, "");
+                Tables.Open(full);
+                Assert.Equal(8, full.GetInventory().NrOfItems());
+                ItemDrop[] dropped = Object.FindObjectsOfType<ItemDrop>()
+                    .Where(d => LoreItems.IsLore(d.m_itemData) && Vector3.Distance(d.transform.position, full.transform.position) < 2f).ToArray();
+                Assert.Equal(2, dropped.Length);
+                foreach (ItemDrop d in dropped) ZNetScene.instance.Destroy(d.gameObject);
+            }
+            finally
+            {
+                Tables.Clean(built);
+                Tables.Clean(excluded);
+                Tables.Clean(full);
+            }
+        }
+    }
+
     /// <summary>Helpers: a placed table, records written by another player, wines the player
     /// knows, lore items, and putting things back.</summary>
     internal static class Tables
@@ -447,17 +648,16 @@ namespace Winemaking.Tests
 
         public static string Raw(WinemakerTable t) => t.GetComponent<ZNetView>().GetZDO().GetString(TableBook.Key);
 
-        /// <summary>Another player's request to write wines into the book.</summary>
+        /// <summary>Another player's request to write wines ("id", or "id=mix" for a forged mix) into the book.</summary>
         public static void WriteAs(WinemakerTable t, string player, params string[] wines)
         {
             var pkg = new ZPackage();
             pkg.Write(player);
             pkg.Write(wines.Length);
-            foreach (string id in wines)
+            foreach (string[] wine in wines.Select(w => w.Split('=')))
             {
-                WineLore w = Features.WinemakerTable.Lore.Wine(id);
-                pkg.Write(w?.JournalKey ?? "1-0-0-0-0-0-0");
-                pkg.Write(id);
+                pkg.Write(wine.Length > 1 ? wine[1] : Lore.Wine(wine[0]).JournalKey);
+                pkg.Write(wine[0]);
             }
             t.GetComponent<ZNetView>().InvokeRPC(WinemakerTable.RpcWrite, pkg);
         }
@@ -465,7 +665,7 @@ namespace Winemaking.Tests
         /// <summary>The player drank a wine (a double batch), as the journal records it.</summary>
         public static void Know(Player p, string id)
         {
-            WineLore w = Features.WinemakerTable.Lore.Wine(id);
+            WineLore w = Lore.Wine(id);
             var d = new WineData { Recipe = w.Recipe };
             for (int i = 0; i < w.Counts.Length; i++) d.Counts[i] = 2 * w.Counts[i];
             for (int i = 0; i < w.Adds.Length; i++) d.Adds[i] = 2 * w.Adds[i];
@@ -483,6 +683,10 @@ namespace Winemaking.Tests
             return p.GetInventory().GetAllItems().Last();
         }
 
+        /// <summary>The tint of a page of the open spread (0 left, 1 right).</summary>
+        public static Color PageTint(BookUi book, int side) =>
+            book.transform.Find("root/book/spread/" + (side == 0 ? "page_left" : "page_right")).GetComponent<Image>().color;
+
         public static Color ColourOf(Transform part)
         {
             var block = new MaterialPropertyBlock();
@@ -494,6 +698,25 @@ namespace Winemaking.Tests
         {
             p.m_customData.Remove(WineJournal.Key);
             p.m_customData.Remove(CraftJournal.Key);
+        }
+
+        private static float _chestX = 20f;
+
+        /// <summary>A chest placed from its prefab.</summary>
+        public static Container Chest(string prefab)
+        {
+            _chestX += 5f;
+            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(_chestX, 32f, 2f), Quaternion.identity);
+            return go.GetComponent<Container>();
+        }
+
+        /// <summary>The player opens the chest, looks in for a frame and closes it.</summary>
+        public static void Open(Container chest)
+        {
+            Assert.True(chest.Interact(World.Player, false, false));
+            Host.Step();
+            Assert.Same(chest, InventoryGui.instance.m_currentContainer);
+            InventoryGui.instance.Hide();
         }
 
         public static void Clean(Component c)
