@@ -1,6 +1,6 @@
 // The vanilla prefabs the winemaker's table and its lore read (the wooden table, the tankard's
 // materials, the mead base, the cost items, a ward, location chests and a built chest), and the
-// game's windows in the scene (inventory, menu, chat, console).
+// game's windows in the scene (inventory, menu, chat, console) and its UI event system.
 using TMPro;
 using UnityEngine;
 
@@ -45,6 +45,7 @@ public static partial class Catalog
         Host.Main.AddComponent<Menu>();
         Host.Main.AddComponent<Chat>();
         Host.Main.AddComponent<Console>();
+        Host.Main.AddComponent<UnityEngine.EventSystems.EventSystem>();
     }
 
     private static TMP_Text GuiText(string name, string font)

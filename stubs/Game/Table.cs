@@ -2,7 +2,8 @@
 // hover and use interfaces, wards (PrivateArea access), chests (Container: the open request to
 // its owner, the in-use state, its inventory), the inventory window that keeps an open chest in
 // use, the world generator's biome, the menu, console and chat, the hotkey bar, item styles and
-// MaterialMan's per-object material values, and picking an item up with its message.
+// MaterialMan's per-object material values, picking an item up with its message, and the
+// inventory's older load path.
 using System;
 using System.Collections.Generic;
 using System.Linq;

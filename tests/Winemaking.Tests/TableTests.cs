@@ -152,9 +152,15 @@ namespace Winemaking.Tests
                 other.Interact(player, false, false);
                 Assert.Equal(0, BookUi.Current.Spread);
                 Assert.Equal(blocks + 1, GUIManager.InputBlocks);
+                // With a pad the hint names its buttons and the first title button takes the focus.
+                ZInput.GamepadActive = true;
+                Host.Step();
+                Assert.StartsWith("[JoyTabLeft]/[JoyTabRight]", BookUi.Current.HintText);
+                Assert.Same(BookUi.Current.TitleButtons[0].gameObject, UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject);
             }
             finally
             {
+                ZInput.GamepadActive = false;
                 Tables.Forget(player);
                 Tables.Clean(table);
                 Tables.Clean(other);
