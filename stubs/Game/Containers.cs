@@ -1,8 +1,10 @@
 // Stand-in for the game's containers and their window: Container (its inventory saved into and
-// loaded from its ZDO, the in-use flag, Interact opening the window), InventoryGui (the container
-// window with its name, its take-all and stack-all buttons and the two grids, closed when the
-// player walks out of range), InventoryGrid (a drop of a dragged stack onto a cell), UIGamePad, and
-// the Inventory overloads that the game's moves go through. Nothing is drawn.
+// loaded from its ZDO, the in-use flag, its hover, Interact asking its owner to open it: the owner
+// hands over ownership unless it is in use, and the window shows it), InventoryGui (opened by the
+// inventory key or a container; the container window with its name, its take-all and stack-all
+// buttons and the two grids, closed when the player walks out of range or loses the container),
+// InventoryGrid (a drop of a dragged stack onto a cell), UIGamePad, and the Inventory overloads
+// that the game's moves go through. Nothing is drawn.
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -10,7 +12,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-public partial class Container : MonoBehaviour, Interactable
+public partial class Container : MonoBehaviour, Hoverable, Interactable
 {
     public enum PrivacySetting { Private, Group, Public }
 
@@ -32,20 +34,40 @@ public partial class Container : MonoBehaviour, Interactable
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
         m_inventory.m_onChanged += OnContainerChanged;
         Load();
+        m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
+        m_nview.Register<bool>("OpenRespons", RPC_OpenRespons);
     }
 
     public Inventory GetInventory() => m_inventory;
+    public bool IsOwner() => m_nview.IsOwner();
+    public string GetHoverName() => m_name;
+    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
 
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || m_inventory == null) return false;
+        if (m_checkGuardStone && !PrivateArea.CheckAccess(transform.position)) return true;
+        m_nview.InvokeRPC("RequestOpen", ((Player)character).GetPlayerID());
+        return true;
+    }
+
+    private void RPC_RequestOpen(long uid, long playerID)
+    {
+        if (!m_nview.IsOwner()) return;
         if (IsInUse())
         {
-            character.Message(MessageHud.MessageType.Center, "$msg_inuse");
-            return true;
+            m_nview.InvokeRPC(uid, "OpenRespons", false);
+            return;
         }
-        InventoryGui.instance.Show(this);
-        return true;
+        m_nview.GetZDO().SetOwner(uid);
+        m_nview.InvokeRPC(uid, "OpenRespons", true);
+    }
+
+    private void RPC_OpenRespons(long uid, bool granted)
+    {
+        if (Player.m_localPlayer == null) return;
+        if (granted) InventoryGui.instance.Show(this);
+        else Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$msg_inuse");
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
@@ -138,6 +160,8 @@ public partial class InventoryGui : MonoBehaviour
         m_containerGrid = UiChild(m_container, "ContainerGrid", new Vector2(540f, 240f), Vector2.zero).gameObject.AddComponent<InventoryGrid>();
         m_playerGrid = UiChild(transform, "PlayerGrid", new Vector2(570f, 300f), new Vector2(0f, -400f)).gameObject.AddComponent<InventoryGrid>();
         m_container.gameObject.SetActive(false);
+        m_recipeName = RecipeText("RecipeName", "GameHeadFont");
+        m_recipeDecription = RecipeText("RecipeDescription", "GameBodyFont");
     }
 
     private static RectTransform UiChild(Transform parent, string name, Vector2 size, Vector2 at)
@@ -162,6 +186,7 @@ public partial class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1)
     {
         m_visible = true;
@@ -193,15 +218,20 @@ public partial class InventoryGui : MonoBehaviour
 
     private void Update()
     {
-        if (m_visible && Player.m_localPlayer != null) UpdateContainer(Player.m_localPlayer);
+        if (Player.m_localPlayer == null) return;
+        if (ZInput.GetButtonDown("Inventory"))
+        {
+            if (m_visible) Hide(); else Show(null);
+        }
+        if (m_visible) UpdateContainer(Player.m_localPlayer);
     }
 
     /// <summary>The container part of the window, each frame it is open: shown with the container's
-    /// name while the player is within m_autoCloseDistance, closed otherwise.</summary>
+    /// name while the player owns it and is within m_autoCloseDistance, closed otherwise.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateContainer(Player player)
     {
-        if (m_currentContainer == null || player == null
+        if (m_currentContainer == null || player == null || !m_currentContainer.IsOwner()
             || Vector3.Distance(m_currentContainer.transform.position, player.transform.position) > m_autoCloseDistance)
         {
             if (m_currentContainer != null || m_container.gameObject.activeSelf) CloseContainer();

@@ -103,7 +103,8 @@ public partial class HotkeyBar : MonoBehaviour
     public List<ItemDrop.ItemData> m_items = new();
     public List<ElementData> m_elements = new();
 
-    private void Update()
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update()
     {
         if (Player.m_localPlayer != null) UpdateIcons(Player.m_localPlayer);
     }

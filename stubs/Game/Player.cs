@@ -37,9 +37,6 @@ public partial class Humanoid : Character
         if (m_utilityItem == item) m_utilityItem = null;
         if (m_legItem == item) SetLegItem(null);
     }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual void ShowPickupMessage(ItemDrop.ItemData item, int amount) =>
-        Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, amount, item.GetIcon());
 }
 
 public partial class Player : Humanoid

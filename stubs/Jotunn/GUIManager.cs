@@ -1,6 +1,7 @@
-// Stand-in for Jotunn's GUIManager: the front canvas for custom GUI (made when first asked for,
-// as Jotunn makes it once the game's GUI is up), the game's fonts and colors, and CreateText,
-// which builds a uGUI text under a parent. Nothing is drawn.
+// Stand-in for Jotunn's GUIManager: the custom canvases in front of and behind the game's GUI (made
+// on first use in a world, as Jotunn makes them when the game's GUI loads), the game's fonts and
+// colors, texts and buttons made as Jotunn makes them (a button: an Image, a Button and a "Text"
+// child), and input blocking, counted per call. Nothing is drawn.
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -9,19 +10,24 @@ namespace Jotunn.Managers
     public partial class GUIManager
     {
         public static GUIManager Instance { get; } = new();
-        private static GameObject _front;
+
+        private static GameObject _front, _back;
+        public static GameObject CustomGUIFront => _front != null ? _front : _front = NewCanvas("CustomGUIFront", 1);
+        public static GameObject CustomGUIBack => _back != null ? _back : _back = NewCanvas("CustomGUIBack", 0);
+
+        /// <summary>BlockInput(true) calls not yet released; the game's input is blocked above zero.</summary>
+        public static int InputBlocks { get; private set; }
 
         public static bool IsHeadless() => SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null;
 
-        public static GameObject CustomGUIFront
+        public static void BlockInput(bool block) => InputBlocks = Mathf.Max(0, InputBlocks + (block ? 1 : -1));
+
+        private static GameObject NewCanvas(string name, int order)
         {
-            get
-            {
-                if (_front != null) return _front;
-                _front = new GameObject("CustomGUIFront", typeof(RectTransform));
-                _front.AddComponent<Canvas>();
-                return _front;
-            }
+            var go = new GameObject(name);
+            go.AddComponent<Canvas>().sortingOrder = order;
+            Object.DontDestroyOnLoad(go);
+            return go;
         }
 
         public Font AveriaSerifBold { get; } = new() { name = "AveriaSerifLibre-Bold" };
@@ -42,6 +48,32 @@ namespace Jotunn.Managers
             t.font = font;
             t.fontSize = fontSize;
             t.color = color;
+            return go;
+        }
+
+        public GameObject CreateButton(string text, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position,
+            float width = 150f, float height = 40f)
+        {
+            var go = new GameObject("Button", typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            var rt = (RectTransform)go.transform;
+            rt.anchorMin = anchorMin;
+            rt.anchorMax = anchorMax;
+            rt.sizeDelta = new Vector2(width, height);
+            rt.anchoredPosition = position;
+            var button = go.AddComponent<Button>();
+            button.targetGraphic = go.AddComponent<Image>();
+
+            var label = new GameObject("Text", typeof(RectTransform));
+            label.transform.SetParent(go.transform, false);
+            var lt = (RectTransform)label.transform;
+            lt.anchorMin = Vector2.zero;
+            lt.anchorMax = Vector2.one;
+            lt.sizeDelta = Vector2.zero;
+            var t = label.AddComponent<Text>();
+            t.text = text;
+            t.fontSize = 16;
+            t.alignment = TextAnchor.MiddleCenter;
             return go;
         }
     }

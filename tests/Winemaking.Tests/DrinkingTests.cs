@@ -10,11 +10,14 @@ using Object = UnityEngine.Object;
 
 namespace Winemaking.Tests
 {
-    public class DrinkingTests
+    public class DrinkingTests : System.IDisposable
     {
         private static readonly int Puke = "Puke".GetStableHashCode();
 
         public DrinkingTests() => World.Boot();
+
+        /// <summary>Each test leaves the player sober again, for the tests of other areas.</summary>
+        public void Dispose() => Sober();
 
         /// <summary>The local player, sober, with an empty inventory, no food and no journal.</summary>
         private static Player Sober()
