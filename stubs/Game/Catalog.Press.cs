@@ -1,7 +1,8 @@
 // The game's vanilla prefabs the grape press looks up by name, built in code: the barrel-ring
-// material, the chest's container background, the mead splash and the wood hammering sound, and
-// the items its fruits, additives and the barefoot rule name (the fermenter, the tub, the tankard
-// and the mead base it shares with the barrels are in Catalog.Wine.cs). Blank placeholders.
+// material, the wooden chest (its container and background), the mead splash and the wood
+// hammering sound, and the items its fruits, additives and the barefoot rule name (the fermenter,
+// the tub, the tankard and the mead base it shares with the barrels are in Catalog.Wine.cs).
+// Blank placeholders.
 using UnityEngine;
 using UnityEngine.Audio;
 
@@ -10,9 +11,11 @@ public static partial class Catalog
     private static void VanillaPress()
     {
         Visual(Prefab("BarrelRings"), "rings", new Vector3(1f, 0.1f, 1f), "barrelplayer_mat");
-        GameObject chest = Prefab("piece_chest_wood");
-        var container = Child(chest, "container").AddComponent<Container>();
+        var container = Prefab("piece_chest_wood").AddComponent<Container>();
         container.m_name = "$piece_chestwood";
+        container.m_width = 4;
+        container.m_height = 2;
+        container.m_checkGuardStone = true;
         container.m_bkg = Sprite.Create(new Texture2D(64, 64) { name = "chest_bkg" }, new Rect(0, 0, 64, 64), Vector2.zero);
 
         var splash = new GameObject("vfx_MeadSplash");

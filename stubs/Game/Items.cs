@@ -169,6 +169,7 @@ public partial class ItemDrop : MonoBehaviour
         return drop;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverName() => m_itemData.m_shared.m_name;
 }
 
@@ -390,6 +391,7 @@ public partial class Inventory
         return moved;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Changed() => m_onChanged?.Invoke();
 
     public void Save(ZPackage pkg)

@@ -1,9 +1,9 @@
 // Stand-in for the game's building and world parts that planting uses: hover and interaction
 // interfaces, the Hud's crosshair text, the player's placement (ghost, ray test, place, resources)
-// and hover, build input (ZInput), the terrain's cultivated ground and the world generator's
-// biomes (settable by the host), wards, shields, no-build locations, dungeons (interiors), global
-// keys, pieces' wear and demolition, item drops' stacks, drop scaling, Game.Start, and the RPCs
-// sent to a peer outside this process (kept in an outbox).
+// and hover, the terrain's cultivated ground and the world generator's biomes (settable by the
+// host), wards, shields, no-build locations, dungeons (interiors), global keys, pieces' wear and
+// demolition, item drops' stacks, drop scaling, Game.Start, and the RPCs sent to a peer outside
+// this process (kept in an outbox).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -55,24 +55,6 @@ public partial class GameCamera : MonoBehaviour
 {
     public static GameCamera instance { get; private set; }
     private void Awake() => instance = this;
-}
-
-/// <summary>Input: a button the host presses is down for the next frame.</summary>
-public static partial class ZInput
-{
-    private static readonly HashSet<string> s_pressed = new();
-    public static bool GamepadActive;
-    public static bool NonClassicFunctionality;
-
-    public static void Press(string button)
-    {
-        s_pressed.Add(button);
-        Engine.Schedule(Time.time, () => s_pressed.Remove(button));
-    }
-
-    public static bool GetButtonDown(string name) => s_pressed.Contains(name);
-    public static bool IsGamepadActive() => GamepadActive;
-    public static bool IsNonClassicFunctionality() => NonClassicFunctionality;
 }
 
 public partial class Player
@@ -307,10 +289,12 @@ public partial class PrivateArea : MonoBehaviour
         return false;
     }
 
+    public bool IsInside(Vector3 point, float radius) => Utils.DistanceXZ(transform.position, point) < m_radius + radius;
+
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
     {
         long me = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
-        return !m_allAreas.Any(a => a != null && a.IsEnabled() && Utils.DistanceXZ(a.transform.position, point) < a.m_radius + radius
+        return !m_allAreas.Any(a => a != null && a.IsEnabled() && a.IsInside(point, radius)
             && a.GetComponent<Piece>()?.GetCreator() != me && !a.IsPermitted(me));
     }
 }

@@ -64,9 +64,12 @@ namespace Winemaking.Tests
             System.Text.RegularExpressions.Regex.Replace(Localization.instance.Localize(text), "<[^>]*>", "");
     }
 
-    public class FermentationTests
+    public class FermentationTests : System.IDisposable
     {
         public FermentationTests() => World.Boot();
+
+        /// <summary>Each test leaves the player's inventory empty, for the tests of other areas.</summary>
+        public void Dispose() => World.Player.GetInventory().RemoveAll();
 
         [Fact]
         public void TheWinesTheirEffectAndTheTwoBarrelsAreRegistered()
