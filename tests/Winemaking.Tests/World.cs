@@ -1,5 +1,8 @@
 using System.Collections.Generic;
 using BepInEx;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Managers;
 using UnityEngine;
 using Winemaking;
 using Winemaking.Api;
@@ -46,6 +49,32 @@ namespace Winemaking.Tests
                 10f, 0f, 0f, "Cider", "", "An apple wine.", "");
             Results["no name"] = WinemakingApi.RegisterWineRecipe("tests.nameless", new Dictionary<string, int> { ["tests.pear"] = 1 },
                 10f, 0f, 0f, "", "", "", "");
+            Results["bad ratio"] = WinemakingApi.RegisterWineRecipe("tests.zero", new Dictionary<string, int> { ["tests.pear"] = 0 },
+                10f, 0f, 0f, "Zero", "", "No wine.", "");
+            // Accepted here, dropped at the freeze: 3 + 2 shares fit neither 24 nor 36 fruits.
+            WinemakingApi.RegisterWineRecipe("tests.odd", new Dictionary<string, int> { ["tests.apple"] = 3, ["tests.pear"] = 2 },
+                10f, 0f, 0f, "Odd", "", "An odd wine.", "");
+            Results["perry"] = WinemakingApi.RegisterWineRecipe("tests.perry", new Dictionary<string, int> { ["tests.pear"] = 2, ["dark"] = 1 },
+                0f, 12f, 0f, "Perry", "Грушевица", "A pear wine.", "");
+            Results["perry lore"] = WinemakingApi.SetRecipeLore("tests.perry", Heightmap.Biome.Mistlands, "Pears remember the frost.", "Груши помнят мороз.");
+            Results["no epigraph"] = WinemakingApi.SetRecipeLore("tests.cider", Heightmap.Biome.Meadows, " ", "");
+            Results["unknown biome"] = WinemakingApi.SetRecipeLore("tests.cider", Heightmap.Biome.None, "Apples.", "");
+            Results["perry note"] = WinemakingApi.RegisterRecipeNote("tests.perry.1", "tests.perry", "Pick pears after the first frost.", "");
+            Results["own note id"] = WinemakingApi.RegisterRecipeNote("meadow.9", "tests.perry", "Not ours.", "");
+            Results["orchard"] = WinemakingApi.RegisterCraftNote("tests.orchard", Heightmap.Biome.Mistlands, "Orchards", "Сады",
+                "Pears grow where the mist lies.", "", "Pears like frost.\nPick them late.", "");
+            Results["no title"] = WinemakingApi.RegisterCraftNote("tests.untitled", Heightmap.Biome.Meadows, "", "", "Text.", "", null, null);
+            Results["chest"] = WinemakingApi.RegisterLootContainer("TestChest");
+            Results["no chest"] = WinemakingApi.RegisterLootContainer("");
+            PrefabManager.OnVanillaPrefabsAvailable += AddPrefabs;
+        }
+
+        /// <summary>Its fruits and its chest, made from vanilla prefabs once they are there.</summary>
+        private static void AddPrefabs()
+        {
+            ItemManager.Instance.AddItem(new CustomItem("TestApple", "Raspberry", new ItemConfig { Name = "Apple" }));
+            ItemManager.Instance.AddItem(new CustomItem("TestPear", "Raspberry", new ItemConfig { Name = "Pear" }));
+            PrefabManager.Instance.AddPrefab(PrefabManager.Instance.CreateClonedPrefab("TestChest", "piece_chest_wood"));
         }
     }
 }
