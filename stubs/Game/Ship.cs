@@ -2,7 +2,7 @@
 // its onboard trigger box, as Unity's trigger events would tell it), the sail state set from the
 // helm (Forward/Backward step the speed), and each physics step on the ship's owner the sail force
 // from the wind (GetSailForce) or the oars' force pushed into its Rigidbody. Its mast, sail cloth,
-// unfurled sail position and helm attach point are the prefab's (Catalog.Ship.cs).
+// unfurled sail position and helm attach point are the prefab's (the ship group of Catalog.cs).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
