@@ -124,9 +124,12 @@ namespace Winemaking.Tests
 
             ItemDrop.ItemData meadow = Give(player, Cellar.Bottle());
             Game.m_worldLevel = 2;
-            Assert.False(Drink(player, meadow));
-            Assert.Equal("[msg_ng_item_too_low]", Cellar.Shown);
-            Game.m_worldLevel = 0;
+            try
+            {
+                Assert.False(Drink(player, meadow));
+                Assert.Equal("[msg_ng_item_too_low]", Cellar.Shown);
+            }
+            finally { Game.m_worldLevel = 0; }
 
             // While sick, an unknown wine is refused as any spoiled wine would be; a known good one is not.
             Assert.True(player.ConsumeItem(inv, inv.AddItem("Pukeberries", 1, 1, 0, 0, "")));

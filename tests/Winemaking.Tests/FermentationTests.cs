@@ -212,55 +212,66 @@ namespace Winemaking.Tests
             player.GetInventory().AddItem(bottle);
             ItemDrop.ItemData wine = player.GetInventory().GetAllItems()[0];
 
-            // The inventory grid: level and portions on the slot, the tooltip's title and body.
-            var grid = new GameObject("grid", typeof(RectTransform)).AddComponent<InventoryGrid>();
-            grid.m_elementPrefab = Slot(typeof(InventoryElement), "quality");
-            grid.UpdateInventory(player.GetInventory(), player, null);
-            InventoryElement el = grid.m_elements[0];
-            Assert.Equal(("Young", "6/6", true), (el.transform.Find("winemaking_wine_level").GetComponent<TMP_Text>().text, el.m_amount.text, el.m_amount.enabled));
-            Assert.Equal("Unknown wine", Localization.instance.Localize(el.m_tooltip.m_topic));
-            string tip = Cellar.Plain(el.m_tooltip.m_text);
-            Assert.Contains("Portions: 6/6", tip);
-            Assert.Contains("Aroma notes: ", tip);
-            Assert.Contains("You don't know this wine", tip);
-
-            // Once the journal knows the mix, the wine has its name and its effect.
-            player.m_customData["winemaking.journal"] = "1|0-1-0-0-0-0-0=forest";
-            grid.UpdateInventory(player.GetInventory(), player, null);
-            Assert.Equal("Forest wine", Localization.instance.Localize(el.m_tooltip.m_topic));
-            Assert.Contains("Effect of one portion: 8 min\n[se_healthregen]: +8%", Cellar.Plain(el.m_tooltip.m_text));
-            player.m_customData.Remove("winemaking.journal");
-
-            // The hotbar.
-            var bar = new GameObject("bar", typeof(RectTransform)).AddComponent<HotkeyBar>();
-            bar.m_elementPrefab = Slot(null, null);
-            Host.Step();
-            Assert.Equal("6/6", bar.m_elements[0].m_amount.text);
-            Assert.Equal("Young", bar.m_elements[0].m_go.transform.Find("winemaking_wine_level").GetComponent<TMP_Text>().text);
-
-            // A bottle in the world is tinted to the wine's colour.
-            ItemDrop drop = ItemDrop.DropItem(wine, 1, new Vector3(1f, 32f, 1f), Quaternion.identity);
-            Host.Step();
-            var block = new MaterialPropertyBlock();
-            drop.transform.Find("attach/bottle").GetComponent<MeshRenderer>().GetPropertyBlock(block);
-            int colour = WineColor.Index(Cellar.Read(wine).Counts);
-            Assert.Equal(WineColor.Palette[colour], block.GetColor(Shader.PropertyToID("_Color")));
-
-            // A stack size changed by someone else is set back to one when the object database wakes.
-            ItemDrop.ItemData.SharedData shared = ObjectDB.instance.GetItemPrefab("Winemaking_WineForest").GetComponent<ItemDrop>().m_itemData.m_shared;
-            shared.m_maxStackSize = 20;
+            var made = new List<GameObject>();
+            ItemDrop drop = null;
             ObjectDB old = ObjectDB.instance;
-            var host = new GameObject("objectdb");
-            host.SetActive(false);
-            ObjectDB db = host.AddComponent<ObjectDB>();
-            (db.m_items, db.m_recipes, db.m_StatusEffects) = (old.m_items, old.m_recipes, old.m_StatusEffects);
-            host.SetActive(true);
-            Assert.Equal(1, shared.m_maxStackSize);
+            try
+            {
+                // The inventory grid: level and portions on the slot, the tooltip's title and body.
+                var grid = new GameObject("grid", typeof(RectTransform)).AddComponent<InventoryGrid>();
+                grid.m_elementPrefab = Slot(typeof(InventoryElement), "quality");
+                made.AddRange(new[] { grid.gameObject, grid.m_elementPrefab });
+                grid.UpdateInventory(player.GetInventory(), player, null);
+                InventoryElement el = grid.m_elements[0];
+                Assert.Equal(("Young", "6/6", true), (el.transform.Find("winemaking_wine_level").GetComponent<TMP_Text>().text, el.m_amount.text, el.m_amount.enabled));
+                Assert.Equal("Unknown wine", Localization.instance.Localize(el.m_tooltip.m_topic));
+                string tip = Cellar.Plain(el.m_tooltip.m_text);
+                Assert.Contains("Portions: 6/6", tip);
+                Assert.Contains("Aroma notes: ", tip);
+                Assert.Contains("You don't know this wine", tip);
 
-            Cellar.Remove(drop);
-            Object.Destroy(grid.gameObject);
-            Object.Destroy(bar.gameObject);
-            player.GetInventory().RemoveAll();
+                // Once the journal knows the mix, the wine has its name and its effect.
+                player.m_customData["winemaking.journal"] = "1|0-1-0-0-0-0-0=forest";
+                grid.UpdateInventory(player.GetInventory(), player, null);
+                Assert.Equal("Forest wine", Localization.instance.Localize(el.m_tooltip.m_topic));
+                Assert.Contains("Effect of one portion: 8 min\n[se_healthregen]: +8%", Cellar.Plain(el.m_tooltip.m_text));
+                player.m_customData.Remove("winemaking.journal");
+
+                // The hotbar.
+                var bar = new GameObject("bar", typeof(RectTransform)).AddComponent<HotkeyBar>();
+                bar.m_elementPrefab = Slot(null, null);
+                made.AddRange(new[] { bar.gameObject, bar.m_elementPrefab });
+                Host.Step();
+                Assert.Equal("6/6", bar.m_elements[0].m_amount.text);
+                Assert.Equal("Young", bar.m_elements[0].m_go.transform.Find("winemaking_wine_level").GetComponent<TMP_Text>().text);
+
+                // A bottle in the world is tinted to the wine's colour.
+                drop = ItemDrop.DropItem(wine, 1, new Vector3(1f, 32f, 1f), Quaternion.identity);
+                Host.Step();
+                var block = new MaterialPropertyBlock();
+                drop.transform.Find("attach/bottle").GetComponent<MeshRenderer>().GetPropertyBlock(block);
+                int colour = WineColor.Index(Cellar.Read(wine).Counts);
+                Assert.Equal(WineColor.Palette[colour], block.GetColor(Shader.PropertyToID("_Color")));
+
+                // A stack size changed by someone else is set back to one when the object database wakes.
+                ItemDrop.ItemData.SharedData shared = ObjectDB.instance.GetItemPrefab("Winemaking_WineForest").GetComponent<ItemDrop>().m_itemData.m_shared;
+                shared.m_maxStackSize = 20;
+                var host = new GameObject("objectdb");
+                made.Add(host);
+                host.SetActive(false);
+                ObjectDB db = host.AddComponent<ObjectDB>();
+                (db.m_items, db.m_recipes, db.m_StatusEffects) = (old.m_items, old.m_recipes, old.m_StatusEffects);
+                host.SetActive(true);
+                Assert.Equal(1, shared.m_maxStackSize);
+            }
+            finally
+            {
+                // The world's own object database again (the host's part sets it), and no journal.
+                typeof(ObjectDB).GetProperty(nameof(ObjectDB.instance)).SetValue(null, old);
+                player.m_customData.Remove("winemaking.journal");
+                Cellar.Remove(drop);
+                foreach (GameObject go in made) Object.Destroy(go);
+            }
         }
 
         [Fact]

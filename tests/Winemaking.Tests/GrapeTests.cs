@@ -43,24 +43,30 @@ namespace Winemaking.Tests
         {
             Player player = World.Player;
             Inventory inventory = player.GetInventory();
-            ItemDrop.ItemData grape = inventory.AddItem(GrapeVariety.Sun.GrapePrefab, 2, 1, 0, 0, "");
-            Assert.True(player.ConsumeItem(inventory, grape));
-            Player.Food food = player.GetFoods().Single(f => f.m_name == GrapeVariety.Sun.GrapePrefab);
-            Assert.Equal(11f, food.m_health);
-            Assert.Equal(43f, food.m_stamina);
-            Assert.Equal(1, inventory.CountItems(GrapeVariety.Sun.GrapeToken));
-
-            using (Config.Set("Grape.sun", "FoodStamina", 50f))
+            try
             {
-                Assert.Equal(50f, inventory.GetItem(GrapeVariety.Sun.GrapeToken).m_shared.m_foodStamina);
-                // The server's value arrives by a config sync.
-                SynchronizationManager.Instance.ReceiveFromServer(WinemakingPlugin.PluginGuid, Config.File,
-                    new Dictionary<ConfigDefinition, string> { [new ConfigDefinition("Grape.sun", "FoodHealth")] = "20" });
-                Assert.Equal(20f, Item(GrapeVariety.Sun.GrapePrefab).m_itemData.m_shared.m_food);
+                ItemDrop.ItemData grape = inventory.AddItem(GrapeVariety.Sun.GrapePrefab, 2, 1, 0, 0, "");
+                Assert.True(player.ConsumeItem(inventory, grape));
+                Player.Food food = player.GetFoods().Single(f => f.m_name == GrapeVariety.Sun.GrapePrefab);
+                Assert.Equal(11f, food.m_health);
+                Assert.Equal(43f, food.m_stamina);
+                Assert.Equal(1, inventory.CountItems(GrapeVariety.Sun.GrapeToken));
+
+                using (Config.Set("Grape.sun", "FoodStamina", 50f))
+                {
+                    Assert.Equal(50f, inventory.GetItem(GrapeVariety.Sun.GrapeToken).m_shared.m_foodStamina);
+                    // The server's value arrives by a config sync.
+                    SynchronizationManager.Instance.ReceiveFromServer(WinemakingPlugin.PluginGuid, Config.File,
+                        new Dictionary<ConfigDefinition, string> { [new ConfigDefinition("Grape.sun", "FoodHealth")] = "20" });
+                    Assert.Equal(20f, Item(GrapeVariety.Sun.GrapePrefab).m_itemData.m_shared.m_food);
+                }
             }
-            Config.Entry<float>("Grape.sun", "FoodHealth").Value = 11f;
-            player.GetFoods().Clear();
-            inventory.RemoveAll();
+            finally
+            {
+                Config.Entry<float>("Grape.sun", "FoodHealth").Value = 11f;
+                player.GetFoods().Clear();
+                inventory.RemoveAll();
+            }
         }
 
         [Fact]

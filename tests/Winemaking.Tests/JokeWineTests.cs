@@ -22,20 +22,28 @@ namespace Winemaking.Tests
         private GameCamera _camera;
         private readonly Player _me;
         private readonly Dictionary<string, string> _journal;
+        private readonly Vector3 _at;
+        private readonly UnityEngine.Random.State _random = UnityEngine.Random.state;
 
         public JokeWineTests()
         {
             _me = Cellar.Player;
             _journal = new Dictionary<string, string>(_me.m_customData);
+            _at = _me.transform.position;
             Calm(_me);
         }
 
+        /// <summary>The drinkers and the camera go; the player is left calm, where it stood, without the
+        /// wines and with the journal it had; the random numbers go on as if the tests had not seeded them.</summary>
         public void Dispose()
         {
             foreach (Player p in _spawned) ZNetScene.instance.Destroy(p.gameObject);
             if (_camera != null) Object.Destroy(_camera.gameObject);
             Calm(_me);
+            _me.GetInventory().RemoveAll();
+            _me.transform.position = _at;
             _me.m_customData = _journal;
+            UnityEngine.Random.state = _random;
             Host.Step(6);
         }
 

@@ -11,11 +11,14 @@ using Object = UnityEngine.Object;
 
 namespace Winemaking.Tests
 {
-    public class SpecialWineTests
+    public class SpecialWineTests : System.IDisposable
     {
         private const string FreyjaKey = "winemaking.freyja";
 
         public SpecialWineTests() => World.Boot();
+
+        /// <summary>Each test leaves the player sober, with no wine and no journal, for the tests of other areas.</summary>
+        public void Dispose() => Sober();
 
         /// <summary>The local player, sober, healthy, dry, with nothing in the inventory or the stomach.</summary>
         private static Player Sober()
@@ -146,7 +149,6 @@ namespace Winemaking.Tests
             Drink(player, WineTrait.Tyrkir, 0);
             Host.Step();
             Assert.True(player.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet));
-            Sober();
         }
 
         [Fact]
@@ -154,17 +156,20 @@ namespace Winemaking.Tests
         {
             Player player = Sober();
             var map = new GameObject("Minimap").AddComponent<Minimap>();
-            for (int stars = 0; stars <= 3; stars++)
+            try
             {
-                Drink(player, WineTrait.Skinfaxi, stars);
+                for (int stars = 0; stars <= 3; stars++)
+                {
+                    Drink(player, WineTrait.Skinfaxi, stars);
+                    Host.Step();
+                    Assert.Equal(100f * new[] { 1.25f, 1.5f, 1.75f, 2f }[stars], map.m_explored.Last().radius);
+                    Assert.Equal(100f, map.m_exploreRadius);
+                }
+                player.GetSEMan().RemoveAllStatusEffects(true);
                 Host.Step();
-                Assert.Equal(100f * new[] { 1.25f, 1.5f, 1.75f, 2f }[stars], map.m_explored.Last().radius);
-                Assert.Equal(100f, map.m_exploreRadius);
+                Assert.Equal(100f, map.m_explored.Last().radius);
             }
-            player.GetSEMan().RemoveAllStatusEffects(true);
-            Host.Step();
-            Assert.Equal(100f, map.m_explored.Last().radius);
-            Object.Destroy(map.gameObject);
+            finally { Object.Destroy(map.gameObject); }
         }
 
         [Fact]
@@ -179,7 +184,6 @@ namespace Winemaking.Tests
                 player.m_comfortLevel = 0;
                 Assert.Equal(0, player.GetComfortLevel());
             }
-            Sober();
         }
 
         [Fact]
@@ -195,7 +199,6 @@ namespace Winemaking.Tests
                 float gained = skills.GetSkillLevel(Skills.SkillType.Swim) + skills.GetAccumulator(Skills.SkillType.Swim) - before;
                 Assert.Equal(5f * (1f + new[] { 0.10f, 0.12f, 0.14f, 0.15f }[stars]), gained, 3);
             }
-            Sober();
         }
 
         [Fact]
@@ -210,7 +213,6 @@ namespace Winemaking.Tests
                 Assert.Equal(10f * (1f - new[] { 0.08f, 0.09f, 0.10f, 0.12f }[stars]), player.m_staggerDamage - before, 4);
                 player.SetHealth(player.GetMaxHealth());
             }
-            Sober();
         }
 
         [Fact]
@@ -250,7 +252,6 @@ namespace Winemaking.Tests
             Host.AdvanceWorldTime(600);
             Sober();
             Assert.True(Drink(player, Wine(WineTrait.Freyja, 2)));
-            Sober();
         }
 
         [Fact]
@@ -259,31 +260,32 @@ namespace Winemaking.Tests
             Player player = Sober();
             Character boar = Creature();
             ZDO zdo = player.GetComponent<ZNetView>().GetZDO();
-            for (int stars = 0; stars <= 3; stars++)
+            Player other = null;
+            try
             {
-                float percent = new[] { 2f, 2.5f, 3f, 3.5f }[stars];
-                Drink(player, WineTrait.BloodAsh, stars);
-                Assert.Equal(percent, zdo.GetFloat(Lifesteal.Key));
+                for (int stars = 0; stars <= 3; stars++)
+                {
+                    float percent = new[] { 2f, 2.5f, 3f, 3.5f }[stars];
+                    Drink(player, WineTrait.BloodAsh, stars);
+                    Assert.Equal(percent, zdo.GetFloat(Lifesteal.Key));
+                    player.SetHealth(5f);
+                    boar.Damage(Hit(player, slash: 20f, fire: 10f));
+                    Assert.Equal(5f + 30f * percent / 100f, player.GetHealth(), 4);
+                }
+
+                // Tamed creatures and other players give nothing back; nor does a hit once the wine is gone.
                 player.SetHealth(5f);
-                boar.Damage(Hit(player, slash: 20f, fire: 10f));
-                Assert.Equal(5f + 30f * percent / 100f, player.GetHealth(), 4);
+                boar.SetTamed(true);
+                boar.Damage(Hit(player, slash: 20f));
+                other = Host.SpawnPlayer(new Vector3(3f, 32f, 0f), "Other");
+                other.Damage(Hit(player, slash: 5f));
+                boar.SetTamed(false);
+                player.GetSEMan().RemoveAllStatusEffects(true);
+                Assert.Equal(0f, zdo.GetFloat(Lifesteal.Key));
+                boar.Damage(Hit(player, slash: 20f));
+                Assert.Equal(5f, player.GetHealth());
             }
-
-            // Tamed creatures and other players give nothing back; nor does a hit once the wine is gone.
-            player.SetHealth(5f);
-            boar.SetTamed(true);
-            boar.Damage(Hit(player, slash: 20f));
-            Player other = Host.SpawnPlayer(new Vector3(3f, 32f, 0f), "Other");
-            other.Damage(Hit(player, slash: 5f));
-            boar.SetTamed(false);
-            player.GetSEMan().RemoveAllStatusEffects(true);
-            Assert.Equal(0f, zdo.GetFloat(Lifesteal.Key));
-            boar.Damage(Hit(player, slash: 20f));
-            Assert.Equal(5f, player.GetHealth());
-
-            ZNetScene.instance.Destroy(other.gameObject);
-            ZNetScene.instance.Destroy(boar.gameObject);
-            Sober();
+            finally { if (other != null) ZNetScene.instance.Destroy(other.gameObject); ZNetScene.instance.Destroy(boar.gameObject); }
         }
 
         [Fact]
@@ -301,7 +303,6 @@ namespace Winemaking.Tests
                 Assert.InRange(start - food.m_time, burnt - 1f, burnt + 1f);
                 player.GetFoods().Clear();
             }
-            Sober();
         }
 
         [Fact]
@@ -309,33 +310,35 @@ namespace Winemaking.Tests
         {
             Player player = Sober();
             UnityEngine.Random.State seed = UnityEngine.Random.state;
-            UnityEngine.Random.InitState(9);
-            (WineTrait trait, int joke, float ttl, string tooltip, string name)[] Rolls(int stars, int drinks) =>
-                Enumerable.Range(0, drinks).Select(_ => Drink(player, WineTrait.Loki, stars))
-                    .Select(se => { Assert.True(se.m_loki); return (se.Trait, se.m_jokeKind, se.m_ttl, se.m_tooltip, se.m_name); }).ToArray();
-
-            // A young wine plays a joke about one sip in four: the joke wine's effect, name and time, and no trait.
-            var young = Rolls(0, 120);
-            var jokes = young.Where(r => r.joke != 0).ToArray();
-            Assert.InRange(jokes.Length, 20, 40);
-            foreach (var r in jokes)
+            try
             {
-                WineRecipe joke = WineRecipe.All.Single(w => w.Kind == WineKind.Joke && (int)w.Joke == r.joke);
-                Assert.Equal((WineTrait.None, WineParams.FromConfig().JokeSeconds[0], joke.EffectToken), (r.trait, r.ttl, r.tooltip));
-                Assert.Equal("$winemaking_wine_name_loki: " + joke.NameToken, r.name);
-            }
-            // Otherwise it is one of the ten other legends, Freyja too while she is not cooling down.
-            var traits = young.Where(r => r.joke == 0).ToArray();
-            Assert.All(traits, r => Assert.Equal("$winemaking_wine_name_loki: " + WineTraits.NameToken(r.trait), r.name));
-            Assert.Equal(Enumerable.Range(1, 10).Select(t => (WineTrait)t), traits.Select(r => r.trait).Distinct().OrderBy(t => t));
+                UnityEngine.Random.InitState(9);
+                (WineTrait trait, int joke, float ttl, string tooltip, string name)[] Rolls(int stars, int drinks) =>
+                    Enumerable.Range(0, drinks).Select(_ => Drink(player, WineTrait.Loki, stars))
+                        .Select(se => { Assert.True(se.m_loki); return (se.Trait, se.m_jokeKind, se.m_ttl, se.m_tooltip, se.m_name); }).ToArray();
 
-            // Three stars never joke; Freyja's cooldown keeps her out of the roll.
-            player.m_customData[FreyjaKey] = (ZNet.instance.GetTimeSeconds() + 600).ToString("R", CultureInfo.InvariantCulture);
-            var old = Rolls(3, 60);
-            Assert.All(old, r => Assert.Equal(0, r.joke));
-            Assert.DoesNotContain(old, r => r.trait == WineTrait.Freyja || r.trait == WineTrait.None || r.trait == WineTrait.Loki);
-            UnityEngine.Random.state = seed;
-            Sober();
+                // A young wine plays a joke about one sip in four: the joke wine's effect, name and time, and no trait.
+                var young = Rolls(0, 120);
+                var jokes = young.Where(r => r.joke != 0).ToArray();
+                Assert.InRange(jokes.Length, 20, 40);
+                foreach (var r in jokes)
+                {
+                    WineRecipe joke = WineRecipe.All.Single(w => w.Kind == WineKind.Joke && (int)w.Joke == r.joke);
+                    Assert.Equal((WineTrait.None, WineParams.FromConfig().JokeSeconds[0], joke.EffectToken), (r.trait, r.ttl, r.tooltip));
+                    Assert.Equal("$winemaking_wine_name_loki: " + joke.NameToken, r.name);
+                }
+                // Otherwise it is one of the ten other legends, Freyja too while she is not cooling down.
+                var traits = young.Where(r => r.joke == 0).ToArray();
+                Assert.All(traits, r => Assert.Equal("$winemaking_wine_name_loki: " + WineTraits.NameToken(r.trait), r.name));
+                Assert.Equal(Enumerable.Range(1, 10).Select(t => (WineTrait)t), traits.Select(r => r.trait).Distinct().OrderBy(t => t));
+
+                // Three stars never joke; Freyja's cooldown keeps her out of the roll.
+                player.m_customData[FreyjaKey] = (ZNet.instance.GetTimeSeconds() + 600).ToString("R", CultureInfo.InvariantCulture);
+                var old = Rolls(3, 60);
+                Assert.All(old, r => Assert.Equal(0, r.joke));
+                Assert.DoesNotContain(old, r => r.trait == WineTrait.Freyja || r.trait == WineTrait.None || r.trait == WineTrait.Loki);
+            }
+            finally { UnityEngine.Random.state = seed; }
         }
 
         [Fact]
@@ -361,7 +364,6 @@ namespace Winemaking.Tests
             Assert.Contains("Each sip brings the trait of a random wine; a joke instead: 10%", Tooltip(Wine(WineTrait.Loki, 2)));
             player.m_customData[FreyjaKey] = (ZNet.instance.GetTimeSeconds() + 600).ToString("R", CultureInfo.InvariantCulture);
             Assert.Contains("Freyja has already saved you — you can drink it again in 10:00", Tooltip(Wine(WineTrait.Freyja, 0)));
-            Sober();
         }
     }
 }

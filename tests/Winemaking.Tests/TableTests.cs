@@ -348,7 +348,6 @@ namespace Winemaking.Tests
         {
             Player player = World.Player;
             Inventory inv = player.GetInventory();
-            inv.RemoveAll();
             try
             {
                 ItemDrop.ItemData book = Tables.Give(player, LoreItems.BookPrefab, LoreItems.KeyRecipe, "meadow");

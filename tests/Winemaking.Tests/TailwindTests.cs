@@ -19,19 +19,24 @@ namespace Winemaking.Tests
 
         private readonly Player _player;
         private readonly Ship _ship;
+        private readonly Dictionary<string, string> _journal;
 
         /// <summary>The local player sober, standing on a new ship under full sail.</summary>
         public TailwindTests()
         {
             _player = Cellar.Player;
+            _journal = new Dictionary<string, string>(_player.m_customData);
             _player.GetSEMan().RemoveAllStatusEffects(true);
             _ship = Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), _player.transform.position - Vector3.up, Quaternion.identity).GetComponent<Ship>();
             for (int i = 0; i < 3; i++) _ship.Forward();
         }
 
+        /// <summary>The ship goes; the player is left sober, without the wine and with the journal it had.</summary>
         public void Dispose()
         {
             _player.GetSEMan().RemoveAllStatusEffects(true);
+            _player.GetInventory().RemoveAll();
+            _player.m_customData = _journal;
             Cellar.Remove(_ship);
             EnvMan.instance.m_windDir = Vector3.forward;
         }
