@@ -1,5 +1,5 @@
 // Stand-in for the game's parts the winemaker's table, its lore items and chest loot use besides
-// the containers (Containers.cs) and the GUI (Gui.Wine.cs): the world generator's biome at a point
+// the containers (Containers.cs) and the GUI (Gui.cs): the world generator's biome at a point
 // of the map, the menu, console and chat, picking an item up with its message, and a dropped
 // item's hover text.
 using System;

@@ -1,9 +1,9 @@
 // Stand-in for Unity's assets and render components: Mesh, Material, Shader, Texture2D, Sprite
 // keep what is set on them; renderers, colliders, lights and rigidbodies hold their settings;
 // nothing is drawn.
-using System;
 using System.Collections.Generic;
 using System.Linq;
+using System;
 
 namespace UnityEngine
 {
@@ -438,4 +438,20 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum IndexFormat { UInt16, UInt32 }
     public enum GraphicsDeviceType { Null = 4, Direct3D11 = 2, OpenGLCore = 17, Vulkan = 21 }
+}
+
+namespace UnityEngine
+{
+    public partial class Sprite
+    {
+        public Vector4 border { get; private set; }
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude,
+            SpriteMeshType meshType, Vector4 border)
+        {
+            Sprite s = Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType);
+            s.border = border;
+            return s;
+        }
+    }
 }

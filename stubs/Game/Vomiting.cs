@@ -1,6 +1,5 @@
 // Stand-in members for drinking spoiled wine: vomiting (the Pukeberries' status) loses the food
 // the player has eaten.
-using System.Linq;
 using UnityEngine;
 
 public partial class Player
@@ -17,14 +16,5 @@ public partial class SE_Stats
     {
         base.Setup(character);
         if (m_clearFood && character is Player player) player.ClearFood();
-    }
-}
-
-public static partial class Catalog
-{
-    private static void VanillaVomiting()
-    {
-        GameObject pukeberries = _db.m_items.First(i => i.name == "Pukeberries");
-        ((SE_Stats)pukeberries.GetComponent<ItemDrop>().m_itemData.m_shared.m_consumeStatusEffect).m_clearFood = true;
     }
 }

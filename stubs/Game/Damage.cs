@@ -1,6 +1,5 @@
-// Stand-in members of the game's classes that the wine barrels and wine effects use: a
-// character's owner and whether it is targeted, the hit path through RPC_Damage, placing an item
-// at a grid position, and the world's time skip (sleeping).
+// Stand-in members of the game's classes that the wine barrels and wine effects use: whether a
+// character is targeted, the hit path through RPC_Damage, and the world's time skip (sleeping).
 using System.Runtime.CompilerServices;
 using UnityEngine;
 

@@ -1,15 +1,15 @@
-// Stand-in for the game's building and world parts that planting uses: hover and interaction
-// interfaces, the Hud's crosshair text, the player's placement (ghost, ray test, place, resources)
-// and hover, the terrain's cultivated ground and the world generator's biomes (settable by the
-// host), wards, shields, no-build locations, dungeons (interiors), global keys, pieces' wear and
-// demolition, item drops' stacks, drop scaling, Game.Start, and the RPCs sent to a peer outside
-// this process (kept in an outbox).
-using System;
+// Stand-in for the game's building and world parts: hover and interaction interfaces, the Hud's
+// crosshair text, the player's placement (ghost, ray test, place, resources) and hover, the
+// terrain's cultivated ground and the world generator's biomes (settable by the host), wards,
+// shields, no-build locations, dungeons (interiors), global keys, pieces' wear (its visuals) and
+// demolition, the vanilla Fermenter component, item drops' stacks, drop scaling, Game.Start, and
+// the RPCs sent to a peer outside this process (kept in an outbox).
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using UnityEngine;
+using System;
 using Object = UnityEngine.Object;
+using UnityEngine;
 
 public interface Hoverable
 {
@@ -398,3 +398,14 @@ public static partial class ZDOVars
     public static readonly int s_enabled = "enabled".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
 }
+
+public partial class WearNTear
+{
+    public GameObject m_new;
+    public GameObject m_worn;
+    public GameObject m_broken;
+    public GameObject m_wet;
+    public GameObject[] m_fragmentRoots;
+}
+
+public partial class Fermenter : MonoBehaviour { }

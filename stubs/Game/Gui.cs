@@ -1,15 +1,15 @@
-// Stand-in for the game's GUI parts the wines use: the inventory grid and its slot elements, the
-// hotkey bar, item tooltips, the hud, item styles and the material manager that tints them, the
-// minimap's exploring, the game camera and the GUI scaler. Slots and tooltips keep what is set on
-// them; nothing is drawn.
+// Stand-in for the game's GUI parts: the inventory grid and its slot elements, the hotkey bar, item
+// tooltips, the inventory window's recipe texts (whose fonts the winemaker's book borrows; the window
+// itself is in Containers.cs), item styles and the material manager that tints them, the minimap's
+// exploring, the game camera and the GUI scaler. Slots and tooltips keep what is set on them;
+// nothing is drawn.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using TMPro;
-using UnityEngine;
 using UnityEngine.UI;
+using UnityEngine;
 
-/// <summary>One slot of an inventory grid.</summary>
 public partial class InventoryElement : MonoBehaviour
 {
     public Image m_icon;
@@ -199,3 +199,17 @@ public partial class Minimap : MonoBehaviour
     }
 }
 
+public partial class InventoryGui
+{
+    public TMP_Text m_recipeName;
+    public TMP_Text m_recipeDecription;
+
+    private TMP_Text RecipeText(string name, string font)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(transform, false);
+        var text = go.AddComponent<TextMeshProUGUI>();
+        text.font = new TMP_FontAsset { name = font };
+        return text;
+    }
+}
