@@ -35,6 +35,9 @@ public partial class Hud : MonoBehaviour
         var label = new GameObject("HoverName");
         label.transform.SetParent(transform, false);
         m_hoverName = label.AddComponent<TMPro.TextMeshProUGUI>();
+        var bar = new GameObject("HotKeyBar", typeof(RectTransform));
+        bar.transform.SetParent(transform, false);
+        bar.AddComponent<HotkeyBar>().m_elementPrefab = SlotPrefab.Make(false);
     }
 
     private void Update()
@@ -51,10 +54,19 @@ public partial class Hud : MonoBehaviour
     }
 }
 
+/// <summary>The game's camera: after each frame it stands at the local player's eye, looking where the player looks.</summary>
 public partial class GameCamera : MonoBehaviour
 {
     public static GameCamera instance { get; private set; }
     private void Awake() => instance = this;
+
+    private void LateUpdate()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        transform.position = player.GetEyePoint();
+        transform.rotation = Quaternion.LookRotation(player.GetLookDir());
+    }
 }
 
 public partial class Player
@@ -71,11 +83,62 @@ public partial class Player
     public Vector3 GetEyePoint() => transform.position + Vector3.up * 1.6f;
 
     /// <summary>What the crosshair rests on: the first collider along the look, triggers too.</summary>
-    public GameObject GetHoverObject() =>
+    public override GameObject GetHoverObject() =>
         Physics.Raycast(GetEyePoint(), m_lookDir, out RaycastHit hit, m_maxInteractDistance, s_interactMask, QueryTriggerInteraction.Collide)
             ? hit.collider.gameObject : null;
 
     private PieceTable BuildPieces => m_rightItem?.m_shared.m_buildPieces;
+    private static readonly int s_removeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle");
+    [NonSerialized] public float m_lastHoverInteractTime;
+
+    /// <summary>The Use key on what the crosshair rests on (held, it repeats; with AltPlace held,
+    /// the alternative use), and the hotbar keys.</summary>
+    private void UpdateUseInput()
+    {
+        bool alt = ZInput.GetButton("AltPlace");
+        if (ZInput.GetButtonDown("Use")) Interact(GetHoverObject(), false, alt);
+        else if (ZInput.GetButton("Use")) Interact(GetHoverObject(), true, alt);
+        for (int i = 1; i <= 8; i++)
+            if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
+    }
+
+    public void Interact(GameObject go, bool hold, bool alt)
+    {
+        if (go == null || hold && Time.time - m_lastHoverInteractTime < 0.2f) return;
+        Interactable interactable = go.GetComponentInParent<Interactable>();
+        if (interactable == null) return;
+        m_lastHoverInteractTime = Time.time;
+        interactable.Interact(this, hold, alt);
+    }
+
+    /// <summary>The item in the hotbar's slot (1-8: the first inventory row), used.</summary>
+    public void UseHotbarItem(int index)
+    {
+        ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
+        if (item != null) UseItem(null, item, false);
+    }
+
+    /// <summary>The build tool's remove: the piece the crosshair rests on goes when it allows it,
+    /// through its wear (which drops its resources).</summary>
+    public bool RemovePiece()
+    {
+        if (!Physics.Raycast(GetEyePoint(), m_lookDir, out RaycastHit hit, m_maxPlaceDistance, s_removeRayMask)) return false;
+        Piece piece = hit.collider.GetComponentInParent<Piece>();
+        if (piece == null || !piece.m_canBeRemoved) return false;
+        if (!piece.CanBeRemoved())
+        {
+            Message(MessageHud.MessageType.Center, "$msg_cantremovenow");
+            return false;
+        }
+        WearNTear wear = piece.GetComponent<WearNTear>();
+        if (wear != null) wear.Remove();
+        else
+        {
+            piece.DropResources();
+            ZNetScene.instance.Destroy(piece.gameObject);
+        }
+        return true;
+    }
 
     /// <summary>With a build tool in hand: the ghost of the selected piece follows the aim, and the
     /// place button places it, paying its resources.</summary>
@@ -89,6 +152,7 @@ public partial class Player
             return;
         }
         UpdatePlacementGhost(false);
+        if (takeInput && ZInput.GetButtonDown("Remove") && BuildPieces.m_canRemovePieces) RemovePiece();
         if (!takeInput || !ZInput.GetButtonDown("Attack")) return;
         if (!HaveRequirements(selected))
         {
@@ -184,6 +248,11 @@ public partial class Player
 public partial class Piece
 {
     public bool m_noVines;
+
+    /// <summary>The resources that are recovered, dropped where the piece stands.</summary>
+    public void DropResources() =>
+        CharacterDrop.DropItems(m_resources.Where(r => r.m_resItem != null && r.m_recover)
+            .Select(r => new KeyValuePair<GameObject, int>(r.m_resItem.gameObject, r.m_amount)).ToList(), transform.position + Vector3.up * 0.5f, 0.5f);
 }
 
 public partial class Inventory
@@ -347,6 +416,7 @@ public partial class WearNTear : MonoBehaviour
 
     public void Destroy(HitData hitData = null, bool blockDrop = false)
     {
+        if (!blockDrop) GetComponent<Piece>()?.DropResources();
         m_onDestroyed?.Invoke();
         m_destroyedEffect?.Create(transform.position, transform.rotation);
         ZNetScene.instance.Destroy(gameObject);

@@ -430,7 +430,14 @@ public partial class Character : MonoBehaviour
         if (health <= 0f) OnDeath();
     }
 
-    protected virtual void OnDeath() { }
+    [NonSerialized] public Action m_onDeath;
+
+    /// <summary>Dead: those listening are told (its drops fall), and it leaves the world.</summary>
+    protected virtual void OnDeath()
+    {
+        m_onDeath?.Invoke();
+        ZNetScene.instance.Destroy(gameObject);
+    }
 
     public void Heal(float hp, bool showText = true)
     {

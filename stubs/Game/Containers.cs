@@ -159,6 +159,7 @@ public partial class InventoryGui : MonoBehaviour
         m_stackAllButton = NewButton("StackAll", new Vector2(70f, -140f), "$inventory_stackall", "JoyButtonX", OnStackAll);
         m_containerGrid = UiChild(m_container, "ContainerGrid", new Vector2(540f, 240f), Vector2.zero).gameObject.AddComponent<InventoryGrid>();
         m_playerGrid = UiChild(transform, "PlayerGrid", new Vector2(570f, 300f), new Vector2(0f, -400f)).gameObject.AddComponent<InventoryGrid>();
+        m_playerGrid.m_elementPrefab = m_containerGrid.m_elementPrefab = SlotPrefab.Make(true);
         m_container.gameObject.SetActive(false);
         m_recipeName = RecipeText("RecipeName", "GameHeadFont");
         m_recipeDecription = RecipeText("RecipeDescription", "GameBodyFont");
@@ -223,7 +224,9 @@ public partial class InventoryGui : MonoBehaviour
         {
             if (m_visible) Hide(); else Show(null);
         }
-        if (m_visible) UpdateContainer(Player.m_localPlayer);
+        if (!m_visible) return;
+        m_playerGrid.UpdateInventory(Player.m_localPlayer.GetInventory(), Player.m_localPlayer, null);
+        UpdateContainer(Player.m_localPlayer);
     }
 
     /// <summary>The container part of the window, each frame it is open: shown with the container's
@@ -238,7 +241,7 @@ public partial class InventoryGui : MonoBehaviour
             return;
         }
         m_container.gameObject.SetActive(true);
-        m_containerGrid.m_inventory = m_currentContainer.GetInventory();
+        m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), player, null);
         m_containerName.text = Localization.instance.Localize(m_currentContainer.GetInventory().GetName());
     }
 

@@ -142,6 +142,34 @@ public partial class HotkeyBar : MonoBehaviour
     }
 }
 
+/// <summary>The game's slot prefabs, kept out of the scene: an icon and an amount label, and for the
+/// inventory grids a quality label, a tooltip and the InventoryElement that holds them.</summary>
+internal static class SlotPrefab
+{
+    private static GameObject s_prefabs;
+
+    public static GameObject Make(bool gridElement)
+    {
+        if (s_prefabs == null) { s_prefabs = new GameObject("SlotPrefabs"); s_prefabs.SetActive(false); }
+        GameObject go = Part(s_prefabs, gridElement ? "InventoryElement" : "HotkeyElement");
+        Image icon = Part(go, "icon").AddComponent<Image>();
+        TMP_Text amount = Part(go, "amount").AddComponent<TextMeshProUGUI>();
+        if (!gridElement) return go;
+        var element = go.AddComponent<InventoryElement>();
+        (element.m_icon, element.m_amount) = (icon, amount);
+        element.m_quality = Part(go, "quality").AddComponent<TextMeshProUGUI>();
+        element.m_tooltip = go.AddComponent<UITooltip>();
+        return go;
+    }
+
+    private static GameObject Part(GameObject parent, string name)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent.transform, false);
+        return go;
+    }
+}
+
 public partial class GuiScaler : MonoBehaviour { }
 
 public partial class MessageHud
@@ -186,10 +214,12 @@ public partial class MaterialMan
 
 public partial class Minimap : MonoBehaviour
 {
+    public static Minimap instance { get; private set; }
     public float m_exploreRadius = 100f;
     /// <summary>Where the map was explored, and how far around.</summary>
     public readonly List<(Vector3 point, float radius)> m_explored = new();
 
+    private void Awake() => instance = this;
     private void Update() => UpdateExplore(Time.deltaTime, Player.m_localPlayer);
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -60,6 +60,11 @@ public static class Host
         var hud = new GameObject("hud", typeof(RectTransform));
         hud.transform.SetParent(gui.transform, false);
         hud.AddComponent<Hud>();
+        var minimap = new GameObject("Minimap", typeof(RectTransform));
+        minimap.transform.SetParent(gui.transform, false);
+        minimap.AddComponent<Minimap>();
+        // The camera that follows the local player.
+        new GameObject("Main Camera").AddComponent<GameCamera>();
         Main.AddComponent<ClutterSystem>();
         new GameObject("InventoryGui", typeof(RectTransform)).AddComponent<InventoryGui>();
         Game.instance = Main.GetComponent<Game>();

@@ -18,7 +18,19 @@ public partial class Humanoid : Character
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
     public ItemDrop.ItemData GetLeftItem() => m_leftItem;
-    public virtual bool UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui) => false;
+    public virtual GameObject GetHoverObject() => null;
+
+    /// <summary>An item used (a hotbar key, the inventory window): offered first to what the
+    /// crosshair rests on, unless used from the window; else eaten or drunk.</summary>
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        inventory ??= m_inventory;
+        if (!inventory.ContainsItem(item)) return;
+        GameObject hover = fromInventoryGui ? null : GetHoverObject();
+        Interactable target = hover != null ? hover.GetComponentInParent<Interactable>() : null;
+        if (target != null && target.UseItem(this, item)) return;
+        if (this is Player player) player.ConsumeItem(inventory, item, true);
+    }
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || !item.IsEquipable()) return false;
@@ -99,7 +111,9 @@ public partial class Player : Humanoid
         if (m_nview == null || !m_nview.IsOwner()) return;
         UpdateFood(Time.deltaTime, false);
         UpdateEnvStatusEffects(Time.deltaTime);
-        if (this == m_localPlayer) UpdatePlacement(true, Time.deltaTime);
+        if (this != m_localPlayer) return;
+        UpdatePlacement(true, Time.deltaTime);
+        UpdateUseInput();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

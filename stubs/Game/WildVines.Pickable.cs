@@ -1,4 +1,4 @@
-// Stand-in for the game's Pickable (a bush or plant picked by hand: Interact asks the owner by RPC
+// Stand-in for the game's Pickable (a bush or plant, hovered and picked by hand: Interact asks the owner by RPC
 // to pick; the owner drops the item and the extra drops, stores the picked state and time in the
 // ZDO and hides what shows the fruit; a periodic check brings the fruit back after the respawn
 // time) and its DropTable (a chance, a number of rolls, weighted entries with stack ranges).
@@ -8,7 +8,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public partial class Pickable : MonoBehaviour
+public partial class Pickable : MonoBehaviour, Hoverable, Interactable
 {
     public GameObject m_hideWhenPicked;
     public GameObject m_itemPrefab;
@@ -54,6 +54,8 @@ public partial class Pickable : MonoBehaviour
         m_nview.InvokeRPC("RPC_Pick", UnityEngine.Random.value < m_maxLevelBonusChance * level ? 1 : 0);
         return true;
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Pick(long sender, int bonus)

@@ -63,6 +63,7 @@ public partial class ZoneSystem : MonoBehaviour
     public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
 }
 
+[Serializable]
 public partial class EffectList
 {
     [Serializable]

@@ -19,7 +19,6 @@ namespace Winemaking.Tests
         private static readonly (string, int)[] Meadow = { ("light", 12) };
 
         private readonly List<Player> _spawned = new();
-        private GameCamera _camera;
         private readonly Player _me;
         private readonly Dictionary<string, string> _journal;
         private readonly Vector3 _at;
@@ -33,12 +32,11 @@ namespace Winemaking.Tests
             Calm(_me);
         }
 
-        /// <summary>The drinkers and the camera go; the player is left calm, where it stood, without the
+        /// <summary>The drinkers go; the player is left calm, where it stood, without the
         /// wines and with the journal it had; the random numbers go on as if the tests had not seeded them.</summary>
         public void Dispose()
         {
             foreach (Player p in _spawned) ZNetScene.instance.Destroy(p.gameObject);
-            if (_camera != null) Object.Destroy(_camera.gameObject);
             Calm(_me);
             _me.GetInventory().RemoveAll();
             _me.transform.position = _at;
@@ -292,8 +290,6 @@ namespace Winemaking.Tests
         [Fact]
         public void SkaldsSingTheirPartsWithTheirLeaderAndTheThreeNearestAreHeard()
         {
-            _camera = new GameObject("camera").AddComponent<GameCamera>();
-            _camera.transform.position = _me.transform.position;
             var party = new List<Player> { _me, Spawn(3f), Spawn(6f) };
             foreach (Player p in party) Drink(p, Skald, 3);
 

@@ -107,10 +107,10 @@ namespace Winemaking.Tests
             Assert.Equal(4, g.Trellis.transform.Find("vine_0/bunches").childCount);
             Assert.StartsWith("Pale vine (ripe)\nBunches: 4\n[<color=yellow><b>[KEY_Use]</b></color>] Harvest", g.Slot(0).GetHoverText());
 
-            // The trellis itself shows both sides.
+            // The trellis itself shows both sides, named from where the camera stands.
             g.Aim(g.At + new Vector3(-1.1f, 1f, 0f));
             Host.Step();
-            Assert.Equal("Vine trellis\nThis side: free — cultivate the soil and plant a cutting with the cultivator\nOther side: Pale vine — ripe\n"
+            Assert.Equal("Vine trellis\nThis side: Pale vine — ripe\nOther side: free — cultivate the soil and plant a cutting with the cultivator\n"
                 + "<color=#aaaaaa>Demolishing returns one cutting per planted vine; ripe grapes are lost</color>", Hud.instance.m_hoverName.text);
         }
 

@@ -320,7 +320,10 @@ namespace Winemaking.Tests
             press.Go.GetComponent<WearNTear>().Destroy();
             Assert.True(press.Go == null);
             var dropped = Object.FindObjectsOfType<ItemDrop>().GroupBy(d => Utils.GetPrefabName(d.gameObject)).ToDictionary(g => g.Key, g => g.Sum(d => d.m_itemData.m_stack));
-            Assert.Equal(new Dictionary<string, int> { [Grape] = 12, ["Resin"] = 1, ["Dandelion"] = 1 }, dropped);
+            // The batch, and the piece's own resources as any broken piece drops them.
+            var batch = new Dictionary<string, int> { [Grape] = 12, ["Resin"] = 1, ["Dandelion"] = 1 };
+            foreach (Piece.Requirement r in piece.m_resources) batch[r.m_resItem.name] = batch.GetValueOrDefault(r.m_resItem.name) + r.m_amount;
+            Assert.Equal(batch, dropped);
         }
 
         [Fact]
