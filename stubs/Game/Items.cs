@@ -312,7 +312,10 @@ public partial class Inventory
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName;
         ItemDrop.OnCreateNew(item);
-        return AddItem(item) ? m_inventory.LastOrDefault(i => Stacks(i, item)) ?? item : null;
+        int slots = m_inventory.Count;
+        if (!AddItem(item)) return null;
+        // The item as the inventory holds it: the last new slot, or the stack it joined.
+        return m_inventory.Count > slots ? m_inventory[^1] : m_inventory.LastOrDefault(i => Stacks(i, item));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -67,7 +67,7 @@ namespace Winemaking.Tests
             ItemDrop.ItemData wine = Give(player, Cellar.Bottle());
             Assert.False(player.CanConsumeItem(wine));
 
-            Assert.True(Drink(player, wine));
+            World.UseFromHotbar(wine);
             var se = (SE_Wine)player.GetSEMan().GetStatusEffect(SE_Wine.Hash);
             Assert.Equal(480f, se.m_ttl);
             Assert.Equal(1.08f, Regen(player), 4);

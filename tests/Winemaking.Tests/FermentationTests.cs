@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using Winemaking.Features.Fermentation;
 using Winemaking.Features.Press;
 using Xunit;
@@ -25,12 +24,8 @@ namespace Winemaking.Tests
             return must;
         }
 
-        /// <summary>A vessel of must; the press feature registers the vessel item (until it is in the build, here).</summary>
-        public static ItemDrop.ItemData Vessel(MustData must = null)
-        {
-            if (VesselItem.Prefab == null) VesselItem.Register();
-            return VesselItem.Create(must ?? Must());
-        }
+        /// <summary>A vessel of must, the item the press registers.</summary>
+        public static ItemDrop.ItemData Vessel(MustData must = null) => VesselItem.Create(must ?? Must());
 
         public static ItemDrop.ItemData Bottle(MustData must = null, long born = -1) =>
             WineItems.Create(WineData.FromMust(must ?? Must(), WineParams.FromConfig(), born));
@@ -43,6 +38,12 @@ namespace Winemaking.Tests
 
         public static T Place<T>(string prefab, Vector3? at = null) where T : Component =>
             Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at ?? Near, Quaternion.identity).GetComponent<T>();
+
+        /// <summary>A barrel the player builds with the hammer, before it.</summary>
+        public static T Build<T>(string prefab) where T : Component => World.Build(prefab, Near).GetComponent<T>();
+
+        /// <summary>What the crosshair rests on when the player looks at a barrel.</summary>
+        public static Vector3 Aim(Component barrel) => barrel.transform.position + Vector3.up * 0.5f;
 
         public static void Remove(Component c) { if (c != null) ZNetScene.instance.Destroy(c.gameObject); }
 
@@ -94,6 +95,16 @@ namespace Winemaking.Tests
                 Assert.Null(barrel.GetComponent<Fermenter>());
                 Assert.NotNull(barrel.GetComponent<WineBarrel>());
                 Assert.DoesNotContain("[", Localization.instance.Localize(barrel.GetComponent<Piece>().m_name));
+
+                // Built with the hammer and, empty, removed with it: what it recovers drops where it stood.
+                Player player = Cellar.Player;
+                GameObject built = World.Build(prefab, Cellar.Near);
+                World.Tool("Hammer", prefab, Cellar.Aim(built.transform), "Remove");
+                Assert.True(built == null);
+                ItemDrop[] drops = Object.FindObjectsOfType<ItemDrop>().Where(d => Vector3.Distance(d.transform.position, Cellar.Near) < 2f).ToArray();
+                Assert.Equal(barrel.GetComponent<Piece>().m_resources.Where(r => r.m_recover).ToDictionary(r => r.m_resItem.name, r => r.m_amount),
+                    drops.GroupBy(d => Utils.GetPrefabName(d.gameObject)).ToDictionary(g => g.Key, g => g.Sum(d => d.m_itemData.m_stack)));
+                foreach (ItemDrop d in drops) Cellar.Remove(d);
             }
             Assert.NotNull(ZNetScene.instance.GetPrefab("Winemaking_AgingBarrel").transform.Find("model/bung"));
         }
@@ -102,11 +113,13 @@ namespace Winemaking.Tests
         public void MustFermentsIntoAnUnknownWineAfterTheConfiguredDays()
         {
             Player player = Cellar.Player;
-            var barrel = Cellar.Place<FermentBarrel>("Winemaking_FermentBarrel");
-            Assert.Contains("Empty — takes one vessel of raw must", barrel.GetHoverText());
+            var barrel = Cellar.Build<FermentBarrel>("Winemaking_FermentBarrel");
+            World.Aim(Cellar.Aim(barrel));
+            Host.Step();
+            Assert.Contains("Empty — takes one vessel of raw must", Hud.instance.m_hoverName.text);
             player.GetInventory().AddItem(Cellar.Vessel());
 
-            Assert.True(barrel.UseItem(player, player.GetInventory().GetAllItems()[0]));
+            World.UseFromHotbar(player.GetInventory().GetAllItems()[0]);
             Assert.Equal("Fermentation started: ≈ 2 d 0 h", Cellar.Shown);
             Assert.Empty(player.GetInventory().GetAllItems());
             double loaded = ZNet.instance.GetTimeSeconds();
@@ -117,7 +130,7 @@ namespace Winemaking.Tests
 
             Host.AdvanceWorldTime(2 * Cellar.Day + 1);
             Assert.Contains("Fermentation complete", barrel.GetHoverText());
-            Assert.True(barrel.Interact(player, false, false));
+            World.Press("Use");
             Assert.Equal("You took: Unknown wine (6 portions)", Cellar.Shown);
             ItemDrop.ItemData wine = player.GetInventory().GetAllItems().Single();
             Assert.Equal("Winemaking_WineMeadow", wine.m_dropPrefab.name);
@@ -132,15 +145,16 @@ namespace Winemaking.Tests
         public void AWineAgesInTheAgingBarrelUpToThreeStars()
         {
             Player player = Cellar.Player;
-            var barrel = Cellar.Place<AgingBarrel>("Winemaking_AgingBarrel");
+            var barrel = Cellar.Build<AgingBarrel>("Winemaking_AgingBarrel");
             player.GetInventory().AddItem(Cellar.Vessel());
-            Assert.True(barrel.UseItem(player, player.GetInventory().GetAllItems()[0]));
+            World.Aim(Cellar.Aim(barrel));
+            World.UseFromHotbar(player.GetInventory().GetAllItems()[0]);
             Assert.Equal("Ferment the must first", Cellar.Shown);
             Assert.True(barrel.IsEmpty);
             player.GetInventory().RemoveAll();
 
             player.GetInventory().AddItem(Cellar.Bottle(born: 0));
-            Assert.True(barrel.Interact(player, false, false));
+            World.Press("Use");
             Assert.Equal("Aging: Unknown wine", Cellar.Shown);
             Host.Step();
             Assert.True(barrel.transform.Find("model/bung").gameObject.activeSelf);
@@ -154,7 +168,7 @@ namespace Winemaking.Tests
             hover = barrel.GetHoverText();
             Assert.Contains("★★★ — its strength no longer grows", hover);
             Assert.Contains("Aged in a barrel: 7 d", hover);
-            Assert.True(barrel.Interact(player, false, false));
+            World.Press("Use");
             Assert.StartsWith("You took: Unknown wine — Aged: ★★★", Cellar.Shown);
             WineData d = Cellar.Read(player.GetInventory().GetAllItems().Single());
             Assert.Equal((3, 6 * 1200L, 7 * 1200L), (d.Stars, d.Aged, d.Cellar));
@@ -165,7 +179,7 @@ namespace Winemaking.Tests
         public void BarrelsAreWrittenByTheirOwnerGuardedByWardAndReachKeptAndDropTheirContents()
         {
             Player player = Cellar.Player;
-            var barrel = Cellar.Place<FermentBarrel>("Winemaking_FermentBarrel");
+            var barrel = Cellar.Build<FermentBarrel>("Winemaking_FermentBarrel");
             player.GetInventory().AddItem(Cellar.Vessel());
 
             // Another peer owns the barrel and does not answer: nothing is written.
@@ -191,10 +205,11 @@ namespace Winemaking.Tests
             Assert.Equal("Too far from the barrel", Cellar.Shown);
             player.transform.position = new Vector3(0f, 32f, 0f);
 
-            Piece piece = barrel.GetComponent<Piece>();
-            Assert.True(piece.CanBeRemoved());
+            // Loaded, the hammer can't remove it.
             Assert.True(barrel.Interact(player, false, false));
-            Assert.False(piece.CanBeRemoved());
+            World.Tool("Hammer", "Winemaking_FermentBarrel", Cellar.Aim(barrel), "Remove");
+            Assert.Equal("[msg_cantremovenow]", Cellar.Shown);
+            Assert.True(barrel != null);
 
             // Destroyed, it drops the vessel it held.
             barrel.GetComponent<WearNTear>().Destroy();
@@ -217,12 +232,9 @@ namespace Winemaking.Tests
             ObjectDB old = ObjectDB.instance;
             try
             {
-                // The inventory grid: level and portions on the slot, the tooltip's title and body.
-                var grid = new GameObject("grid", typeof(RectTransform)).AddComponent<InventoryGrid>();
-                grid.m_elementPrefab = Slot(typeof(InventoryElement), "quality");
-                made.AddRange(new[] { grid.gameObject, grid.m_elementPrefab });
-                grid.UpdateInventory(player.GetInventory(), player, null);
-                InventoryElement el = grid.m_elements[0];
+                // The inventory window's grid: level and portions on the slot, the tooltip's title and body.
+                World.Press("Inventory");
+                InventoryElement el = InventoryGui.instance.m_playerGrid.m_elements[0];
                 Assert.Equal(("Young", "6/6", true), (el.transform.Find("winemaking_wine_level").GetComponent<TMP_Text>().text, el.m_amount.text, el.m_amount.enabled));
                 Assert.Equal("Unknown wine", Localization.instance.Localize(el.m_tooltip.m_topic));
                 string tip = Cellar.Plain(el.m_tooltip.m_text);
@@ -232,16 +244,14 @@ namespace Winemaking.Tests
 
                 // Once the journal knows the mix, the wine has its name and its effect.
                 player.m_customData["winemaking.journal"] = "1|0-1-0-0-0-0-0=forest";
-                grid.UpdateInventory(player.GetInventory(), player, null);
+                Host.Step();
                 Assert.Equal("Forest wine", Localization.instance.Localize(el.m_tooltip.m_topic));
                 Assert.Contains("Effect of one portion: 8 min\n[se_healthregen]: +8%", Cellar.Plain(el.m_tooltip.m_text));
                 player.m_customData.Remove("winemaking.journal");
+                World.Press("Inventory");
 
-                // The hotbar.
-                var bar = new GameObject("bar", typeof(RectTransform)).AddComponent<HotkeyBar>();
-                bar.m_elementPrefab = Slot(null, null);
-                made.AddRange(new[] { bar.gameObject, bar.m_elementPrefab });
-                Host.Step();
+                // The hud's hotbar.
+                HotkeyBar bar = Hud.instance.GetComponentInChildren<HotkeyBar>();
                 Assert.Equal("6/6", bar.m_elements[0].m_amount.text);
                 Assert.Equal("Young", bar.m_elements[0].m_go.transform.Find("winemaking_wine_level").GetComponent<TMP_Text>().text);
 
@@ -266,7 +276,8 @@ namespace Winemaking.Tests
             }
             finally
             {
-                // The world's own object database again (the host's part sets it), and no journal.
+                // The world's own object database again (the host's part sets it), no journal, the window closed.
+                InventoryGui.instance.Hide();
                 typeof(ObjectDB).GetProperty(nameof(ObjectDB.instance)).SetValue(null, old);
                 player.m_customData.Remove("winemaking.journal");
                 Cellar.Remove(drop);
@@ -279,7 +290,7 @@ namespace Winemaking.Tests
         {
             Player player = Cellar.Player;
             Inventory inv = player.GetInventory();
-            var barrel = Cellar.Place<FermentBarrel>("Winemaking_FermentBarrel");
+            var barrel = Cellar.Build<FermentBarrel>("Winemaking_FermentBarrel");
             Assert.True(barrel.Interact(player, false, false));
             Assert.Equal("You have no vessel of raw must", Cellar.Shown);
 
@@ -325,7 +336,7 @@ namespace Winemaking.Tests
         {
             Player player = Cellar.Player;
             Inventory inv = player.GetInventory();
-            var barrel = Cellar.Place<AgingBarrel>("Winemaking_AgingBarrel");
+            var barrel = Cellar.Build<AgingBarrel>("Winemaking_AgingBarrel");
             Assert.True(barrel.Interact(player, false, false));
             Assert.Equal("You have no vessel of wine to age", Cellar.Shown);
 
@@ -387,30 +398,6 @@ namespace Winemaking.Tests
             Assert.Equal((1200L, 3600L, 7200L), (p.T1, p.T2, p.T3));
             Assert.Equal((0, 1, 2, 3), (p.Level(p.T1 - 1), p.Level(p.T1), p.Level(p.T2), p.Level(p.T3 + 1)));
             Assert.True(WineParams.TryParse(p.Serialize(), out WineParams again) && again.T3 == p.T3);
-        }
-
-        /// <summary>A slot prefab: an icon, an amount label and (for the grid) a quality label and a tooltip.</summary>
-        private static GameObject Slot(System.Type element, string quality)
-        {
-            var go = new GameObject("slot", typeof(RectTransform));
-            go.SetActive(false);
-            new GameObject("icon", typeof(RectTransform)).transform.SetParent(go.transform, false);
-            go.transform.Find("icon").gameObject.AddComponent<Image>();
-            foreach (string label in quality != null ? new[] { "amount", quality } : new[] { "amount" })
-            {
-                var t = new GameObject(label, typeof(RectTransform));
-                t.transform.SetParent(go.transform, false);
-                t.AddComponent<TextMeshProUGUI>();
-            }
-            if (element != null)
-            {
-                var el = (InventoryElement)go.AddComponent(element);
-                el.m_icon = go.transform.Find("icon").GetComponent<Image>();
-                el.m_amount = go.transform.Find("amount").GetComponent<TMP_Text>();
-                el.m_quality = go.transform.Find(quality).GetComponent<TMP_Text>();
-                el.m_tooltip = go.AddComponent<UITooltip>();
-            }
-            return go;
         }
     }
 }

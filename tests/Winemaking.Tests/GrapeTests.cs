@@ -3,7 +3,9 @@ using System.Linq;
 using BepInEx.Configuration;
 using Jotunn.Managers;
 using Winemaking.Core;
+using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace Winemaking.Tests
 {
@@ -70,22 +72,40 @@ namespace Winemaking.Tests
         }
 
         [Fact]
-        public void GrapesCanBePlacedOnTables()
+        public void GrapesArePlacedWithTheFeaster()
         {
             PieceTable feaster = Item("Feaster").m_itemData.m_shared.m_buildPieces;
             foreach (GrapeVariety v in GrapeVariety.All)
                 Assert.Contains(ObjectDB.instance.GetItemPrefab(v.GrapePrefab), feaster.m_pieces);
+
+            World.Player.transform.position = new Vector3(0f, 32f, 0f);
+            GameObject placed = World.Build(GrapeVariety.Light.GrapePrefab, new Vector3(0f, 32f, 2f), "Feaster");
+            ZNetScene.instance.Destroy(placed);
         }
 
         [Fact]
-        public void TheShamanDropsADarkCuttingAtTheConfiguredChance()
+        public void AKilledShamanDropsADarkCuttingAtTheConfiguredChance()
         {
-            CharacterDrop drops = ZNetScene.instance.GetPrefab("Greydwarf_Shaman").GetComponent<CharacterDrop>();
-            CharacterDrop.Drop drop = drops.m_drops.Single(d => d.m_prefab.name == GrapeVariety.Dark.CuttingPrefab);
-            Assert.Equal(0.15f, drop.m_chance);
-            Assert.Equal(1, drop.m_amountMax);
-            using (Config.Set("Drops", "GreydwarfShamanDarkCuttingChance", 0.5f)) Assert.Equal(0.5f, drop.m_chance);
-            Assert.Equal(0.15f, drop.m_chance);
+            Assert.InRange(Cuttings(200), 12, 52);
+            using (Config.Set("Drops", "GreydwarfShamanDarkCuttingChance", 0.5f)) Assert.InRange(Cuttings(200), 70, 130);
+        }
+
+        /// <summary>Shamans killed by the player's hits where they stand: the dark cuttings they drop.</summary>
+        private static int Cuttings(int shamans)
+        {
+            var at = new Vector3(0f, 32f, -40f);
+            for (int i = 0; i < shamans; i++)
+            {
+                Character shaman = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf_Shaman"), at, Quaternion.identity).GetComponent<Character>();
+                var hit = new HitData();
+                hit.m_damage.m_blunt = 1000f;
+                hit.SetAttacker(World.Player);
+                shaman.Damage(hit);
+                Assert.True(shaman == null);
+            }
+            ItemDrop[] drops = Object.FindObjectsOfType<ItemDrop>().Where(d => Vector3.Distance(d.transform.position, at) < 3f).ToArray();
+            foreach (ItemDrop d in drops) ZNetScene.instance.Destroy(d.gameObject);
+            return drops.Count(d => Utils.GetPrefabName(d.gameObject) == GrapeVariety.Dark.CuttingPrefab);
         }
     }
 }

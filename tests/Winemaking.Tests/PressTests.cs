@@ -19,7 +19,7 @@ namespace Winemaking.Tests
 
         public PressTests() => World.Boot();
 
-        /// <summary>A press placed from the registered prefab with the local player standing in it;
+        /// <summary>A press the local player builds with the hammer, then stands in;
         /// disposing takes the press, the window, the player's things and the world's drops away.</summary>
         private sealed class Press : IDisposable
         {
@@ -28,8 +28,8 @@ namespace Winemaking.Tests
             public Press()
             {
                 Clear();
-                Go = Object.Instantiate(ZNetScene.instance.GetPrefab(PressFeature.PiecePrefabName), new Vector3(40f, 32f, 40f), Quaternion.identity);
-                Go.GetComponent<Piece>().SetCreator(Player.GetPlayerID());
+                Player.transform.position = new Vector3(40f, 32f, 36f);
+                Go = World.Build(PressFeature.PiecePrefabName, new Vector3(40f, 32f, 40f));
                 Stand(Vector3.zero, true);
                 Host.Step();
             }
@@ -152,7 +152,8 @@ namespace Winemaking.Tests
         public void ThePressIsLoadedByHandThroughItsContainerWindow()
         {
             using var press = new Press();
-            Assert.True(press.Vat.Interact(press.Player, false, false));
+            World.Aim(press.Go.transform.TransformPoint(new Vector3(0f, PressGeometry.FloorY, 1.5f)));
+            World.Press("Use");
             Assert.True(InventoryGui.IsVisible());
             Assert.Same(press.Slots, InventoryGui.instance.m_currentContainer.GetInventory());
 
@@ -320,9 +321,9 @@ namespace Winemaking.Tests
             press.Go.GetComponent<WearNTear>().Destroy();
             Assert.True(press.Go == null);
             var dropped = Object.FindObjectsOfType<ItemDrop>().GroupBy(d => Utils.GetPrefabName(d.gameObject)).ToDictionary(g => g.Key, g => g.Sum(d => d.m_itemData.m_stack));
-            // The batch, and the piece's own resources as any broken piece drops them.
+            // The batch, and the resources the piece recovers, as any broken piece drops them.
             var batch = new Dictionary<string, int> { [Grape] = 12, ["Resin"] = 1, ["Dandelion"] = 1 };
-            foreach (Piece.Requirement r in piece.m_resources) batch[r.m_resItem.name] = batch.GetValueOrDefault(r.m_resItem.name) + r.m_amount;
+            foreach (Piece.Requirement r in piece.m_resources.Where(r => r.m_recover)) batch[r.m_resItem.name] = batch.GetValueOrDefault(r.m_resItem.name) + r.m_amount;
             Assert.Equal(batch, dropped);
         }
 

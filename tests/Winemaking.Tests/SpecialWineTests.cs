@@ -155,21 +155,17 @@ namespace Winemaking.Tests
         public void SkinfaxiWidensTheMapsExploreRadius()
         {
             Player player = Sober();
-            var map = new GameObject("Minimap").AddComponent<Minimap>();
-            try
+            Minimap map = Minimap.instance;
+            for (int stars = 0; stars <= 3; stars++)
             {
-                for (int stars = 0; stars <= 3; stars++)
-                {
-                    Drink(player, WineTrait.Skinfaxi, stars);
-                    Host.Step();
-                    Assert.Equal(100f * new[] { 1.25f, 1.5f, 1.75f, 2f }[stars], map.m_explored.Last().radius);
-                    Assert.Equal(100f, map.m_exploreRadius);
-                }
-                player.GetSEMan().RemoveAllStatusEffects(true);
+                Drink(player, WineTrait.Skinfaxi, stars);
                 Host.Step();
-                Assert.Equal(100f, map.m_explored.Last().radius);
+                Assert.Equal(100f * new[] { 1.25f, 1.5f, 1.75f, 2f }[stars], map.m_explored.Last().radius);
+                Assert.Equal(100f, map.m_exploreRadius);
             }
-            finally { Object.Destroy(map.gameObject); }
+            player.GetSEMan().RemoveAllStatusEffects(true);
+            Host.Step();
+            Assert.Equal(100f, map.m_explored.Last().radius);
         }
 
         [Fact]

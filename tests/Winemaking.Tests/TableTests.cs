@@ -31,7 +31,8 @@ namespace Winemaking.Tests
                 Assert.NotNull(prefab.transform.Find("winemaking_props/" + prop));
             Assert.Equal(new[] { "Wood:10", "DeerHide:2", "Feathers:2" }, Cost(piece));
 
-            WinemakerTable table = Tables.Place();
+            World.Player.transform.position = new Vector3(0f, 32f, 0f);
+            WinemakerTable table = World.Build(TablePrefab.Prefab, new Vector3(2f, 32f, 0f)).GetComponent<WinemakerTable>();
             try
             {
                 Assert.NotNull(table.transform.Find("winemaking_props/book"));
@@ -54,7 +55,10 @@ namespace Winemaking.Tests
             GameObject ward = Object.Instantiate(ZNetScene.instance.GetPrefab("guard_stone"), new Vector3(4f, 32f, 0f), Quaternion.identity);
             try
             {
-                string hover = table.GetHoverText();
+                // The crosshair on the table shows its hover.
+                World.Aim(table.transform.position + Vector3.up * 0.5f);
+                Host.Step();
+                string hover = Hud.instance.m_hoverName.text;
                 Assert.StartsWith("Winemaker's table\nIn the book: 0 of " + Lore.WineCount + " wines", hover);
                 Assert.Contains("Open the book", hover);
                 Assert.DoesNotContain("dismantled", hover);
@@ -88,7 +92,8 @@ namespace Winemaking.Tests
             try
             {
                 Assert.False(table.Interact(player, true, false));
-                Assert.True(table.Interact(player, false, false));
+                World.Aim(table.transform.position + Vector3.up * 0.5f);
+                World.Press("Use");
                 BookUi book = BookUi.Current;
                 Assert.NotNull(book);
                 Assert.True(book.transform.IsChildOf(GUIManager.CustomGUIFront.transform));

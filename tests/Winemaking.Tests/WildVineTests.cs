@@ -147,8 +147,13 @@ namespace Winemaking.Tests
             Pickable vine = SpawnVine(GrapeVariety.Light, at);
             try
             {
+                // The player faces the vine: the crosshair shows it, and Use picks it.
+                World.Player.transform.position = at + new Vector3(0f, 0f, -2.5f);
+                World.Aim(at + Vector3.up * 1.3f);
+                Host.Step();
+                Assert.StartsWith("Wild pale vine", Hud.instance.m_hoverName.text);
                 using (Config.Set("Grape.light", "CuttingChance", 1f))
-                    Assert.True(vine.Interact(World.Player, false, false));
+                    World.Press("Use");
                 Dictionary<string, int> got = TakeDrops(at);
                 Assert.InRange(got[GrapeVariety.Light.GrapePrefab], 2, 3);
                 Assert.Equal(1, got[GrapeVariety.Light.CuttingPrefab]);
@@ -160,10 +165,14 @@ namespace Winemaking.Tests
                 Assert.Equal(2f * 1200f / 60f, vine.m_respawnTimeMinutes, 3);
 
                 // Picked once: nothing more until it regrows.
-                Assert.False(vine.Interact(World.Player, false, false));
+                World.Press("Use");
                 Assert.Empty(TakeDrops(at));
             }
-            finally { ZNetScene.instance.Destroy(vine.gameObject); }
+            finally
+            {
+                ZNetScene.instance.Destroy(vine.gameObject);
+                World.Player.transform.position = new Vector3(0f, 32f, 0f);
+            }
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
 using Jotunn.Configs;
 using Jotunn.Entities;
@@ -7,6 +8,7 @@ using UnityEngine;
 using Winemaking;
 using Winemaking.Api;
 using Xunit;
+using Object = UnityEngine.Object;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -27,6 +29,53 @@ namespace Winemaking.Tests
                 if (global::Player.m_localPlayer == null) Host.SpawnPlayer(new Vector3(0f, 32f, 0f));
                 return global::Player.m_localPlayer;
             }
+        }
+
+        /// <summary>The local player looks at a point.</summary>
+        public static void Aim(Vector3 target) => Player.SetLookDir(target - Player.GetEyePoint());
+
+        /// <summary>One of the player's buttons pressed, for a frame.</summary>
+        public static void Press(string button)
+        {
+            ZInput.Press(button);
+            Host.Step();
+        }
+
+        /// <summary>An item in the first inventory row used with its hotbar key.</summary>
+        public static void UseFromHotbar(ItemDrop.ItemData item)
+        {
+            Assert.Equal(0, item.m_gridPos.y);
+            Press("Hotbar" + (item.m_gridPos.x + 1));
+        }
+
+        /// <summary>With a build tool in hand and a piece selected, the player aims and presses a
+        /// button (Attack builds, Remove removes), then puts the tool away.</summary>
+        public static void Tool(string tool, string piece, Vector3 aim, string button)
+        {
+            Inventory inventory = Player.GetInventory();
+            ItemDrop.ItemData item = inventory.AddItem(tool, 1, 1, 0, 0, "");
+            Player.EquipItem(item);
+            item.m_shared.m_buildPieces.SetSelected(ZNetScene.instance.GetPrefab(piece).GetComponent<Piece>());
+            Aim(aim);
+            Press(button);
+            Player.UnequipItem(item);
+            inventory.RemoveItem(item);
+            Host.Step();
+        }
+
+        /// <summary>The player builds a piece with the tool (the hammer) where it aims, given its
+        /// resources first, and pays them; returns the piece placed.</summary>
+        public static GameObject Build(string prefab, Vector3 at, string tool = "Hammer")
+        {
+            Inventory inventory = Player.GetInventory();
+            Piece.Requirement[] cost = ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>().m_resources;
+            int[] Have() => cost.Select(r => inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name)).ToArray();
+            int[] had = Have();
+            foreach (Piece.Requirement r in cost) inventory.AddItem(r.m_resItem.name, r.m_amount, 1, 0, 0, "");
+            Tool(tool, prefab, at, "Attack");
+            Assert.Equal(had, Have());
+            return Object.FindObjectsOfType<Piece>().Single(p => Utils.GetPrefabName(p.gameObject) == prefab
+                && p.GetComponent<ZNetView>().GetZDO() != null && Vector3.Distance(p.transform.position, at) < 0.01f).gameObject;
         }
     }
 
