@@ -425,7 +425,7 @@ namespace Winemaking.Features.Planting
             // One instance carries the whole stack, so a drop of 4 bunches is a single item of
             // stack 4.
             item.SetStack(amount);
-            ItemDrop.OnCreateNew(item);
+            ItemDrop.OnCreateNew(item, false);
             Rigidbody body = go.GetComponent<Rigidbody>();
             if (body != null)
                 body.linearVelocity = Vector3.up * 3f;

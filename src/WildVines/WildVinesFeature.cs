@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using BepInEx.Configuration;
-using HarmonyLib;
 using Winemaking.Core;
 
 namespace Winemaking.Features.WildVines;

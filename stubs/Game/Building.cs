@@ -428,7 +428,9 @@ public partial class ItemDrop
     /// <summary>A new item made in the world: it takes the world's level.</summary>
     public static void OnCreateNew(ItemData itemData) => itemData.m_worldLevel = Game.m_worldLevel;
 
-    public static void OnCreateNew(ItemDrop item)
+    /// <summary>A new item made in the world as a drop; the flag is what one caller passes, and is
+    /// not read.</summary>
+    public static void OnCreateNew(ItemDrop item, bool flag = false)
     {
         OnCreateNew(item.m_itemData);
         item.Save();
