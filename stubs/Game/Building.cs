@@ -1,8 +1,9 @@
 // Stand-in for the game's building and world parts: hover and interaction interfaces, the Hud's
-// crosshair text, the player's placement (ghost, ray test, place, resources) and hover, the
+// crosshair text and hotkey bar, the camera at the player's eye, the player's placement (ghost, ray
+// test, place, resources), hover, Use key, hotbar keys and the build tool's remove, the
 // terrain's cultivated ground and the world generator's biomes (settable by the host), wards,
 // shields, no-build locations, dungeons (interiors), global keys, pieces' wear (its visuals) and
-// demolition, the vanilla Fermenter component, item drops' stacks, drop scaling, Game.Start, and
+// demolition (dropping its resources), the vanilla Fermenter component, item drops' stacks, drop scaling, Game.Start, and
 // the RPCs sent to a peer outside this process (kept in an outbox).
 using System.Collections.Generic;
 using System.Linq;

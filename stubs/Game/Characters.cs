@@ -1,6 +1,7 @@
 // Stand-in for the game's characters and status effects: StatusEffect/SE_Stats/SE_Poison, SEMan
 // (really adds, updates, levels and removes status effects), HitData with damage types and
-// resistances, Skills, Character, Humanoid and Player (foods, custom data, messages).
+// resistances, Skills, Character (dying: its death listeners told, it leaves the world), Humanoid and
+// Player (foods, custom data, messages).
 using System;
 using System.Collections.Generic;
 using System.Linq;

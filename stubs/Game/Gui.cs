@@ -1,7 +1,7 @@
 // Stand-in for the game's GUI parts: the inventory grid and its slot elements, the hotkey bar, item
 // tooltips, the inventory window's recipe texts (whose fonts the winemaker's book borrows; the window
 // itself is in Containers.cs), item styles and the material manager that tints them, the minimap's
-// exploring, the game camera and the GUI scaler. Slots and tooltips keep what is set on them;
+// exploring, the slot prefabs and the GUI scaler. Slots and tooltips keep what is set on them;
 // nothing is drawn.
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,6 @@
 // The host's part (what the game and BepInEx do around a plug-in): start a world session (ZNet,
-// ZDOMan, routed RPCs, ZNetScene, ObjectDB, Localization), load the plug-ins of assemblies by
+// ZDOMan, routed RPCs, ZNetScene, ObjectDB, Localization; the hud, the inventory window, the minimap
+// and the camera), load the plug-ins of assemblies by
 // their BepInPlugin attribute as BepInEx's chainloader does, raise Jotunn's events in the game's
 // order, spawn the local player, and step frames (Start/Update/LateUpdate, invokes, coroutines,
 // Time and the world clock).

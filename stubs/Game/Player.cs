@@ -1,4 +1,5 @@
-// Stand-in for the game's Humanoid and Player: the inventory, foods eaten and burnt down, consumed
+// Stand-in for the game's Humanoid and Player: the inventory, items used (offered to the hovered
+// object, else consumed), foods eaten and burnt down, consumed
 // items (the food or the status effect they give), custom data saved and loaded, skills, and
 // messages kept by MessageHud so they can be read.
 using System;
