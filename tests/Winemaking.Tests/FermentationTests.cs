@@ -97,7 +97,7 @@ namespace Winemaking.Tests
                 Assert.DoesNotContain("[", Localization.instance.Localize(barrel.GetComponent<Piece>().m_name));
 
                 // Built with the hammer and, empty, removed with it: what it recovers drops where it stood.
-                Player player = Cellar.Player;
+                _ = Cellar.Player;
                 GameObject built = World.Build(prefab, Cellar.Near);
                 World.Tool("Hammer", prefab, Cellar.Aim(built.transform), "Remove");
                 Assert.True(built == null);

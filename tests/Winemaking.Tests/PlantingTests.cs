@@ -360,21 +360,17 @@ namespace Winemaking.Tests
             public void Hold(string tool, string piece)
             {
                 if (Player.GetRightItem() != null) Player.UnequipItem(Player.GetRightItem());
-                if (tool == null) return;
-                ItemDrop.ItemData item = Player.GetInventory().GetItem(tool, -1, true) ?? Player.GetInventory().AddItem(tool, 1, 1, 0, 0, "");
-                Player.EquipItem(item);
-                item.m_shared.m_buildPieces.SetSelected(ZNetScene.instance.GetPrefab(piece).GetComponent<Piece>());
+                if (tool != null) World.Hold(tool, piece);
             }
 
-            public void Aim(Vector3 target) => Player.SetLookDir(target - Player.GetEyePoint());
+            public void Aim(Vector3 target) => World.Aim(target);
 
             /// <summary>Aims and presses the place button: the centre message shown, if any.</summary>
             public string Place(Vector3 aim)
             {
                 int shown = MessageHud.instance.Shown.Count;
                 Aim(aim);
-                ZInput.Press("Attack");
-                Host.Step();
+                World.Press("Attack");
                 return MessageHud.instance.Shown.Skip(shown).Where(m => m.type == MessageHud.MessageType.Center).Select(m => m.text).LastOrDefault();
             }
 

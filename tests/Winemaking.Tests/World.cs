@@ -52,15 +52,21 @@ namespace Winemaking.Tests
         /// button (Attack builds, Remove removes), then puts the tool away.</summary>
         public static void Tool(string tool, string piece, Vector3 aim, string button)
         {
-            Inventory inventory = Player.GetInventory();
-            ItemDrop.ItemData item = inventory.AddItem(tool, 1, 1, 0, 0, "");
-            Player.EquipItem(item);
-            item.m_shared.m_buildPieces.SetSelected(ZNetScene.instance.GetPrefab(piece).GetComponent<Piece>());
+            ItemDrop.ItemData item = Hold(tool, piece);
             Aim(aim);
             Press(button);
             Player.UnequipItem(item);
-            inventory.RemoveItem(item);
+            Player.GetInventory().RemoveItem(item);
             Host.Step();
+        }
+
+        /// <summary>A build tool (from the inventory, or given) in hand with a piece selected.</summary>
+        public static ItemDrop.ItemData Hold(string tool, string piece)
+        {
+            ItemDrop.ItemData item = Player.GetInventory().GetItem(tool, -1, true) ?? Player.GetInventory().AddItem(tool, 1, 1, 0, 0, "");
+            Player.EquipItem(item);
+            item.m_shared.m_buildPieces.SetSelected(ZNetScene.instance.GetPrefab(piece).GetComponent<Piece>());
+            return item;
         }
 
         /// <summary>The player builds a piece with the tool (the hammer) where it aims, given its
