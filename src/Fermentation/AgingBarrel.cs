@@ -157,7 +157,7 @@ namespace Winemaking.Features.Fermentation
                 if (now.Stars < 3)
                     sb.Append('\n').Append(loc.Localize("$winemaking_wine_aging_next",
                         WineText.Stars(now.Stars + 1), WineText.GameTime(
-                            _wine.Params.Threshold(now.Stars + 1) - now.Aged)));
+                            _wine.EffectiveParams.Threshold(now.Stars + 1) - now.Aged)));
                 else
                     sb.Append('\n').Append(loc.Localize("$winemaking_wine_aging_max"));
                 WineText.AppendAgeLines(sb, now);
@@ -322,7 +322,7 @@ namespace Winemaking.Features.Fermentation
             aged.Cellar = CellarNow;
             // Stars are recomputed from the capped age so the returned vessel matches its new
             // level.
-            aged.Stars = aged.Params.Level(aged.Aged);
+            aged.Stars = aged.EffectiveParams.Level(aged.Aged);
             aged.WriteTo(item.m_customData);
             return item;
         }

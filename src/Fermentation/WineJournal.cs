@@ -155,7 +155,7 @@ internal static class WineJournal
     public static Dictionary<string, string> Parse(string raw) => Parse(raw, null);
 
     /// <summary>
-    /// Format 1: the version, then '|'-separated key=recipe records. Records with a current key that this
+    /// Format 1: the version, then '|'-separated key=recipe records. Records that this
     /// version cannot use are added to kept, so a rewrite carries them on.
     /// </summary>
     public static Dictionary<string, string> Parse(string raw, List<string> kept)
@@ -188,8 +188,10 @@ internal static class WineJournal
             }
             else if (LegacyKey(k))
             {
-                // Legacy: seven counts in the fixed pre-external order, used while the recipe still exists.
+                // Legacy: seven counts in the fixed pre-external order, used while the recipe still exists,
+                // otherwise kept.
                 if (WineRecipe.ById(v) != null) e[k] = v;
+                else kept?.Add(kv);
             }
             else if (ExternalKey(k, out var known))
             {

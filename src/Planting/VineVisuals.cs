@@ -142,7 +142,7 @@ internal static class VineVisuals
             var key = v.Id + "/" + mats[i].name;
             if (!Materials.TryGetValue(key, out var tinted))
             {
-                var shade = Looks.TryGetValue(v.Id, out var lk) ? lk.LeafShade : 1f;
+                var shade = Looks.TryGetValue(v.Id, out var lk) ? lk.LeafShade : Looks["light"].LeafShade;
                 // The leaf tint is damped most in blue, then red, and least in green, then scaled
                 // by the look's shade. "light" darkens it to 0.8.
                 var tint = new Color(v.LeafTint.r * 0.85f * shade, v.LeafTint.g * 0.97f * shade,

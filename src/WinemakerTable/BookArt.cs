@@ -248,7 +248,7 @@ namespace Winemaking.Features.WinemakerTable
                     // The horizontal distance is scaled by 1.2, so the side margins age a little
                     // less than the top and bottom.
                     float margin = Mathf.Min(Mathf.Min(u, 1f - u) * 1.2f, Mathf.Min(v, 1f - v));
-                    float edgeAge = 1f - Mathf.SmoothStep(0f, 0.12f, margin);
+                    float edgeAge = 1f - Mathf.SmoothStep(0f, 1f, margin / 0.12f);
                     float stain = 0f;
                     foreach (var s in stains)
                     {

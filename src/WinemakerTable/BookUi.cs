@@ -219,6 +219,8 @@ namespace Winemaking.Features.WinemakerTable
             // and focus.
             if (_root.activeSelf && _table == table) return;
             var alreadyOpen = _root.activeSelf;
+            // A handoff saves the spread of the table it leaves, as Hide does.
+            if (alreadyOpen && _table != null && _table.IsValid) LastSpread[_table.Id] = _spread;
             _table = table;
             _pages = BookPages.Build();
             int remembered;

@@ -95,9 +95,11 @@ namespace Winemaking.Tests
             ItemDrop.ItemData meadow = Give(player, Cellar.Bottle());
             ItemDrop.ItemData forest = Give(player, Cellar.Bottle(Cellar.Must(6, ("dark", 12))));
             Assert.Equal("Unknown wine", Tooltip(meadow).name);
+            // An old record whose recipe this version no longer offers is carried on.
+            player.m_customData["winemaking.journal"] = "1|0-0-0-0-0-0-1=retired";
 
             Assert.True(Drink(player, meadow));
-            Assert.Equal("1|1-0-0-0-0-0-0=meadow", player.m_customData["winemaking.journal"]);
+            Assert.Equal("1|1-0-0-0-0-0-0=meadow|0-0-0-0-0-0-1=retired", player.m_customData["winemaking.journal"]);
             Assert.Equal("Meadow wine", Tooltip(meadow).name);
             Assert.Equal("Unknown wine", Tooltip(forest).name);
 

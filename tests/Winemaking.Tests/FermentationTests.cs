@@ -173,6 +173,19 @@ namespace Winemaking.Tests
             WineData d = Cellar.Read(player.GetInventory().GetAllItems().Single());
             Assert.Equal((3, 6 * 1200L, 7 * 1200L), (d.Stars, d.Aged, d.Cellar));
             Assert.True(barrel.IsEmpty);
+
+            // A spoiled wine of the first format, with no parameters, left in the barrel by an older version.
+            ItemDrop.ItemData old = Cellar.Bottle(Cellar.Must(6, ("light", 8), ("dark", 4)));
+            old.m_customData[WineData.KeyVersion] = "1";
+            old.m_customData[WineData.KeyRecipe] = "spoiled";
+            old.m_customData.Remove(WineData.KeyParams);
+            barrel.NetView.GetZDO().Set(AgingBarrel.KeyItem, WineBarrel.SaveItem(old));
+            Host.Step();
+            Assert.Contains("★ in ≈ 1 d 0 h", barrel.GetHoverText());
+            player.GetInventory().RemoveAll();
+            World.Press("Use");
+            Assert.StartsWith("You took:", Cellar.Shown);
+            Assert.Equal(0, Cellar.Read(player.GetInventory().GetAllItems().Single()).Stars);
             Cellar.Remove(barrel);
         }
             [Fact]

@@ -114,6 +114,9 @@ namespace Winemaking.Tests
                 Assert.Contains(L("$winemaking_craft_title_book"), book.VisibleText);
                 Assert.Contains("This page appears once its craft note is put into the table.", book.VisibleText);
                 Assert.Equal(Color.white, Tables.PageTint(book, 0));
+                // The parchment ages toward its margins, not in the middle.
+                Texture2D paper = book.transform.Find("root/book/spread/page_left").GetComponent<Image>().sprite.texture;
+                Assert.True(paper.GetPixel(256, 300).r - paper.GetPixel(2, 300).r > 0.1f);
                 Assert.NotEqual(Color.white, Tables.PageTint(book, 1));
                 book.GetComponentsInChildren<Button>().Single(b => b.name == "button_→").onClick.Invoke();
                 Assert.Equal(2, book.Spread);

@@ -27,12 +27,12 @@ internal static class Fmt
 
     public static string Days(float days) =>
         Russian ? Num(days) + " " + RuPlural(days, "день", "дня", "дней") :
-        Num(days) + (Mathf.Approximately(days, 1f) ? " day" : " days");
+        Num(days) + (Num(days) == "1" ? " day" : " days");
 
     public static string GameDays(float days) =>
         Russian
             ? Num(days) + " " + RuPlural(days, "игровой день", "игровых дня", "игровых дней", "игрового дня")
-            : Num(days) + (Mathf.Approximately(days, 1f) ? " game day" : " game days");
+            : Num(days) + (Num(days) == "1" ? " game day" : " game days");
 
     /// <summary>
     /// Picks the Russian plural form for a count. A fractional count takes its own form, or the
@@ -40,8 +40,9 @@ internal static class Fmt
     /// </summary>
     public static string RuPlural(float x, string one, string few, string many, string fraction = null)
     {
-        // Counts within 0.001 of a whole number are treated as whole. For example, 2.5 takes the
-        // fraction form.
+        // The count is rounded to two decimals, as Num shows it; counts within 0.001 of a whole
+        // number are then treated as whole. For example, 2.5 takes the fraction form.
+        x = Mathf.Round(x * 100f) / 100f;
         if (Mathf.Abs(x - Mathf.Round(x)) > 0.001f) return fraction ?? few;
         // The sign is dropped here, before the integer rules apply.
         return RuPlural(Mathf.RoundToInt(Mathf.Abs(x)), one, few, many);
