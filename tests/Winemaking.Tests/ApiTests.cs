@@ -96,44 +96,21 @@ namespace Winemaking.Tests
         [Fact]
         public void AnAddedFruitGoesIntoThePressAndIsCountedInTheMust()
         {
-            GameObject press = Object.Instantiate(ZNetScene.instance.GetPrefab(PressFeature.PiecePrefabName), new Vector3(40f, 32f, 40f), Quaternion.identity);
-            press.GetComponent<Piece>().SetCreator(Me.GetPlayerID());
-            Inventory slots = press.GetComponentInChildren<Container>().GetInventory();
-            void Stand(Vector3 offset, bool onFloor)
-            {
-                Me.transform.position = press.transform.TransformPoint(new Vector3(0f, PressGeometry.FloorY, 0f) + offset);
-                Me.m_onGround = onFloor;
-                Me.m_lastGroundCollider = press.transform.Find("colliders/floor").GetComponent<Collider>();
-            }
-            try
-            {
-                Stand(Vector3.zero, true);
-                Host.Step();
-                Assert.True(press.GetComponent<Interactable>().Interact(Me, false, false));
-                foreach (var (prefab, x) in new[] { ("TestApple", 0), (Core.GrapeVariety.Light.GrapePrefab, 1) })
-                    Assert.True(InventoryGui.instance.m_containerGrid.DropItem(Bag, Bag.AddItem(prefab, 12, 1, 0, 0, ""), 12, new Vector2i(x, 0)));
-                Assert.Equal(12, slots.CountItems("Apple"));
-                Host.Step();
-                InventoryGui.instance.m_takeAllButton.transform.parent.Find(PressWindow.StartButtonName).GetComponent<Button>().onClick.Invoke();
-                Assert.Equal("light:12,tests.apple:12", press.GetComponent<ZNetView>().GetZDO().GetString(PressSnapshot.KeyMix));
+            using var press = new PressTests.Press();
+            Assert.True(press.Vat.Interact(Me, false, false));
+            foreach (string prefab in new[] { "TestApple", Core.GrapeVariety.Light.GrapePrefab })
+                Assert.True(press.Put(prefab, 12));
+            Assert.Equal(12, press.Slots.CountItems("Apple"));
+            press.Start();
+            Assert.Equal("light:12,tests.apple:12", press.Zdo.GetString(PressSnapshot.KeyMix));
 
-                // Circles on the vat floor, jumping every two seconds, until the batch is done.
-                for (int frame = 0; frame < 1200 && press.GetComponent<ZNetView>().GetZDO().GetLong(PressSnapshot.KeyBatch) != 0L; frame++)
-                {
-                    int k = frame % 40;
-                    float a = frame * 0.2f, lift = k < 18 ? Mathf.Sin(Mathf.PI * k / 18f) : 0f;
-                    Stand(new Vector3(Mathf.Cos(a), lift, Mathf.Sin(a)), k == 0 || k >= 18);
-                    if (k == 0) Me.Jump();
-                    Host.Step();
-                }
-                Stand(Vector3.zero, true);
-                Assert.True(press.GetComponent<Interactable>().Interact(Me, false, false));
-                ItemDrop.ItemData vessel = Assert.Single(slots.GetAllItems());
-                Assert.True(MustData.TryRead(vessel, out MustData must, out string error), error);
-                Assert.Equal((12, 12), (must.Counts[Fruit.ById("tests.apple").Index], must.Counts[Fruit.ById("light").Index]));
-                Assert.Contains("Apple ×12", Cellar.Plain(Tip(vessel).text));
-            }
-            finally { ZNetScene.instance.Destroy(press); }
+            // Circles on the vat floor, jumping every two seconds, until the batch is done.
+            press.Tread(60f, () => press.Batch == 0L);
+            Assert.True(press.Vat.Interact(Me, false, false));
+            ItemDrop.ItemData vessel = Assert.Single(press.Slots.GetAllItems());
+            Assert.True(MustData.TryRead(vessel, out MustData must, out string error), error);
+            Assert.Equal((12, 12), (must.Counts[Fruit.ById("tests.apple").Index], must.Counts[Fruit.ById("light").Index]));
+            Assert.Contains("Apple ×12", Cellar.Plain(Tip(vessel).text));
         }
 
         [Fact]

@@ -21,7 +21,7 @@ namespace Winemaking.Tests
 
         /// <summary>A press the local player builds with the hammer, then stands in;
         /// disposing takes the press, the window, the player's things and the world's drops away.</summary>
-        private sealed class Press : IDisposable
+        internal sealed class Press : IDisposable
         {
             public readonly GameObject Go;
             public readonly Player Player = World.Player;
