@@ -40,18 +40,18 @@ namespace Winemaking.Features.Blindness
             seconds = ClampSeconds(seconds);
             circle = ClampCircle(circle);
             // the duration goes as item level in milliseconds, at least 1
-            int units = Mathf.Max(1, Mathf.RoundToInt(seconds * 1000f));
+            int durationMs = Mathf.Max(1, Mathf.RoundToInt(seconds * 1000f));
             var sem = player.GetSEMan();
             bool owner = player.IsOwner();
             if (owner && Template != null)
             {
                 // The owner adds the effect from the template directly; every other case,
                 // including a missing template, goes by hash.
-                sem.AddStatusEffect(Template, true, units, circle, -1);
+                sem.AddStatusEffect(Template, true, durationMs, circle, -1);
             }
             else
             {
-                sem.AddStatusEffect(Hash, true, units, circle, -1);
+                sem.AddStatusEffect(Hash, true, durationMs, circle, -1);
             }
             WinemakingPlugin.Log.LogInfo(
                 $"blindness: {player.GetPlayerName()} blinded for {seconds:0.#} s, circle {circle * 100:0.#}%"

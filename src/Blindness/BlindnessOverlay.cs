@@ -171,12 +171,12 @@ namespace Winemaking.Features.Blindness
             float smooth = Progress * Progress * (3f - 2f * Progress);   // smoothstep of the progress
             float diameter = Mathf.Lerp(open, hole, smooth);
             // The texture hole is 80% of its side, so a 400 px hole needs a texture 500 px across.
-            float tex = diameter / HoleFraction;                   // texture side for a hole of 'diameter'
-            // The UV rect shows only the screen's size out of a texture tex pixels wide, centered,
-            // e.g. width 1000 with tex 500 gives u from -0.5 to 1.5; clamping fills the rest with
+            float texSide = diameter / HoleFraction;               // texture side for a hole of 'diameter'
+            // The UV rect shows only the screen's size out of a texture texSide pixels wide, centered,
+            // e.g. width 1000 with texSide 500 gives u from -0.5 to 1.5; clamping fills the rest with
             // the edge, which is black.
-            _mask.uvRect = new Rect(0.5f - width / (2f * tex), 0.5f - height / (2f * tex),
-                width / tex, height / tex);
+            _mask.uvRect = new Rect(0.5f - width / (2f * texSide), 0.5f - height / (2f * texSide),
+                width / texSide, height / texSide);
             DiameterFraction = diameter / shortSide;
         }
 

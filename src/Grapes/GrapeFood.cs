@@ -31,20 +31,20 @@ internal static class GrapeFood
         foreach (var v in GrapeVariety.All)
         {
             // Every variety in GrapeVariety.All needs a key here, or the indexer throws.
-            var d = Defaults[v.Id];
+            var food = Defaults[v.Id];
             string section = "Grape." + v.Id;
             // Entries are synced, so a server's values override client settings. Ranges clamp the
             // accepted values.
-            d.HealthEntry = config.BindConfig(section, "FoodHealth", d.Health,
+            food.HealthEntry = config.BindConfig(section, "FoodHealth", food.Health,
                 Texts.Cfg("Health a bunch gives in a food slot.", "Сколько здоровья даёт гроздь в слоте еды."),
                 synced: true, acceptableValues: new AcceptableValueRange<float>(0f, 500f));
-            d.StaminaEntry = config.BindConfig(section, "FoodStamina", d.Stamina,
+            food.StaminaEntry = config.BindConfig(section, "FoodStamina", food.Stamina,
                 Texts.Cfg("Stamina a bunch gives in a food slot.", "Сколько выносливости даёт гроздь в слоте еды."),
                 synced: true, acceptableValues: new AcceptableValueRange<float>(0f, 500f));
-            d.MinutesEntry = config.BindConfig(section, "FoodDurationMinutes", d.Minutes,
+            food.MinutesEntry = config.BindConfig(section, "FoodDurationMinutes", food.Minutes,
                 Texts.Cfg("How many minutes (real time) an eaten bunch lasts.", "Сколько минут (реального времени) действует съеденная гроздь."),
                 synced: true, acceptableValues: new AcceptableValueRange<float>(1f, 240f));
-            d.RegenEntry = config.BindConfig(section, "FoodRegen", d.Regen,
+            food.RegenEntry = config.BindConfig(section, "FoodRegen", food.Regen,
                 Texts.Cfg("Health regeneration: HP per tick (a tick is every 10 seconds).", "Восстановление здоровья: HP за тик (тик — раз в 10 секунд)."),
                 synced: true, acceptableValues: new AcceptableValueRange<float>(0f, 50f));
         }
@@ -53,13 +53,13 @@ internal static class GrapeFood
     /// <summary>Applies a bunch's food parameters to shared data from config (or defaults).</summary>
     public static void Apply(GrapeVariety v, ItemDrop.ItemData.SharedData shared)
     {
-        var d = Defaults[v.Id];
+        var food = Defaults[v.Id];
         // Config entries are null until Bind runs, so the compiled defaults stand in until then.
-        shared.m_food = d.HealthEntry?.Value ?? d.Health;
-        shared.m_foodStamina = d.StaminaEntry?.Value ?? d.Stamina;
+        shared.m_food = food.HealthEntry?.Value ?? food.Health;
+        shared.m_foodStamina = food.StaminaEntry?.Value ?? food.Stamina;
         // Config stores minutes and the game field takes seconds: 10 minutes becomes 600.
-        shared.m_foodBurnTime = (d.MinutesEntry?.Value ?? d.Minutes) * 60f;
-        shared.m_foodRegen = d.RegenEntry?.Value ?? d.Regen;
+        shared.m_foodBurnTime = (food.MinutesEntry?.Value ?? food.Minutes) * 60f;
+        shared.m_foodRegen = food.RegenEntry?.Value ?? food.Regen;
     }
 
     /// <summary>Reapplies food parameters from config to the created grape prefabs (on config sync).</summary>

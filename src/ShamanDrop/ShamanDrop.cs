@@ -56,8 +56,8 @@ namespace Winemaking.Features.ShamanDrop
         {
             // Until ZNetScene exists there is no prefab to look up.
             GameObject? prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(ShamanPrefab) : null;
-            CharacterDrop? drop = prefab != null ? prefab.GetComponent<CharacterDrop>() : null;
-            if (drop == null)
+            CharacterDrop? characterDrop = prefab != null ? prefab.GetComponent<CharacterDrop>() : null;
+            if (characterDrop == null)
             {
                 WinemakingPlugin.Log.LogError($"{ShamanPrefab} with CharacterDrop not found, cutting drop is not added");
                 return;
@@ -68,7 +68,7 @@ namespace Winemaking.Features.ShamanDrop
             GameObject cutting = GrapeItems.Cuttings[GrapeVariety.Dark.Id].ItemPrefab!;
             // A shaman prefab that already carries this cutting: do not stack a second Drop on it --
             // adopt the existing one and just apply our config to it.
-            _drop = drop.m_drops.Find(d => d.m_prefab != null && d.m_prefab.name == cutting.name);
+            _drop = characterDrop.m_drops.Find(d => d.m_prefab != null && d.m_prefab.name == cutting.name);
             if (_drop == null)
             {
                 // One fixed piece, with no scaling by stars or player count, matching the config
@@ -84,7 +84,7 @@ namespace Winemaking.Features.ShamanDrop
                 };
                 // The same Drop object is kept in _drop, so later config changes reach the live
                 // entry.
-                drop.m_drops.Add(_drop);
+                characterDrop.m_drops.Add(_drop);
             }
 
             // The chance is set here rather than at creation, so re-registering or an adopted

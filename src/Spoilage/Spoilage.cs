@@ -250,7 +250,7 @@ namespace Winemaking.Features.Spoilage
         {
             // Rounds to one decimal and drops a trailing zero, so 12.0 prints "12" and 12.25
             // prints "12.3"; invariant culture fixes the separator to a dot first.
-            string text = Math.Round((double)v, 1).ToString("0.#", CultureInfo.InvariantCulture);
+            string text = Math.Round(v, 1).ToString("0.#", CultureInfo.InvariantCulture);
             // Russian text uses a decimal comma, so "12.5" becomes "12,5".
             return Localization.instance.GetSelectedLanguage() == "Russian" ? text.Replace('.', ',') : text;
         }

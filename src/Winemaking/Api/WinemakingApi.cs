@@ -75,13 +75,13 @@ public static class WinemakingApi {
         }
         // Texts are keyed by the recipe's token id, not the raw id, so the same mapping must be
         // used when reading them.
-        var t = WineRecipe.ExternalTokenId(id);
+        var token = WineRecipe.ExternalTokenId(id);
         var en = new Dictionary<string, string> {
-            ["winemaking_wine_name_" + t] = nameEnglish,
-            ["winemaking_wine_desc_" + t] = descriptionEnglish };
+            ["winemaking_wine_name_" + token] = nameEnglish,
+            ["winemaking_wine_desc_" + token] = descriptionEnglish };
         var ru = new Dictionary<string, string> {
-            ["winemaking_wine_name_" + t] = string.IsNullOrEmpty(nameRussian) ? nameEnglish : nameRussian,
-            ["winemaking_wine_desc_" + t] = string.IsNullOrEmpty(descriptionRussian) ? descriptionEnglish : descriptionRussian };
+            ["winemaking_wine_name_" + token] = string.IsNullOrEmpty(nameRussian) ? nameEnglish : nameRussian,
+            ["winemaking_wine_desc_" + token] = string.IsNullOrEmpty(descriptionRussian) ? descriptionEnglish : descriptionRussian };
         var loc = LocalizationManager.Instance.GetLocalization();
         var lang = "English";
         loc.AddTranslation(ref lang, en);
@@ -114,8 +114,8 @@ public static class WinemakingApi {
             Log.LogWarning($"note '{noteId}' is not added: it needs an English text");
             return false;
         }
-        // Recipe notes carry no biome, so 0 is passed.
-        if (!Lore.AddNote(noteId, recipeId, false, 0, out var err)) { Log.LogWarning($"note '{noteId}' is not added: {err}"); return false; }
+        // Recipe notes carry no biome, so Biome.None is passed.
+        if (!Lore.AddNote(noteId, recipeId, false, Biome.None, out var err)) { Log.LogWarning($"note '{noteId}' is not added: {err}"); return false; }
         AddTexts($"winemaking_lore_note_{Lore.NoteToken(noteId, false)}", textEnglish, textRussian);
         Log.LogInfo($"note '{noteId}' of recipe '{recipeId}' registered");
         return true;
