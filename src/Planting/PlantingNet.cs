@@ -97,7 +97,7 @@ namespace Winemaking.Features.Planting
             Pending.Add(p);
             LastRequestId = p.Request;
 
-            trellis.NView.InvokeRPC("Winemaking_TrellisPlant", slot, v.Id, refundable, p.Request);
+            trellis.NView.InvokeRPC(Trellis.RpcPlant, slot, v.Id, refundable, p.Request);
             // From here on OnResult removes the entry and refunds by itself.
             p.Dispatching = false;
 
@@ -339,7 +339,7 @@ namespace Winemaking.Features.Planting
         public static bool Send(Trellis trellis, VineAction action, int slot)
         {
             // Fire and forget: the result comes back through PlantingNet.OnResult.
-            trellis.NView.InvokeRPC("Winemaking_TrellisAction", (int)action, slot);
+            trellis.NView.InvokeRPC(Trellis.RpcAction, (int)action, slot);
             return true;
         }
 

@@ -231,7 +231,6 @@ internal static class PlantingPrefabs
         model.transform.SetParent(root.transform, false);
         BuildTrellisModel(model.transform);
         // Each post gets a collider and two snap points at x = -1 and +1, bottom and top.
-        const float postHeight = PostHeight;
         // a narrow collider per post; the middle between the posts stays open
         for (var i = 0; i < 2; i++)
         {
@@ -240,17 +239,17 @@ internal static class PlantingPrefabs
             var post = new GameObject($"collider_post{i}") { layer = root.layer };
             post.transform.SetParent(root.transform, false);
             var postCollider = post.AddComponent<BoxCollider>();
-            postCollider.center = new Vector3(side, postHeight / 2f, 0f);
-            postCollider.size = new Vector3(0.22f, postHeight, 0.22f);
+            postCollider.center = new Vector3(side, PostHeight / 2f, 0f);
+            postCollider.size = new Vector3(0.22f, PostHeight, 0.22f);
             // snap to another wooden wall: a vine trellis can be built in a row
             AddSnapPoint(root.transform, $"$hud_snappoint_bottom {i}", new Vector3(side, 0f, 0f));
-            AddSnapPoint(root.transform, $"$hud_snappoint_top {i}", new Vector3(side, postHeight, 0f));
+            AddSnapPoint(root.transform, $"$hud_snappoint_top {i}", new Vector3(side, PostHeight, 0f));
         }
         // trigger spaces which define the planting places, one on each side
-        var niLayer = LayerMask.NameToLayer("piece_nonsolid");
-        for (var i = 0; i < 2; i++)
+        var nonSolidLayer = LayerMask.NameToLayer("piece_nonsolid");
+        for (var i = 0; i < VineSlotState.SlotCount; i++)
         {
-            var space = new GameObject($"slot{i}") { layer = niLayer };
+            var space = new GameObject($"slot{i}") { layer = nonSolidLayer };
             space.transform.SetParent(root.transform, false);
             var col = space.AddComponent<BoxCollider>();
             col.isTrigger = true;
@@ -361,10 +360,10 @@ internal static class PlantingPrefabs
     {
         // A headless server renders nothing and uses the fence icon.
         if (Visuals.IsHeadless) return fence.m_icon;
-        var holder = TrellisIconStage();
-        var sprite = PieceIcons.Render(holder, TrellisIconYaw, 35f);
+        var model = TrellisIconStage();
+        var sprite = PieceIcons.Render(model, TrellisIconYaw, 35f);
         // The stage returned is the child model, so its holder parent is destroyed.
-        Object.Destroy(holder.transform.parent.gameObject);
+        Object.Destroy(model.transform.parent.gameObject);
         // Falls back to the fence icon if rendering returned nothing.
         return sprite != null ? sprite : fence.m_icon;
     }

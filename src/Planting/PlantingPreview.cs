@@ -95,9 +95,9 @@ namespace Winemaking.Features.Planting
             trellis = null;
             slot = -1;
 
-            float best = SnapRadius, worst = SnapRadius;
-            Trellis whichWorst = null;
-            int worstSlot = -1;
+            float nearestFree = SnapRadius, nearestTaken = SnapRadius;
+            Trellis takenTrellis = null;
+            int takenSlot = -1;
 
             foreach (var candidate in Trellis.All)
             {
@@ -109,32 +109,32 @@ namespace Winemaking.Features.Planting
                 }
 
                 // Every trellis has exactly two slots, 0 and 1.
-                for (var i = 0; i < 2; i++)
+                for (var i = 0; i < VineSlotState.SlotCount; i++)
                 {
                     var d = Utils.DistanceXZ(candidate.SlotBase(i), aim);
                     if (candidate.GetSlot(i).IsEmpty)
                     {
-                        if (d < best)
+                        if (d < nearestFree)
                         {
-                            best = d;
+                            nearestFree = d;
                             trellis = candidate;
                             slot = i;
                         }
                     }
-                    else if (d < worst)
+                    else if (d < nearestTaken)
                     {
-                        worst = d;
-                        whichWorst = candidate;
-                        worstSlot = i;
+                        nearestTaken = d;
+                        takenTrellis = candidate;
+                        takenSlot = i;
                     }
                 }
             }
 
             // Всё рядом занято — показать занятый слот, а не «вне шпалеры».
-            if (trellis == null && whichWorst != null)
+            if (trellis == null && takenTrellis != null)
             {
-                trellis = whichWorst;
-                slot = worstSlot;
+                trellis = takenTrellis;
+                slot = takenSlot;
             }
         }
 

@@ -159,8 +159,8 @@ internal static class PlantingRules
         foreach (var area in areas)
         {
             if (area == null) continue;
-            var zdo = area.GetComponent<ZNetView>();
-            if (zdo == null || !zdo.IsValid() || !zdo.GetZDO().GetBool(ZDOVars.s_enabled, false)) continue;
+            var nview = area.GetComponent<ZNetView>();
+            if (nview == null || !nview.IsValid() || !nview.GetZDO().GetBool(ZDOVars.s_enabled, false)) continue;
             // Distance is measured flat; a point exactly at the radius is outside.
             if (Utils.DistanceXZ(area.transform.position, p) >= area.m_radius) continue;
             inRange = true;

@@ -187,8 +187,8 @@ namespace Winemaking.Features.Planting
             Sender who;
             // `who` comes back even on rejection, so the log and the result don't depend on which
             // check failed.
-            PlantResult denied = ValidatePlant(sender, slot, varietyId, out who);
-            if (denied == PlantResult.Ok)
+            PlantResult result = ValidatePlant(sender, slot, varietyId, out who);
+            if (result == PlantResult.Ok)
             {
                 GrapeVariety v = GrapeVariety.ById(varietyId);
                 // Planting, ripening and regrowth all use this server clock, so a slot planted at
@@ -221,11 +221,11 @@ namespace Winemaking.Features.Planting
             else
             {
                 WinemakingPlugin.Log.LogInfo("planting: " + Describe(slot) + " plant " + varietyId
-                    + " from peer " + sender + " rejected: " + denied);
+                    + " from peer " + sender + " rejected: " + result);
             }
 
             // Always report back, so a waiting client never hangs on its pending request
-            PlantingNet.SendResult(sender, request, VineAction.Plant, denied, 0, varietyId);
+            PlantingNet.SendResult(sender, request, VineAction.Plant, result, 0, varietyId);
         }
 
         private PlantResult ValidatePlant(long sender, int slot, string varietyId, out Sender who)
@@ -258,19 +258,19 @@ namespace Winemaking.Features.Planting
             VineAction action = (VineAction)actionId;
 
             Sender who;
-            PlantResult denied = ValidateAction(sender, slot, out who);
+            PlantResult result = ValidateAction(sender, slot, out who);
             int amount = 0;
             // The state is read before Execute changes it, so the result names the variety that
             // was acted on even after a dig-up clears it.
-            VineSlotState before = (denied == PlantResult.Ok) ? GetSlot(slot) : default(VineSlotState);
-            if (denied == PlantResult.Ok)
-                denied = Execute(action, slot, before, who, out amount);
+            VineSlotState before = (result == PlantResult.Ok) ? GetSlot(slot) : default(VineSlotState);
+            if (result == PlantResult.Ok)
+                result = Execute(action, slot, before, who, out amount);
 
             WinemakingPlugin.Log.LogInfo("planting: " + Describe(slot) + " " + action + " from peer " + sender
-                + ": " + denied + " (amount " + amount + ")");
+                + ": " + result + " (amount " + amount + ")");
 
             // Action results carry request 0; only plant results echo a request id.
-            PlantingNet.SendResult(sender, 0, action, denied, amount, before.Variety ?? "");
+            PlantingNet.SendResult(sender, 0, action, result, amount, before.Variety ?? "");
         }
 
         private PlantResult ValidateAction(long sender, int slot, out Sender who)

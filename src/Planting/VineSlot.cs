@@ -42,7 +42,7 @@ namespace Winemaking.Features.Planting
             switch (stage)
             {
                 case VineStage.Cutting:
-                    _collider.center = new Vector3(0f, 0.35f, Trellis.Side(Index) * 0.35f);
+                    _collider.center = new Vector3(0f, 0.35f, Trellis.Side(Index) * Trellis.SlotOffset);
                     _collider.size = new Vector3(0.7f, 0.7f, 0.45f);
                     break;
                 case VineStage.Young:

@@ -81,7 +81,7 @@ namespace Winemaking.Features.Planting
             float dayLength = EnvMan.instance != null ? EnvMan.instance.m_dayLengthSec : 1800f;
             // Negative days are clamped to 0; for example, 2 days of 1800 s is 3600 s, or
             // 36,000,000,000 ticks.
-            return (long)(Math.Max(0.0, days) * dayLength * (double)TimeSpan.TicksPerSecond);
+            return (long)(Math.Max(0.0, days) * dayLength * TimeSpan.TicksPerSecond);
         }
 
         // ---- storage ----

@@ -55,7 +55,7 @@ internal static class VineVisuals
         var ground = Mathf.Clamp(groundOffset, -0.4f, 0.4f);
         // The depth scales with side itself. Side 1 gives 0.35, -1 gives -0.35, and side 0 puts
         // the stake and trunk in the trellis plane.
-        var baseZ = side * 0.35f;                           // depth of stake and trunk
+        var baseZ = side * Trellis.SlotOffset;               // depth of stake and trunk
         // Only a positive side faces +90°. Side 0 faces the same way as a negative side.
         var fromWall = Quaternion.Euler(0, side > 0 ? 90f : -90f, 0);
         // With side 0 this direction is the zero vector.

@@ -65,7 +65,7 @@ namespace Winemaking.Features.WildVines
             // Planning and spawning may draw from Unity's global random state; restoring it in
             // finally leaves world generation after this site unchanged, even when processing
             // throws.
-            var guard = UnityEngine.Random.state;
+            var savedState = UnityEngine.Random.state;
             try
             {
                 Process(rule, li, zone, mode, spawnedObjects, objects, clearAreas);
@@ -76,7 +76,7 @@ namespace Winemaking.Features.WildVines
             }
             finally
             {
-                UnityEngine.Random.state = guard;
+                UnityEngine.Random.state = savedState;
             }
         }
 

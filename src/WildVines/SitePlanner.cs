@@ -44,7 +44,7 @@ internal static class SitePlanner
 
     public static PlanResult Plan(SiteRule rule, SiteContext ctx, int count, System.Random rng)
     {
-        var r = new PlanResult();
+        var result = new PlanResult();
         var specials = CollectSpecials(ctx);
         var nearby = ctx.Objects.Where(o => o != null && rule.NearPrefabs.Contains(Utils.GetPrefabName(o)))
             .Select(o => o.transform.position).ToList();
@@ -52,7 +52,7 @@ internal static class SitePlanner
         var candidates = new List<Candidate>();
         AddAnchorCandidates(rule, ctx, candidates);
         if (rule.AllowTrellis) AddTrellisCandidates(ctx, candidates);
-        r.Candidates = candidates.Count;
+        result.Candidates = candidates.Count;
 
         var valid = new List<Candidate>();
         foreach (var c in candidates)
@@ -61,7 +61,7 @@ internal static class SitePlanner
             // stream, whether or not it is rejected.
             float jitter = (float)rng.NextDouble() * 0.8f;
             string fail = Validate(ctx, c, specials);
-            if (fail != null) { r.Reject(fail); continue; }
+            if (fail != null) { result.Reject(fail); continue; }
 
             float d = Utils.DistanceXZ(c.Position, ctx.Center);
             // Edge bonus grows with distance from the centre. With radius 20, a spot 10 m out
@@ -71,15 +71,15 @@ internal static class SitePlanner
                 c.Score += rule.NearBonus;
             valid.Add(c);
         }
-        r.Valid = valid.Count;
+        result.Valid = valid.Count;
 
         // Greedy pick by score: a lower scored spot within Separation of an earlier pick is
         // skipped, so fewer than count placements may come back.
         foreach (var c in valid.OrderByDescending(c => c.Score))
         {
-            if (r.Placements.Count >= count) break;
-            if (r.Placements.Any(p => Utils.DistanceXZ(p.Position, c.Position) < rule.Separation)) continue;
-            r.Placements.Add(new VinePlacement
+            if (result.Placements.Count >= count) break;
+            if (result.Placements.Any(p => Utils.DistanceXZ(p.Position, c.Position) < rule.Separation)) continue;
+            result.Placements.Add(new VinePlacement
             {
                 Position = c.Position,
                 Rotation = Quaternion.LookRotation(c.Forward),
@@ -88,7 +88,7 @@ internal static class SitePlanner
                 Score = c.Score
             });
         }
-        return r;
+        return result;
     }
 
     private static void AddAnchorCandidates(SiteRule rule, SiteContext ctx, List<Candidate> list)
@@ -302,13 +302,13 @@ internal static class SitePlanner
 
     private static List<Special> CollectSpecials(SiteContext ctx)
     {
-        var l = new List<Special>();
+        var specials = new List<Special>();
         foreach (var obj in ctx.Objects)
         {
             if (obj == null) continue;
             string kind = null;
             float d = 0f;
-            string pn = Utils.GetPrefabName(obj).ToLowerInvariant();
+            string prefabName = Utils.GetPrefabName(obj).ToLowerInvariant();
 
             // Component checks come first and stop at the first match; the name tests only apply
             // to objects with none of those components.
@@ -321,13 +321,13 @@ internal static class SitePlanner
             else if (obj.GetComponent<CraftingStation>()) { kind = "station"; d = 2.5f; }
             else if (obj.GetComponent<OfferingBowl>() || obj.GetComponent<RuneStone>()) { kind = "altar"; d = 3f; }
             else if (obj.GetComponent<Pickable>()) { kind = "pickable"; d = 1.2f; }
-            else if (pn.Contains("stair") || pn.Contains("ladder")) { kind = "stairs"; d = 2.5f; }
-            else if (pn.Contains("gate")) { kind = "gate"; d = 3.5f; }
-            else if (pn.Contains("totem")) { kind = "totem"; d = 2.5f; }
+            else if (prefabName.Contains("stair") || prefabName.Contains("ladder")) { kind = "stairs"; d = 2.5f; }
+            else if (prefabName.Contains("gate")) { kind = "gate"; d = 3.5f; }
+            else if (prefabName.Contains("totem")) { kind = "totem"; d = 2.5f; }
 
-            if (kind != null) l.Add(new Special { Position = obj.transform.position, MinDistance = d, Kind = kind });
+            if (kind != null) specials.Add(new Special { Position = obj.transform.position, MinDistance = d, Kind = kind });
         }
-        return l;
+        return specials;
     }
 
     /// Collider bounds expressed in the object's local space. Mesh colliders carry no size, so

@@ -47,7 +47,7 @@ internal static class WildVines
         pickable.m_overrideName = v.WildVineToken;
         pickable.m_respawnTimeMinutes = WildVine.RegrowMinutes(v.RegrowDays);
         // The model built by VineModels must contain "bunches", or this throws.
-        pickable.m_hideWhenPicked = prefab.transform.Find("bunches").gameObject;
+        pickable.m_hideWhenPicked = prefab.transform.Find(VineModels.BunchesRoot).gameObject;
         pickable.m_maxLevelBonusChance = 0f;
         // Своя пустая таблица вместо общей ванильной: m_extraDrops никогда не бывает null.
         pickable.m_extraDrops = new DropTable();
