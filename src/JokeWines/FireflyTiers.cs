@@ -74,15 +74,15 @@ internal static class FireflyTiers
         var n = distances.Count;
         var allowance = new int[n];
         var cap = new int[n];
-        var by = new List<int>(n);
+        var nearestFirst = new List<int>(n);
         for (var i = 0; i < n; i++)
         {
             // Beyond Visible the cap is 0, so neither pass gives that effect anything.
             cap[i] = distances[i] <= Visible ? PersonalCap(stars[i], reduced) : 0;
-            by.Add(i);
+            nearestFirst.Add(i);
         }
         // Nearest first, so what hits the budget hits the ones you are not here for.
-        by.Sort((a, b) =>
+        nearestFirst.Sort((a, b) =>
         {
             // Equal distances fall back to the index, which makes the order total. List.Sort is
             // not stable, and without a tiebreak clients could order ties differently.
@@ -93,17 +93,17 @@ internal static class FireflyTiers
         var left = Budget(reduced);
         var floor = Scaled(Floor, reduced);
 
-        // First every caster up to its floor — no player is left in the dark by several others — and
+        // First every caster up to its floor — no player is left in the dark nearestFirst several others — and
         // only then the rest, again nearest first. Handing out caps in one pass lets five nearby 3-stars
         // swallow a 1-star entirely: the whole budget but a remainder that scales to nothing.
-        foreach (var i in by)
+        foreach (var i in nearestFirst)
         {
             // The floor never exceeds the effect's own cap and stops once the budget is spent.
             var share = Math.Min(Math.Min(cap[i], floor), left);
             allowance[i] += share;
             left -= share;
         }
-        foreach (var i in by)
+        foreach (var i in nearestFirst)
         {
             // Tops up to the cap only. Whatever budget is left after this pass stays unused.
             var grant = Math.Min(cap[i] - allowance[i], left);

@@ -47,7 +47,7 @@ internal static class JokeFxState
         var zdo = OwnZdo(c);
         if (zdo == null) return;
 
-        if (se.m_jokeKind == 0)
+        if (se.m_jokeKind == (int)JokeEffect.None)
         {
             Clear(zdo); // an ordinary wine takes over the glow, too
             return;
@@ -69,15 +69,15 @@ internal static class JokeFxState
     internal static void OnWineStopped(Character c, SE_Wine se)
     {
         var zdo = OwnZdo(c);
-        if (zdo != null && se.m_jokeKind != 0) // a joke wine ending takes the glow along
+        if (zdo != null && se.m_jokeKind != (int)JokeEffect.None) // a joke wine ending takes the glow along
             Clear(zdo);
     }
 
     private static void Clear(ZDO zdo)
     {
         // Avoids rewriting keys on a ZDO that holds no effect.
-        if (zdo.GetInt(KeyFx, 0) == 0) return; // nothing to clear
-        zdo.Set(KeyFx, 0);
+        if (zdo.GetInt(KeyFx, 0) == (int)JokeEffect.None) return; // nothing to clear
+        zdo.Set(KeyFx, (int)JokeEffect.None);
         zdo.Set(KeyEnd, 0L);
         zdo.Set(KeyStars, 0);
         zdo.Set(KeySing, -1); // a song ends with the wine
@@ -111,13 +111,13 @@ internal static class JokeFxState
     {
         var zdo = OwnZdo(c);
         // While the world sleeps or skips time, the stamps stay where they are.
-        if (zdo == null || zdo.GetInt(KeyFx, 0) == 0 || WorldSleeping) return;
+        if (zdo == null || zdo.GetInt(KeyFx, 0) == (int)JokeEffect.None || WorldSleeping) return;
 
         var end = zdo.GetLong(KeyEnd, 0L);
         var nowEnd = NowMs + (long)(se.RemainingSeconds * 1000f);
         var drift = nowEnd - end;
         // Drift within 3 s is left alone.
-        if (Math.Abs(drift) <= 3_000) return;
+        if (Math.Abs(drift) <= ResyncSeconds * 1000) return;
 
         // Start moves by the same drift as end, so the elapsed time and everything scheduled from
         // start shift together.

@@ -53,7 +53,7 @@ internal static class JokeSchedule
             var c = b ^ (int)((uint)b >> 16);
             // Keeps the low 24 bits and divides by 2^24. The result is exact in a double and
             // always below 1.
-            return (uint)(c & 0x00FFFFFF) / 16777216.0;
+            return (c & 0x00FFFFFF) / 16777216.0;
         }
     }
 

@@ -58,7 +58,7 @@ namespace Winemaking.Features.JokeWines
 
         // skald
         private AudioSource _voice;
-        private int _singK = -1, _stopK = -1;
+        private int _singSlot = -1, _stopSlot = -1;
         private long _voicePhrase = long.MinValue;
         private float _fade = -1f, _fadeFrom;
         internal static int VoicesStarted, VoicesLate, VoicesStopped;
@@ -81,7 +81,7 @@ namespace Winemaking.Features.JokeWines
         internal long PlayerId => _player != null ? _player.GetPlayerID() : 0;
         internal Player Owner => _player;
         internal ZDO Zdo => _nview != null && _nview.IsValid() ? _nview.GetZDO() : null;
-        internal int SingPhrase => _singK;
+        internal int SingPhrase => _singSlot;
         internal bool VoicePlaying => _voice != null && _voice.isPlaying;
 
         public static JokeWineFx For(Player p)
@@ -209,7 +209,7 @@ namespace Winemaking.Features.JokeWines
             FartEvents++;
             LastFartTime = at;
 
-            var names = WineAudio.Names("wine_fart_");
+            var names = WineAudio.Names(JokeSchedule.FartPrefix);
             var pick = JokeSchedule.FartChoose(_seed, index, Stars, names);
             LastFartVariant = pick.Variant;
             LastFartSpecial = pick.Special;
@@ -310,23 +310,23 @@ namespace Winemaking.Features.JokeWines
             }
             if (!show) return;
 
-            var l = FireflyTiers.Intensity(Stars, _allowance);
+            var intensity = FireflyTiers.Intensity(Stars, _allowance);
             // A pair emits two particles, so it needs room for at least 2.
             if (Stars >= 2 && _pairs != null && _pairs.main.maxParticles >= 2 && Time.time >= _nextPair)
             {
                 // The interval is divided by intensity floored at 0.2, so low intensity stretches
                 // it at most fivefold; the random factor of 0.8 to 1.25 keeps nearby players out
                 // of step.
-                _nextPair = Time.time + FireflyTiers.PairEvery[Stars] / Mathf.Max(0.2f, l) *
+                _nextPair = Time.time + FireflyTiers.PairEvery[Stars] / Mathf.Max(0.2f, intensity) *
                             Random.Range(0.8f, 1.25f);
                 EmitPair();
             }
             if (Stars >= 3 && _spiral != null && _spiral.main.maxParticles > 0 &&
-                _speed >= 1.2f && Time.time >= _nextSpiral)
+                _speed >= FireflyTiers.SpiralMinSpeed && Time.time >= _nextSpiral)
             {
-                _nextSpiral = Time.time + 1.4f;
+                _nextSpiral = Time.time + FireflyTiers.SpiralEvery;
                 // At least 3 particles per burst; full intensity gives 12.
-                EmitSpiral(Mathf.Max(3, Mathf.RoundToInt(12f * l)));
+                EmitSpiral(Mathf.Max(3, Mathf.RoundToInt(FireflyTiers.SpiralCount * intensity)));
             }
         }
 
@@ -359,14 +359,14 @@ namespace Winemaking.Features.JokeWines
             _appliedAllowance = _allowance;
             _appliedStars = Stars;
             FireflyTiers.Split(Stars, _allowance, out int cores, out int pairs, out int trail);
-            float l = FireflyTiers.Intensity(Stars, _allowance);
+            float intensity = FireflyTiers.Intensity(Stars, _allowance);
 
             var main = _sparks.main;
             // At least 1 so the core system stays valid even if the split gives it nothing.
             main.maxParticles = Mathf.Max(1, cores);
             var em = _sparks.emission;
-            em.rateOverTime = FireflyTiers.Rate[Stars] * l;
-            em.rateOverDistance = FireflyTiers.RatePerMeter[Stars] * l;
+            em.rateOverTime = FireflyTiers.Rate[Stars] * intensity;
+            em.rateOverDistance = FireflyTiers.RatePerMeter[Stars] * intensity;
             float size = FireflyTiers.Size[Stars];
             main.startSize = new ParticleSystem.MinMaxCurve(0.08f * size, 0.17f * size);
 
@@ -426,38 +426,33 @@ namespace Winemaking.Features.JokeWines
 
         private void ReadSkald(ZDO z)
         {
-            ReadSkaldPartial(z);
-        }
-
-        private void ReadSkaldPartial(ZDO z)
-        {
-            _singK = z.GetInt(JokeFxState.KeySing, -1);
-            _stopK = z.GetInt(JokeFxState.KeySingStop, -1);
+            _singSlot = z.GetInt(JokeFxState.KeySing, -1);
+            _stopSlot = z.GetInt(JokeFxState.KeySingStop, -1);
         }
 
         // ------------------------------------------------------------ skald
 
-        private void TickSkaldPartial(bool active, double now)
+        private void TickSkald(bool active, double now)
         {
             UpdateFade();
             long wanted = long.MinValue;
             double offset = 0.0;
-            if (active && _singK >= 0 && _stopK != _singK)
+            if (active && _singSlot >= 0 && _stopSlot != _singSlot)
             {
                 // Up to 1.5 s early is scheduled; up to 9.5 s late starts mid-clip.
-                double off = now - SkaldSong.SlotStart(_singK);
+                double off = now - SkaldSong.SlotStart(_singSlot);
                 // The window is -1.5 s to 9.5 s from the slot start; offset is its negation, so a
                 // positive offset is a delay to wait and a negative one is how far into the clip
                 // to start. Example: now 3 s past the slot gives offset -3, so the clip starts 3 s
                 // in.
-                if (off >= -1.5 && off < 9.5) { wanted = _singK; offset = -off; }
+                if (off >= -1.5 && off < 9.5) { wanted = _singSlot; offset = -off; }
             }
             if (wanted == long.MinValue)
             {
                 // Fades only a voice not already fading, and only when the effect ended, this
                 // player stepped off the current phrase, or the sung phrase moved on; a voice
                 // merely past the late window keeps playing to its end.
-                if (_voice != null && _voice.isPlaying && _fade < 0f && (!active || _stopK == _voicePhrase || _singK != _voicePhrase))
+                if (_voice != null && _voice.isPlaying && _fade < 0f && (!active || _stopSlot == _voicePhrase || _singSlot != _voicePhrase))
                 {
                     _fade = 0.35f;
                     _fadeFrom = _voice.volume;
@@ -472,8 +467,6 @@ namespace Winemaking.Features.JokeWines
             StartVoice(wanted, offset);
         }
 
-        private void TickSkald(bool active, double now) { TickSkaldPartial(active, now); }
-
         private void StartVoice(long phrase, double delay)
         {
             var sing = new List<SkaldSong.Singer>();
@@ -482,8 +475,8 @@ namespace Winemaking.Features.JokeWines
                 // Singers are those on this phrase, plus this player even if its own phrase value
                 // has moved, minus any stepping off this phrase.
                 if (e == null || e.Fx != JokeEffect.Skald) continue;
-                if (e._singK != phrase && e != this) continue;
-                if (e._stopK == phrase) continue; // step-off singers do not start this phrase
+                if (e._singSlot != phrase && e != this) continue;
+                if (e._stopSlot == phrase) continue; // step-off singers do not start this phrase
                 sing.Add(new SkaldSong.Singer { Id = e.PlayerId, Pos = e.transform.position });
             }
             Dictionary<long, int> parts = SkaldSong.AssignParts(sing);
@@ -502,7 +495,7 @@ namespace Winemaking.Features.JokeWines
             if (clip == null) return;
             if (_voice == null)
             {
-                _voice = WineAudio.NewSource(gameObject, 15f, null);
+                _voice = WineAudio.NewSource(gameObject, SkaldSong.Hearing, null);
                 _voice.minDistance = 2f;
             }
             // Volume falls with the square root of the audible singer count, so four singers each

@@ -197,11 +197,11 @@ namespace Winemaking.Features.JokeWines
             int lead = group[0];
             foreach (int i in group)
             {
-                Singer b = all[i];
-                Singer l = all[lead];
+                Singer candidate = all[i];
+                Singer leader = all[lead];
                 // Ties in stars are broken by the lowest id, so every client picks the same leader
                 // from the same data.
-                if (b.Stars > l.Stars || (b.Stars == l.Stars && b.Id < l.Id))
+                if (candidate.Stars > leader.Stars || (candidate.Stars == leader.Stars && candidate.Id < leader.Id))
                 {
                     lead = i;
                 }
@@ -256,9 +256,9 @@ namespace Winemaking.Features.JokeWines
         /// </summary>
         internal static void OwnerTick(Character c, SE_Wine se)
         {
-            // Only effect kind 3 has a choir. Without a network instance there is no shared world
+            // Only the skald effect has a choir. Without a network instance there is no shared world
             // time.
-            if (se.m_jokeKind != 3 || ZNet.instance == null)
+            if (se.m_jokeKind != (int)JokeEffect.Skald || ZNet.instance == null)
             {
                 return;
             }
@@ -348,7 +348,7 @@ namespace Winemaking.Features.JokeWines
                     z = myZdo;
                 }
                 // Skips non-skald effects and effects that have expired by now.
-                if (z == null || z.GetInt(JokeFxState.KeyFx, 0) != 3 || z.GetLong(JokeFxState.KeyEnd, 0) <= nowMs)
+                if (z == null || z.GetInt(JokeFxState.KeyFx, 0) != (int)JokeEffect.Skald || z.GetLong(JokeFxState.KeyEnd, 0) <= nowMs)
                 {
                     continue;
                 }

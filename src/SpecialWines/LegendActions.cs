@@ -60,7 +60,7 @@ namespace Winemaking.Features.SpecialWines
             Saves++;
             // The ready time is stored as world time plus 1200 s in round-trip format, so
             // OnCooldown reads back the exact value.
-            player.m_customData[DataKey] = (Now + (double)CooldownSeconds).ToString("R", CultureInfo.InvariantCulture);
+            player.m_customData[DataKey] = (Now + CooldownSeconds).ToString("R", CultureInfo.InvariantCulture);
             WinemakingPlugin.Log.LogInfo("wine: Freyja's Tears saved " + player.GetPlayerName() + " from death (health left 1)");
             return true;
         }
@@ -111,12 +111,12 @@ namespace Winemaking.Features.SpecialWines
         private static int[] FreyjaCounts()
         {
             int[] ratio = WineTraits.RecipeOf(WineTrait.Freyja).Ratio;
-            int estimated = 0;
-            foreach (int slotCount in ratio) { estimated += slotCount; }
+            int total = 0;
+            foreach (int slotCount in ratio) { total += slotCount; }
             var counted = new int[ratio.Length];
             // Scales to 12 with integer division, so the counts can sum to less than 12; for
             // example a ratio of 1:1:1 gives 4:4:4, while 1:2 gives 4:8.
-            for (int slot = 0; slot < ratio.Length; slot++) { counted[slot] = estimated > 0 ? ratio[slot] * 12 / estimated : 0; }
+            for (int slot = 0; slot < ratio.Length; slot++) { counted[slot] = total > 0 ? ratio[slot] * 12 / total : 0; }
             return counted;
         }
 
@@ -196,10 +196,10 @@ namespace Winemaking.Features.SpecialWines
             {
                 return (WineTrait)UnityEngine.Random.Range(1, TraitCount + 1);   // 1..10
             }
-            WineTrait wanted2 = (WineTrait)UnityEngine.Random.Range(1, TraitCount);   // 1..9: слот Freyja не сыплется случайно
+            WineTrait rolled = (WineTrait)UnityEngine.Random.Range(1, TraitCount);   // 1..9: слот Freyja не сыплется случайно
             // Skipping Freyja keeps the other nine equally likely: a roll at or above the Freyja
             // value moves up by one, so the top value maps to trait 10.
-            return wanted2 < WineTrait.Freyja ? wanted2 : (WineTrait)((int)wanted2 + 1);   // начиная с Freyja — сдвиг на один
+            return rolled < WineTrait.Freyja ? rolled : (WineTrait)((int)rolled + 1);   // начиная с Freyja — сдвиг на один
         }
 
         public static WineRecipe JokeRecipe(JokeEffect joke)

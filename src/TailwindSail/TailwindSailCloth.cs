@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using Winemaking.Features.Fermentation;
 using Winemaking.Features.JokeWines;
 
 namespace Winemaking.Features.TailwindSail
@@ -183,7 +184,7 @@ namespace Winemaking.Features.TailwindSail
                 ZDOID id = player.GetZDOID();
                 ZDO zdo = id.IsNone() ? null : ZDOMan.instance.GetZDO(id);
                 // Only a player whose ZDO has the effect set to 1 counts as a drinker.
-                if (zdo == null || zdo.GetInt(JokeFxState.KeyFx, 0) != 1)
+                if (zdo == null || zdo.GetInt(JokeFxState.KeyFx, 0) != (int)JokeEffect.Fart)
                 {
                     continue;
                 }
@@ -226,7 +227,7 @@ namespace Winemaking.Features.TailwindSail
                     // burst of old puffs.
                     if (sailUp && !scheduleOnly && now - drinker.NextTime < LateSound && drinker.NextTime < end)
                     {
-                        var choice = JokeSchedule.FartChoose(drinker.Seed, drinker.Next, drinker.Stars, WineAudio.Names("wine_fart_"));
+                        var choice = JokeSchedule.FartChoose(drinker.Seed, drinker.Next, drinker.Stars, WineAudio.Names(JokeSchedule.FartPrefix));
                         AddPuff(drinker.NextTime, choice.Special);
                     }
                     drinker.Next++;
@@ -387,7 +388,7 @@ namespace Winemaking.Features.TailwindSail
             go.transform.localScale = new Vector3(SafeInv(s.x), SafeInv(s.y), SafeInv(s.z));
             _zone = go.AddComponent<MagicaCloth2.MagicaWindZone>();
             _zone.mode = MagicaCloth2.MagicaWindZone.Mode.BoxDirection;
-            _zone.size = new Vector3(2f * half, above, 3f);
+            _zone.size = new Vector3(2f * half, above, Depth);
             _zone.isAddition = true;
             _zone.turbulence = AboveYard;
             _zone.main = 0f;

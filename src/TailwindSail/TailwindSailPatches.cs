@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
 using UnityEngine;
+using Winemaking.Features.Fermentation;
 using Winemaking.Features.JokeWines;
 
 namespace Winemaking.Features.TailwindSail
@@ -59,7 +60,7 @@ namespace Winemaking.Features.TailwindSail
                 }
                 ZDOID id = player.GetZDOID();
                 ZDO zdo = id.IsNone() ? null : ZDOMan.instance.GetZDO(id);
-                if (zdo == null || zdo.GetInt(JokeFxState.KeyFx, 0) != 1)
+                if (zdo == null || zdo.GetInt(JokeFxState.KeyFx, 0) != (int)JokeEffect.Fart)
                 {
                     continue;
                 }
