@@ -200,7 +200,7 @@ namespace Winemaking.Features.Fermentation
             return true;
         }
 
-        /// <summary>Step 0 of the cellar: put a bottled wine in (result text
+        /// <summary>Puts a bottled wine in (result text
         /// only, the caller flashes it).</summary>
         internal BarrelResult TryPut(Player player, ItemDrop.ItemData item)
         {
@@ -212,7 +212,7 @@ namespace Winemaking.Features.Fermentation
             if (!IsEmpty) return BarrelResult.Fail("$winemaking_wine_msg_occupied");
 
             var inv = player.GetInventory();
-            WineData seeded = null;
+            WineData wine = null;
             string firstRefusal = null;
             if (item == null)
             {
@@ -221,11 +221,11 @@ namespace Winemaking.Features.Fermentation
                 foreach (var each in inv.GetAllItems())
                 {
                     if (!WineItems.Is(each)) continue;
-                    WineData refused;
-                    string reason = Refusal(each, out refused);
+                    WineData candidate;
+                    string reason = Refusal(each, out candidate);
                     // The first readable wine wins; if none is readable, the first refusal reason
                     // is reported instead of the generic no-wine message.
-                    if (reason == null) { item = each; seeded = refused; break; }
+                    if (reason == null) { item = each; wine = candidate; break; }
                     firstRefusal = firstRefusal ?? reason;
                 }
                 if (item == null)
@@ -235,13 +235,13 @@ namespace Winemaking.Features.Fermentation
             {
                 if (!inv.ContainsItem(item))
                     return BarrelResult.Fail("$winemaking_wine_msg_nowine");
-                string reason = Refusal(item, out seeded);
+                string reason = Refusal(item, out wine);
                 if (reason != null) return BarrelResult.Fail(reason);
             }
 
             // older records are rewritten in the current format
-            if (seeded.Params == null || seeded.ReadVersion != 2)
-                seeded.WriteTo(item);
+            if (wine.Params == null || wine.ReadVersion != WineData.FormatVersion)
+                wine.WriteTo(item);
 
             byte[] blob = SaveItem(item);
             // The item is serialised before it leaves the inventory; if either step fails nothing
@@ -259,9 +259,9 @@ namespace Winemaking.Features.Fermentation
 
             WinemakingPlugin.Log.LogInfo(string.Format(
                 "aging barrel {0}: vessel put by {1}: {2}",
-                zdo.m_uid, player.GetPlayerName(), seeded));
+                zdo.m_uid, player.GetPlayerName(), wine));
             return BarrelResult.Success(Localization.instance.Localize(
-                "$winemaking_wine_msg_put", Localization.instance.Localize(WineText.DisplayName(seeded))));
+                "$winemaking_wine_msg_put", Localization.instance.Localize(WineText.DisplayName(wine))));
         }
 
         /// <summary>Why this vessel will not age here (its wine data is
@@ -277,7 +277,7 @@ namespace Winemaking.Features.Fermentation
             return null;
         }
 
-        /// <summary>Step 1: the vessel back with its aged levels, empty
+        /// <summary>Takes the vessel back with its aged levels, empty
         /// barrel out (result text only, the caller flashes it).</summary>
         internal BarrelResult TryTake(Player player)
         {

@@ -29,8 +29,8 @@ namespace Winemaking.Features.Fermentation
 
         public static void BuildModel(GameObject prefab)
         {
-            int piece = LayerMask.NameToLayer("piece");
-            var model = new GameObject("model") { layer = piece };
+            int pieceLayer = LayerMask.NameToLayer("piece");
+            var model = new GameObject("model") { layer = pieceLayer };
             model.transform.SetParent(prefab.transform, false);
             Mesh cube = PrimitiveMesh(PrimitiveType.Cube);
             Mesh cylinder = PrimitiveMesh(PrimitiveType.Cylinder);
@@ -52,7 +52,7 @@ namespace Winemaking.Features.Fermentation
                 // side (90° about X) and centred on the barrel axis; its size
                 // then sets the cradle's radius and length.
                 Mesh mesh = barrelMesh.sharedMesh;
-                var barrel = new GameObject("barrel") { layer = piece };
+                var barrel = new GameObject("barrel") { layer = pieceLayer };
                 barrel.transform.SetParent(model.transform, false);
                 barrel.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
                 barrel.transform.localScale = Vector3.one * BarrelScale;
@@ -93,7 +93,7 @@ namespace Winemaking.Features.Fermentation
                 new Vector3(0f, axisHeight + radius + 0.02f, 0f),
                 new Vector3(0.10f, 0.05f, 0.10f)).SetActive(false);
 
-            var colliders = new GameObject("colliders") { layer = piece };
+            var colliders = new GameObject("colliders") { layer = pieceLayer };
             colliders.transform.SetParent(prefab.transform, false);
             var box = colliders.AddComponent<BoxCollider>();   // interact ray
             // One box spans floor to barrel top, centred at half that height, so the whole model

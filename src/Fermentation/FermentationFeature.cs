@@ -46,8 +46,8 @@ namespace Winemaking.Features.Fermentation
 
             // Logs the counts so a registration mismatch shows up at startup.
             WinemakingPlugin.Log.LogInfo(
-                "registered " + "Winemaking_FermentBarrel" + ", "
-                + "Winemaking_AgingBarrel" + " and " + Enumerable.Count(WineRecipe.Prefabs)
+                "registered " + BarrelPrefabs.FermentPrefab + ", "
+                + BarrelPrefabs.AgingPrefab + " and " + Enumerable.Count(WineRecipe.Prefabs)
                 + " wine vessels (" + WineRecipe.All.Length + " recipes, " + WineRecipe.SpoiledKinds.Length
                 + " spoiled kinds)");
         }
@@ -58,7 +58,7 @@ namespace Winemaking.Features.Fermentation
             var se = ScriptableObject.CreateInstance<SE_Wine>();
             // The prefab name is the lookup key for the effect; m_name is a translation token
             // whose "winemaking_wine_se" key is added in FermentationTexts.
-            se.name = "Winemaking_SE_Wine";
+            se.name = SE_Wine.SEName;
             se.m_name = "$winemaking_wine_se";
             // 480 s equals the default young duration of 8 minutes; the TTL actually applied is
             // whatever the drinking code sets.

@@ -82,7 +82,7 @@ internal static class WineColor
             return -1;
         // Reads the counts stored under the "winemaking.wine." prefix; any failure reads as -1,
         // not Neutral.
-        if (!FruitCounts.TryRead(custom, "winemaking.wine.", true, int.MaxValue, out int[] c, out _))
+        if (!FruitCounts.TryRead(custom, WineData.Prefix, true, int.MaxValue, out int[] c, out _))
             return -1;
         return WineRecipe.IsValidCounts(c) ? Index(c) : -1;
     }

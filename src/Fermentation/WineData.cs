@@ -182,7 +182,7 @@ namespace Winemaking.Features.Fermentation
             if (basePercent <= 0f) return 0f;
             // For example, base 10 at multiplier 1.25 gives 12.5, and base 30 at multiplier 1.5
             // gives 45, which is capped to 40.
-            return UnityEngine.Mathf.Min(40f, UnityEngine.Mathf.Round(basePercent * StrengthMultiplier * 10f) / 10f);
+            return UnityEngine.Mathf.Min(FermentationConfig.MaxRegenPercent, UnityEngine.Mathf.Round(basePercent * StrengthMultiplier * 10f) / 10f);
         }
 
         // ---- reading and writing ----
@@ -274,7 +274,7 @@ namespace Winemaking.Features.Fermentation
             if (custom != null && custom.TryGetValue(KeyVersion, out v) && v == LegacyVersion.ToString(CultureInfo.InvariantCulture)
                 && custom.TryGetValue(KeyRecipe, out string recipe))
             {
-                return recipe == "spoiled";
+                return recipe == WineRecipe.LegacySpoiledId;
             }
             return false;
         }
@@ -311,7 +311,7 @@ namespace Winemaking.Features.Fermentation
             custom.TryGetValue(KeyRecipe, out recipeName);
             // For a legacy spoiled item the recipe stays null until the composition below decides
             // which spoiled recipe it becomes.
-            bool legacySpoiled = version == LegacyVersion && recipeName == "spoiled";
+            bool legacySpoiled = version == LegacyVersion && recipeName == WineRecipe.LegacySpoiledId;
             if (!legacySpoiled)
             {
                 d.Recipe = recipeName != null ? WineRecipe.ById(recipeName) : null;

@@ -68,10 +68,10 @@ namespace Winemaking.Features.Fermentation
                 message = string.IsNullOrEmpty(reason) ? "$msg_cantconsume" : reason;
                 return false;
             }
-            if (d.Recipe.Trait == WineTrait.Freyja && FreyjaGuard.OnCooldown(player, out double fg))
+            if (d.Recipe.Trait == WineTrait.Freyja && FreyjaGuard.OnCooldown(player, out double cooldownLeft))
             {
                 message = Localization.instance.Localize("$winemaking_wine_freyja_wait",
-                    StatusEffect.GetTimeString((float)fg));
+                    StatusEffect.GetTimeString((float)cooldownLeft));
                 return false;
             }
             return true;
@@ -181,7 +181,7 @@ namespace Winemaking.Features.Fermentation
                 + (eff != null && eff.Trait != WineTrait.None ? $", trait {eff.Trait}{(eff.m_loki ? " (Loki)" : "")}" : "")
                 + (eff != null && eff.m_loki && eff.m_jokeKind != (int)JokeEffect.None ? $", Loki joke {(JokeEffect)eff.m_jokeKind}" : ""));
 
-            string bottle = Localization.instance.Localize(d.Recipe.NameToken);
+            string wineName = Localization.instance.Localize(d.Recipe.NameToken);
             if (discovered)
             {
                 string tasteKey = d.Recipe.Kind == WineKind.Spoiled ? "$winemaking_wine_msg_taste_bad"
@@ -190,10 +190,10 @@ namespace Winemaking.Features.Fermentation
                     : "$winemaking_wine_msg_taste_good";
                 player.Message(MessageHud.MessageType.Center,
                     Localization.instance.Localize(tasteKey) + "\n" +
-                    Localization.instance.Localize("$winemaking_wine_msg_discovered", bottle));
+                    Localization.instance.Localize("$winemaking_wine_msg_discovered", wineName));
             }
             player.Message(MessageHud.MessageType.TopLeft,
-                Localization.instance.Localize("$winemaking_wine_msg_drank", bottle, left.ToString(), d.Size.ToString()));
+                Localization.instance.Localize("$winemaking_wine_msg_drank", wineName, left.ToString(), d.Size.ToString()));
             return true;
         }
 

@@ -5,6 +5,7 @@ using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
 using Winemaking.Core;
+using Winemaking.Features.Press;
 
 namespace Winemaking.Features.Fermentation;
 
@@ -36,10 +37,10 @@ internal static class WineItems
         // Either material may be missing; the glass then stays null and the bottle renders with no
         // material, and no icons are rendered.
         Material glassSource = FindMaterial("Tankard", "mead");     // the bottle's glass
-        Material laceSource = FindMaterial("Tankard", "mug");       // the label and the cork
+        Material labelSource = FindMaterial("Tankard", "mug");       // the label and the cork
         _glass = MakeGlass(glassSource);
-        Material label = laceSource != null ? Visuals.Tinted(laceSource, new Color(0.86f, 0.80f, 0.64f), "winemaking_wine_label") : null;
-        Material cork = laceSource != null ? Visuals.Tinted(laceSource, new Color(0.80f, 0.62f, 0.42f), "winemaking_wine_cork") : null;
+        Material label = labelSource != null ? Visuals.Tinted(labelSource, new Color(0.86f, 0.80f, 0.64f), "winemaking_wine_label") : null;
+        Material cork = labelSource != null ? Visuals.Tinted(labelSource, new Color(0.80f, 0.62f, 0.42f), "winemaking_wine_cork") : null;
 
         foreach (var prefab in WineRecipe.Prefabs)
         {
@@ -161,8 +162,8 @@ internal static class WineItems
                     Rotation = Quaternion.Euler(8f, -30f, -32f), Width = 128, Height = 128, UseCache = false
                 });
             }
-            // Puts the material back to the default colour 10, which MakeGlass also uses.
-            _glass.color = WineColor.Of(10);
+            // Puts the material back to the default colour Neutral, which MakeGlass also uses.
+            _glass.color = WineColor.Of(WineColor.Neutral);
         }
         var orig = proto.ItemDrop.m_itemData.m_shared.m_icons;
         var fallback = orig != null && orig.Length > 0 ? orig[0] : null;
@@ -241,11 +242,11 @@ internal static class WineItems
     }
 
     /// <summary>
-    /// An index out of range falls back to 10, as WineGlass.Apply does; this assumes the palette
+    /// An index out of range falls back to Neutral, as WineGlass.Apply does; this assumes the palette
     /// has at least 11 colours.
     /// </summary>
     public static Sprite Icon(int variant) =>
-        _icons is { Length: > 0 } ? _icons[variant >= 0 && variant < _icons.Length ? variant : 10] : null;
+        _icons is { Length: > 0 } ? _icons[variant >= 0 && variant < _icons.Length ? variant : WineColor.Neutral] : null;
 
     /// <summary>Logs and corrects any vessel stack size that has drifted from 1, as another mod or a
     /// config override may change it.</summary>
@@ -255,7 +256,7 @@ internal static class WineItems
         if (ObjectDB.instance == null) return;
         var changed = new List<string>();
         // The must vessel is held to the same stack size of 1 as the wines.
-        foreach (var prefab in WineRecipe.Prefabs.Concat(new[] { "Winemaking_MustVessel" }))
+        foreach (var prefab in WineRecipe.Prefabs.Concat(new[] { VesselItem.PrefabName }))
         {
             var dbItem = ObjectDB.instance.GetItemPrefab(prefab);
             var itemDrop = dbItem != null ? dbItem.GetComponent<ItemDrop>() : null;
@@ -274,7 +275,7 @@ internal static class WineItems
     {
         if (glassSrc == null) return null;
         // A copy, so changing the bottle's colour never touches the tankard's own material.
-        var m = new Material(glassSrc) { name = "winemaking_wine_glass", color = WineColor.Of(10) };
+        var m = new Material(glassSrc) { name = "winemaking_wine_glass", color = WineColor.Of(WineColor.Neutral) };
         if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", 0.85f);   // a flask of new glass, not a tankard
         if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", 0.15f);
         return m;
@@ -314,8 +315,8 @@ internal sealed class WineGlass : MonoBehaviour
             var nview = p != null ? p.GetComponent<ZNetView>() : null;
             if (nview != null && nview.IsValid()) color = nview.GetZDO().GetInt(KeySipColor, style);
         }
-        // A colour out of range from any source becomes 10, so the palette lookup cannot overflow.
-        if (color < 0 || color >= WineColor.Palette.Length) color = 10;
+        // A colour out of range from any source becomes Neutral, so the palette lookup cannot overflow.
+        if (color < 0 || color >= WineColor.Palette.Length) color = WineColor.Neutral;
 
         // Shown holds the colour actually used, after the fallback; -1 means it has never been
         // applied.

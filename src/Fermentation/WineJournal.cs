@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using Winemaking.Features.Press;
 
 namespace Winemaking.Features.Fermentation;
 
@@ -47,7 +48,7 @@ internal static class WineJournal
         {
             // The old all-seven key, bit for bit, so a journal written before external varieties existed
             // still says what it said.
-            for (var i = 0; i < 7 && i < counts.Length; i++) { if (i > 0) sb.Append('-'); sb.Append((counts[i] / g).ToString(CultureInfo.InvariantCulture)); }
+            for (var i = 0; i < Fruit.LegacyCount && i < counts.Length; i++) { if (i > 0) sb.Append('-'); sb.Append((counts[i] / g).ToString(CultureInfo.InvariantCulture)); }
         }
         else
         {
@@ -211,7 +212,7 @@ internal static class WineJournal
     {
         var p = key.Split('-');
         // NumberStyles.None rejects signs and spaces, so only plain digits pass.
-        return p.Length == 7 && p.All(x => int.TryParse(x, NumberStyles.None, CultureInfo.InvariantCulture, out var n) && n >= 0);
+        return p.Length == Fruit.LegacyCount && p.All(x => int.TryParse(x, NumberStyles.None, CultureInfo.InvariantCulture, out var n) && n >= 0);
     }
 
     /// <summary>A current mix key: comma-separated fruit-id:count terms, any number of them. known says

@@ -41,16 +41,16 @@ internal sealed class WineParams
         p.JokeSeconds[3] = Sec(FermentationConfig.JokeMinutesStar3.Value);
         // Level 0 strength is fixed at 1; only the aged levels are configurable.
         p.Strength[0] = 1f;
-        p.Strength[1] = Mathf.Clamp(FermentationConfig.StrengthStar1.Value, 0.1f, 2f);
-        p.Strength[2] = Mathf.Clamp(FermentationConfig.StrengthStar2.Value, 0.1f, 2f);
-        p.Strength[3] = Mathf.Clamp(FermentationConfig.StrengthStar3.Value, 0.1f, 2f);
+        p.Strength[1] = Mathf.Clamp(FermentationConfig.StrengthStar1.Value, 0.1f, FermentationConfig.MaxStrength);
+        p.Strength[2] = Mathf.Clamp(FermentationConfig.StrengthStar2.Value, 0.1f, FermentationConfig.MaxStrength);
+        p.Strength[3] = Mathf.Clamp(FermentationConfig.StrengthStar3.Value, 0.1f, FermentationConfig.MaxStrength);
         return p;
     }
 
     /// <summary>
     /// Example: 2.5 minutes → 150 s; results are kept within 1..7200, the range IsValid accepts.
     /// </summary>
-    private static int Sec(float minutes) => Mathf.Clamp(Mathf.RoundToInt(minutes * 60f), 1, Mathf.RoundToInt(7200f));
+    private static int Sec(float minutes) => Mathf.Clamp(Mathf.RoundToInt(minutes * 60f), 1, Mathf.RoundToInt(FermentationConfig.MaxMinutes * 60f));
 
     public string Serialize()
     {
@@ -75,22 +75,22 @@ internal sealed class WineParams
         var dictionary = new Dictionary<string, string>();
         foreach (string item in s.Split(';'))
         {
-            int num = item.IndexOf('=');
+            int separator = item.IndexOf('=');
             // Entries without '=' or with an empty key are skipped; a repeated key keeps its last
             // value.
-            if (num > 0)
+            if (separator > 0)
             {
-                dictionary[item.Substring(0, num)] = item.Substring(num + 1);
+                dictionary[item.Substring(0, separator)] = item.Substring(separator + 1);
             }
         }
         var parsedParams = new WineParams();
-        if (!L(dictionary, "t1", out parsedParams.T1) || !L(dictionary, "t2", out parsedParams.T2) || !L(dictionary, "t3", out parsedParams.T3))
+        if (!TryLong(dictionary, "t1", out parsedParams.T1) || !TryLong(dictionary, "t2", out parsedParams.T2) || !TryLong(dictionary, "t3", out parsedParams.T3))
         {
             return false;
         }
         for (int i = 0; i < 4; i++)
         {
-            if (!I(dictionary, "g" + i, out parsedParams.GoodSeconds[i]) || !I(dictionary, "j" + i, out parsedParams.JokeSeconds[i]) || !F(dictionary, "s" + i, out parsedParams.Strength[i]))
+            if (!TryInt(dictionary, "g" + i, out parsedParams.GoodSeconds[i]) || !TryInt(dictionary, "j" + i, out parsedParams.JokeSeconds[i]) || !TryFloat(dictionary, "s" + i, out parsedParams.Strength[i]))
             {
                 return false;
             }
@@ -109,7 +109,7 @@ internal sealed class WineParams
             error = $"bad aging thresholds {T1}/{T2}/{T3}";
             return false;
         }
-        int maxDuration = Mathf.RoundToInt(7200f);
+        int maxDuration = Mathf.RoundToInt(FermentationConfig.MaxMinutes * 60f);
         for (int i = 0; i < 4; i++)
         {
             if (GoodSeconds[i] < 1 || GoodSeconds[i] > maxDuration || JokeSeconds[i] < 1 || JokeSeconds[i] > maxDuration)
@@ -117,7 +117,7 @@ internal sealed class WineParams
                 error = $"bad effect duration at level {i}";
                 return false;
             }
-            if (float.IsNaN(Strength[i]) || Strength[i] < 0.1f || Strength[i] > 2f)
+            if (float.IsNaN(Strength[i]) || Strength[i] < 0.1f || Strength[i] > FermentationConfig.MaxStrength)
             {
                 error = $"bad strength at level {i}";
                 return false;
@@ -145,19 +145,19 @@ internal sealed class WineParams
 
     // ─────────────────── helper readings — invariant culture ───────────────────
 
-    private static bool L(Dictionary<string, string> d, string k, out long v)
+    private static bool TryLong(Dictionary<string, string> d, string k, out long v)
     {
         v = 0L;
         return d.TryGetValue(k, out string s) && long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out v);
     }
 
-    private static bool I(Dictionary<string, string> d, string k, out int v)
+    private static bool TryInt(Dictionary<string, string> d, string k, out int v)
     {
         v = 0;
         return d.TryGetValue(k, out string s) && int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out v);
     }
 
-    private static bool F(Dictionary<string, string> d, string k, out float v)
+    private static bool TryFloat(Dictionary<string, string> d, string k, out float v)
     {
         v = 0f;
         return d.TryGetValue(k, out string s) && float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);

@@ -192,7 +192,7 @@ namespace Winemaking.Features.Fermentation
             float[] bonuses = { stamina, health, eitr };
             // The NaN check comes first because NaN fails both range comparisons and would
             // otherwise pass. A recipe with all three bonuses at zero is refused.
-            if (bonuses.Any(x => float.IsNaN(x) || x < 0f || x > 40f)
+            if (bonuses.Any(x => float.IsNaN(x) || x < 0f || x > FermentationConfig.MaxRegenPercent)
                 || bonuses.All(x => x <= 0f))
             {
                 error = "regeneration bonuses must be 0..40% and at least one above 0";
@@ -279,20 +279,20 @@ namespace Winemaking.Features.Fermentation
                 if (!SameSet(w.Ratio, counts) || !SameAddSet(w.AddRatio, adds)) continue;
                 var r = w.Ratio;
                 int rSum = r.Sum();
-                bool mead = true;
+                bool proportional = true;
                 for (int i = 0; i < counts.Length; i++)
-                    if ((long)counts[i] * rSum != (long)r[i] * total) { mead = false; break; }
+                    if ((long)counts[i] * rSum != (long)r[i] * total) { proportional = false; break; }
 
                 // The additive doses must come to one per six fruits, in the
                 // recipe's proportion.
-                if (mead && w.HasAdditives)
+                if (proportional && w.HasAdditives)
                 {
                     var c = w.AddRatio;
                     int cSum = c.Sum();
                     for (int i = 0; i < c.Length; i++)
-                        if ((long)adds[i] * cSum * 6L != (long)c[i] * total)
+                        if ((long)adds[i] * cSum * PressRules.FruitsPerAdditive != (long)c[i] * total)
                         {
-                            mead = false;
+                            proportional = false;
                             break;
                         }
                 }
@@ -300,7 +300,7 @@ namespace Winemaking.Features.Fermentation
                 // with a plain recipe. So the first recipe with a matching fruit and additive set
                 // decides the result: a wrong proportion spoils the mix instead of trying the next
                 // recipe.
-                if (!mead) return Classify(counts);
+                if (!proportional) return Classify(counts);
                 return w;
             }
             return Classify(counts);

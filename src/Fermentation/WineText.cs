@@ -17,12 +17,12 @@ namespace Winemaking.Features.Fermentation
         public static string DisplayName(WineData d)
         {
             // Unknown wines stay unnamed until the local journal knows them.
-            if (d == null || !WineJournal.KnownLocally(d)) return "$winemaking_wine_unknown";
+            if (d == null || !WineJournal.KnownLocally(d)) return WineItems.UnknownName;
             return d.Recipe.NameToken;
         }
 
         public static string DisplayName(ItemDrop.ItemData item)
-            => WineData.TryRead(item, out var d, out _) ? DisplayName(d) : "$winemaking_wine_unknown";
+            => WineData.TryRead(item, out var d, out _) ? DisplayName(d) : WineItems.UnknownName;
 
         public static string LevelWords(WineData d)
             => d.Stars > 0

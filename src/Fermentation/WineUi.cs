@@ -172,12 +172,12 @@ namespace Winemaking.Features.Fermentation
         internal static void AfterHotbarUpdate(HotkeyBar bar)
         {
             if (!(BarItems?.GetValue(bar) is List<ItemDrop.ItemData> items)) return;
-            if (!(BarElements?.GetValue(bar) is System.Collections.IList inv_items) || inv_items.Count == 0) return;
+            if (!(BarElements?.GetValue(bar) is System.Collections.IList elements) || elements.Count == 0) return;
             // The element type is read from the first entry, which needs at least one element;
             // that is why an empty list returns above.
             if (_elGo == null)
             {
-                System.Type t = inv_items[0].GetType();
+                System.Type t = elements[0].GetType();
                 _elGo = AccessTools.Field(t, "m_go");
                 _elAmount = AccessTools.Field(t, "m_amount");
                 _elStackText = AccessTools.Field(t, "m_stackText");
@@ -187,8 +187,8 @@ namespace Winemaking.Features.Fermentation
             {
                 // Hotbar items use only x as their slot position.
                 int pos = item.m_gridPos.x;
-                if (!WineItems.Is(item) || pos < 0 || pos >= inv_items.Count) continue;
-                object element = inv_items[pos];
+                if (!WineItems.Is(item) || pos < 0 || pos >= elements.Count) continue;
+                object element = elements[pos];
                 GameObject root = _elGo.GetValue(element) as GameObject;
                 TMP_Text amount = _elAmount.GetValue(element) as TMP_Text;
                 if (root == null || amount == null)
@@ -211,10 +211,10 @@ namespace Winemaking.Features.Fermentation
                 own.Add(pos);
             }
             // Same as in the grid: cloned labels of slots without wine are hidden again.
-            for (int i = 0; i < inv_items.Count; i++)
+            for (int i = 0; i < elements.Count; i++)
             {
                 if (own.Contains(i)) continue;
-                GameObject root = _elGo.GetValue(inv_items[i]) as GameObject;
+                GameObject root = _elGo.GetValue(elements[i]) as GameObject;
                 Transform child = root != null ? root.transform.Find(LabelName) : null;
                 if (child != null) child.GetComponent<TMP_Text>().enabled = false;
             }

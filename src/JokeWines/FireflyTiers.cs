@@ -93,7 +93,7 @@ internal static class FireflyTiers
         var left = Budget(reduced);
         var floor = Scaled(Floor, reduced);
 
-        // First every caster up to its floor — no player is left in the dark nearestFirst several others — and
+        // First every caster up to its floor — no player is left in the dark by several others — and
         // only then the rest, again nearest first. Handing out caps in one pass lets five nearby 3-stars
         // swallow a 1-star entirely: the whole budget but a remainder that scales to nothing.
         foreach (var i in nearestFirst)
