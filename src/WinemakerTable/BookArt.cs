@@ -139,48 +139,48 @@ namespace Winemaking.Features.WinemakerTable
             Sprite cached;
             if (Ribbons.TryGetValue(key, out cached) && cached != null) return cached;
             // Two texels per unit; a 10 by 40 ribbon becomes a 20 by 80 texture.
-            int size = Mathf.CeilToInt(w * RibbonDetail), tall = Mathf.CeilToInt(h * RibbonDetail);
-            var tex = new Texture2D(size, tall, TextureFormat.RGBA32, false) { name = "winemaking_book_ribbon" };
+            int wide = Mathf.CeilToInt(w * RibbonDetail), tall = Mathf.CeilToInt(h * RibbonDetail);
+            var tex = new Texture2D(wide, tall, TextureFormat.RGBA32, false) { name = "winemaking_book_ribbon" };
             tex.wrapMode = TextureWrapMode.Clamp;
-            var px = new Color32[size * tall];
+            var px = new Color32[wide * tall];
             // The V tail reaches notch units deep at the centre line and 0 at both sides; with
             // w=10 and notch=3, tan is 0.6.
             float tan = 2f * notch / w;      // the cut's slope
             float norm = Mathf.Sqrt(1f + tan * tan);
             for (int y = 0; y < tall; y++)
             {
-                for (int x = 0; x < size; x++)
+                for (int x = 0; x < wide; x++)
                 {
-                    float px_ = (x + 0.5f) / RibbonDetail, py = (y + 0.5f) / RibbonDetail;
+                    float rx = (x + 0.5f) / RibbonDetail, ry = (y + 0.5f) / RibbonDetail;
                     // The distance is in units, so multiplying by RibbonDetail gives texels, and
                     // 0.5 minus it yields about one texel of antialiased edge.
-                    float a = Mathf.Clamp01(0.5f - RibbonSdf(px_, py, w, h, notch) * RibbonDetail);
-                    float u = px_ / w;
+                    float a = Mathf.Clamp01(0.5f - RibbonSdf(rx, ry, w, h, notch) * RibbonDetail);
+                    float u = rx / w;
                     // A specular glint and a darkening toward the sides.
                     float glint = 0.8f + 0.3f * Mathf.Exp(-Sq((u - 0.36f) / 0.2f));
                     float sideGrad = 0.7f + 0.3f * Mathf.SmoothStep(0f, 1f, Mathf.Min(u, 1f - u) / 0.14f);
                     // Gentle folds along the height and across the width.
-                    float foldV = 1f + 0.07f * Mathf.Sin(py * Mathf.PI);
-                    float foldH = 1f + 0.03f * Mathf.Sin(px_ * Mathf.PI * 1.4f);
+                    float foldV = 1f + 0.07f * Mathf.Sin(ry * Mathf.PI);
+                    float foldH = 1f + 0.03f * Mathf.Sin(rx * Mathf.PI * 1.4f);
                     // Cloth weave noise.
-                    float weave = 0.9f + 0.18f * Mathf.PerlinNoise(py / h * 4f + 11.3f, u * 1.6f + 2.2f);
+                    float weave = 0.9f + 0.18f * Mathf.PerlinNoise(ry / h * 4f + 11.3f, u * 1.6f + 2.2f);
                     Color c = body * (glint * sideGrad * foldV * foldH * weave);
                     // Edge stripe, inset from both sides.
-                    float dr = Mathf.Min(px_, w - px_);
+                    float dr = Mathf.Min(rx, w - rx);
                     // The stripe is brightest edgeInset units in from each side and fades to
                     // nothing edgeWidth units away from that line.
                     float stripe = 1f - Mathf.Clamp01(Mathf.Abs(dr - edgeInset) / edgeWidth);
                     c = Color.Lerp(c, edge * (0.85f + 0.25f * glint * foldV), stripe * 0.9f);
                     // Darken near the tail's cut.
-                    float sd = (tan * Mathf.Min(px_, w - px_) - py) / norm;
+                    float sd = (tan * Mathf.Min(rx, w - rx) - ry) / norm;
                     c *= 0.78f + 0.22f * Mathf.Clamp01(-sd / 2.5f);
                     c.a = a;
-                    px[y * size + x] = c;
+                    px[y * wide + x] = c;
                 }
             }
             tex.SetPixels32(px);
             tex.Apply();
-            return Ribbons[key] = Sprite.Create(tex, new Rect(0f, 0f, size, tall), new Vector2(0.5f, 0.5f));
+            return Ribbons[key] = Sprite.Create(tex, new Rect(0f, 0f, wide, tall), new Vector2(0.5f, 0.5f));
         }
 
         // The ribbon's shadow: a soft field from the same distance function, padded and blurred.
@@ -191,21 +191,21 @@ namespace Winemaking.Features.WinemakerTable
             if (Ribbons.TryGetValue(key, out cached) && cached != null) return cached;
             // The pad on every side leaves room for the blur outside the ribbon; pad should be at
             // least blur or the shadow is clipped at the texture border.
-            int size = Mathf.CeilToInt((w + 2f * pad) * RibbonDetail), tall = Mathf.CeilToInt((h + 2f * pad) * RibbonDetail);
-            var tex = new Texture2D(size, tall, TextureFormat.RGBA32, false) { name = "winemaking_book_ribbon_shadow" };
+            int wide = Mathf.CeilToInt((w + 2f * pad) * RibbonDetail), tall = Mathf.CeilToInt((h + 2f * pad) * RibbonDetail);
+            var tex = new Texture2D(wide, tall, TextureFormat.RGBA32, false) { name = "winemaking_book_ribbon_shadow" };
             tex.wrapMode = TextureWrapMode.Clamp;
-            var px = new Color32[size * tall];
+            var px = new Color32[wide * tall];
             for (int y = 0; y < tall; y++)
-                for (int x = 0; x < size; x++)
+                for (int x = 0; x < wide; x++)
                 {
                     float sd = RibbonSdf((x + 0.5f) / RibbonDetail - pad, (y + 0.5f) / RibbonDetail - pad, w, h, notch);
                     // Alpha is 1 where sd is -blur or below and 0 where it is +blur or above, a
                     // soft band 2*blur wide centred on the edge.
-                    px[y * size + x] = new Color(1f, 1f, 1f, 1f - Mathf.SmoothStep(0f, 1f, (sd + blur) / (2f * blur)));
+                    px[y * wide + x] = new Color(1f, 1f, 1f, 1f - Mathf.SmoothStep(0f, 1f, (sd + blur) / (2f * blur)));
                 }
             tex.SetPixels32(px);
             tex.Apply();
-            return Ribbons[key] = Sprite.Create(tex, new Rect(0f, 0f, size, tall), new Vector2(0.5f, 0.5f));
+            return Ribbons[key] = Sprite.Create(tex, new Rect(0f, 0f, wide, tall), new Vector2(0.5f, 0.5f));
         }
 
         // Negative inside; 0 at the edge.

@@ -50,8 +50,8 @@ namespace Winemaking.Features.WinemakerTable
             if (chapter == CraftChapter) return "$winemaking_book_craft";
             // Chapter 100 is a separate heading; any number outside -1, 1-7 and 100 gets an empty
             // token.
-            if (chapter == 100) return "$winemaking_book_other_mods";
-            if (chapter < 1 || chapter > 7) return "";
+            if (chapter == Lore.ExternalChapter) return "$winemaking_book_other_mods";
+            if (chapter < 1 || chapter > Lore.MaxTier) return "";
             // Chapters 1 to 7 are mapped to tiers, and each tier's biome name is the heading.
             return Lore.BiomeToken(Lore.BiomeOfTier(chapter));
         }

@@ -9,6 +9,8 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Winemaking.Core;
 using Winemaking.Features.Fermentation;
+using Winemaking.Features.Planting;
+using Winemaking.Features.Press;
 using Winemaking.Ui;
 
 namespace Winemaking.Features.WinemakerTable
@@ -86,7 +88,7 @@ namespace Winemaking.Features.WinemakerTable
         /// Starts well in the past so Guarding is false before the first close.
         /// </summary>
         private int _closedFrame = -10;
-        private float _maxDistance = 6f;
+        private float _maxDistance = MinDistance;
         /// <summary>
         /// Starts in the past so the very first frames are not treated as text input.
         /// </summary>
@@ -485,9 +487,9 @@ namespace Winemaking.Features.WinemakerTable
         {
             // Picks the first interactable focusable. Disabled title buttons are skipped; when
             // there is none, nothing is selected.
-            var go = _focusables.FirstOrDefault(f => f != null && f.IsInteractable());
-            if (go != null && EventSystem.current != null)
-                EventSystem.current.SetSelectedGameObject(go.gameObject);
+            var first = _focusables.FirstOrDefault(f => f != null && f.IsInteractable());
+            if (first != null && EventSystem.current != null)
+                EventSystem.current.SetSelectedGameObject(first.gameObject);
         }
 
         internal float MaxDistance { get { return _maxDistance; } }
@@ -609,8 +611,8 @@ namespace Winemaking.Features.WinemakerTable
             _noticeText.text = text;
             // Measured at 752 wide, the 820 cap minus the 68 of side room, so the text wraps
             // before the box reaches its widest. The 28 adds 14 above and 14 below the text.
-            var lo = _noticeText.GetPreferredValues(text, 752f, 0f);
-            _notice.sizeDelta = new Vector2(Mathf.Min(820f, lo.x + 68f), lo.y + 28f);
+            var preferred = _noticeText.GetPreferredValues(text, 752f, 0f);
+            _notice.sizeDelta = new Vector2(Mathf.Min(820f, preferred.x + 68f), preferred.y + 28f);
             // Drawn last so the notice sits above the pages and the bookmark.
             _notice.SetAsLastSibling();
             _notice.gameObject.SetActive(true);
@@ -758,7 +760,7 @@ namespace Winemaking.Features.WinemakerTable
             holder.anchorMin = holder.anchorMax = new Vector2(0.5f, 1f);
             holder.pivot = new Vector2(0.5f, 1f);
             holder.anchoredPosition = Vector2.zero;
-            holder.sizeDelta = new Vector2(RibbonW + 2f * margin, shown + 22f + margin);
+            holder.sizeDelta = new Vector2(RibbonW + 2f * margin, shown + RibbonSlide + margin);
 
             var clip = Rect("bookmark_clip", holder);
             clip.anchorMin = Vector2.zero;
@@ -833,11 +835,11 @@ namespace Winemaking.Features.WinemakerTable
             _bookmark.onClick.AddListener(GoToContents);
 
             var rest = new Color(0.86f, 0.86f, 0.86f);
-            var band = holder.gameObject.AddComponent<BookFocus>();
-            band.Target = _bookmark;
-            band.Duration = 0.15f;
+            var focus = holder.gameObject.AddComponent<BookFocus>();
+            focus.Target = _bookmark;
+            focus.Duration = 0.15f;
             // Slides the ribbon down and brightens it; shadow and glow follow.
-            band.Apply = k =>
+            focus.Apply = k =>
             {
                 var t = Mathf.SmoothStep(0f, 1f, k);
                 // As the lit value goes from 0 to 1, the offset goes from 26 to 4, so the ribbon
@@ -855,7 +857,7 @@ namespace Winemaking.Features.WinemakerTable
                     label.color = Color.Lerp(labelRest, labelOn, t);
             };
             // Sets the resting look at once, before any focus event.
-            band.Apply(0f);
+            focus.Apply(0f);
         }
 
         private static Image TopImage(RectTransform parent, string name, Sprite sprite, float w, float h)
@@ -1080,7 +1082,7 @@ namespace Winemaking.Features.WinemakerTable
             }
 
             if (page.Kind != PageKind.Blank)
-                Label(c, page.Number.ToString(), 17f, Muted, 0, left ? TextAlignmentOptions.TopRight : TextAlignmentOptions.TopLeft);
+                Label(c, page.Number.ToString(), 17f, Muted, FontStyles.Normal, left ? TextAlignmentOptions.TopRight : TextAlignmentOptions.TopLeft);
 
             var pageIndex = left ? 0 : 1;
             switch (page.Kind)
@@ -1131,21 +1133,21 @@ namespace Winemaking.Features.WinemakerTable
                 Lore.Wines.Count(w => book.Recipes.ContainsKey(w.Id)).ToString(),
                 craft.ToString(), Lore.CraftPageCount.ToString(),
                 epigraphs.ToString(), epigraphed.ToString(), margins.ToString(), notes.ToString());
-            y += Label(c, stats, 17f, Ink, 0, TextAlignmentOptions.Top, y: y).preferredHeight + 26f;
+            y += Label(c, stats, 17f, Ink, FontStyles.Normal, TextAlignmentOptions.Top, y: y).preferredHeight + 26f;
 
-            foreach (var th in BookPages.WineChapters())
+            foreach (var chapter in BookPages.WineChapters())
             {
-                var written = th.Value.Count(w => book.Recipes.ContainsKey(w.Id));
-                var known = th.Value.Count(w => Lore.Knows(player, w));
-                Label(c, L(BookPages.ChapterToken(th.Key)), 18f, Ink, x: 0f, y: y, width: 250f);
+                var written = chapter.Value.Count(w => book.Recipes.ContainsKey(w.Id));
+                var known = chapter.Value.Count(w => Lore.Knows(player, w));
+                Label(c, L(BookPages.ChapterToken(chapter.Key)), 18f, Ink, x: 0f, y: y, width: 250f);
                 // The thick bar is the share of the chapter written into the book. The 3-unit
                 // strip under it is the share the player knows. An empty chapter shows both bars
                 // empty.
                 Bar(c, 250f, y + 6f, 250f, 14f,
-                    th.Value.Count > 0 ? (float)written / th.Value.Count : 0f,
-                    th.Value.Count > 0 ? (float)known / th.Value.Count : 0f);
-                Label(c, L("$winemaking_book_bar", written.ToString(), th.Value.Count.ToString()),
-                    16f, Muted, 0, TextAlignmentOptions.TopRight, x: 0f, y: y + 1f, width: ContentW);
+                    chapter.Value.Count > 0 ? (float)written / chapter.Value.Count : 0f,
+                    chapter.Value.Count > 0 ? (float)known / chapter.Value.Count : 0f);
+                Label(c, L("$winemaking_book_bar", written.ToString(), chapter.Value.Count.ToString()),
+                    16f, Muted, FontStyles.Normal, TextAlignmentOptions.TopRight, x: 0f, y: y + 1f, width: ContentW);
                 y += 32f;
             }
 
@@ -1257,14 +1259,14 @@ namespace Winemaking.Features.WinemakerTable
             var craftFirst = _pages.First(pg => pg.Kind == PageKind.Craft).Number;
             Link(c, link, L("$winemaking_book_craft"), craftFirst, 0f, y, band, line + 1f, Ink, FontStyles.Bold);
             y += band;
-            foreach (var th in chapters)
+            foreach (var chapter in chapters)
             {
                 // A chapter with no wines would throw here.
-                var first = _pages.First(pg => pg.Kind == PageKind.Wine && pg.Wine == th.Value[0]).Number;
-                Link(c, link, L(BookPages.ChapterToken(th.Key)), first, 0f, y, band, line + 1f, Ink, FontStyles.Bold);
+                var first = _pages.First(pg => pg.Kind == PageKind.Wine && pg.Wine == chapter.Value[0]).Number;
+                Link(c, link, L(BookPages.ChapterToken(chapter.Key)), first, 0f, y, band, line + 1f, Ink, FontStyles.Bold);
                 y += band;
 
-                foreach (var w in th.Value)
+                foreach (var w in chapter.Value)
                 {
                     var page = _pages.First(pg => pg.Wine == w).Number;
                     var known = book.Recipes.ContainsKey(w.Id) || Lore.Knows(player, w);
@@ -1307,7 +1309,7 @@ namespace Winemaking.Features.WinemakerTable
             left.rectTransform.anchorMin = Vector2.zero;
             left.rectTransform.anchorMax = Vector2.one;
             left.rectTransform.offsetMin = left.rectTransform.offsetMax = Vector2.zero;
-            var right = Text(rt, page.ToString(), size, Muted, 0, TextAlignmentOptions.MidlineRight);
+            var right = Text(rt, page.ToString(), size, Muted, FontStyles.Normal, TextAlignmentOptions.MidlineRight);
             right.rectTransform.anchorMin = Vector2.zero;
             right.rectTransform.anchorMax = Vector2.one;
             right.rectTransform.offsetMin = right.rectTransform.offsetMax = Vector2.zero;
@@ -1331,9 +1333,9 @@ namespace Winemaking.Features.WinemakerTable
             var found = book.HasCraftPage(id);
             // The book's own craft page has its own title token. An id with no lore note shows as
             // its raw id.
-            var title = id == "craft.book" ? L("$winemaking_craft_title_book")
+            var title = id == Lore.BookPageId ? L("$winemaking_craft_title_book")
                 : note != null ? L(note.TitleToken) : id;
-            var topic = id.StartsWith("craft.") ? id.Substring("craft.".Length) : null;
+            var topic = id.StartsWith(Lore.CraftPrefix) ? id.Substring(Lore.CraftPrefix.Length) : null;
 
             var y = BodyTop;
             if (!found)
@@ -1359,8 +1361,8 @@ namespace Winemaking.Features.WinemakerTable
                 return;
             }
 
-            var body = L(id == "craft.book" ? "$winemaking_craft_text_book" : note.TextToken);
-            var lines = id == "craft.book" ? CraftShort.Lines("book") : CraftShort.Lines(note);
+            var body = L(id == Lore.BookPageId ? "$winemaking_craft_text_book" : note.TextToken);
+            var lines = id == Lore.BookPageId ? CraftShort.Lines("book") : CraftShort.Lines(note);
             // Tries body sizes from 21 down to 12, with the rules 3 points smaller each time. The
             // first size whose estimate fits is drawn, and 12 is drawn even when it does not fit.
             for (var size = 21f; size >= 12f; size -= 1f)
@@ -1405,18 +1407,18 @@ namespace Winemaking.Features.WinemakerTable
 
             switch (topic)
             {
-                case "book": PieceIcon("Winemaking_WinemakerTable"); break;
+                case "book": PieceIcon(TablePrefab.Prefab); break;
                 case "light" : Item(GrapeVariety.Light.GrapePrefab); Item(GrapeVariety.Light.CuttingPrefab); break;
                 case "dark" : Item(GrapeVariety.Dark.GrapePrefab); Item(GrapeVariety.Dark.CuttingPrefab); break;
                 case "sun": Item(GrapeVariety.Sun.GrapePrefab); Item(GrapeVariety.Sun.CuttingPrefab); break;
                 case "vineberry": Item("Vineberry"); break;
                 case "berries": Item("Raspberry"); Item("Blueberries"); Item("Cloudberry"); break;
-                case "planting": PieceIcon("Winemaking_Trellis"); Item("Cultivator"); break;
-                case "press": PieceIcon("Winemaking_GrapePress"); Item("Winemaking_MustVessel"); break;
+                case "planting": PieceIcon(PlantingPrefabs.TrellisPrefab); Item("Cultivator"); break;
+                case "press": PieceIcon(PressFeature.PiecePrefabName); Item(VesselItem.PrefabName); break;
                 case "blends" : Item(GrapeVariety.Light.GrapePrefab); Item(GrapeVariety.Dark.GrapePrefab); Item(GrapeVariety.Sun.GrapePrefab); break;
-                case "additives": PieceIcon("Winemaking_GrapePress"); break;
-                case "ferment": PieceIcon("Winemaking_FermentBarrel"); Item("Winemaking_MustVessel"); break;
-                case "aging": PieceIcon("Winemaking_AgingBarrel"); break;
+                case "additives": PieceIcon(PressFeature.PiecePrefabName); break;
+                case "ferment": PieceIcon(BarrelPrefabs.FermentPrefab); Item(VesselItem.PrefabName); break;
+                case "aging": PieceIcon(BarrelPrefabs.AgingPrefab); break;
                 case "tasting":
                     // The tasting page shows the wine icon at index 10.
                     var icon = WineItems.Icon(10); if (icon != null) sprites.Add(icon); break;
@@ -1431,7 +1433,7 @@ namespace Winemaking.Features.WinemakerTable
             // The compact layout sets the text a step smaller with tighter
             // ingredient rows.
             var stepDown = compact ? 2f : 0f;
-            var triple = compact ? 32f : 38f;
+            var rowHeight = compact ? 32f : 38f;
             var rowIcon = compact ? 30f : 34f;
             var player = Player.m_localPlayer;
             var book = _table.Book;
@@ -1465,7 +1467,7 @@ namespace Winemaking.Features.WinemakerTable
             else
             {
                 ty += Label(c, L("$winemaking_book_unknown"), 32f, Grey, FontStyles.Bold, TextAlignmentOptions.TopLeft, tx, ty, ContentW - tx).preferredHeight + 6f;
-                if (w.Biome != 0)
+                if (w.Biome != Heightmap.Biome.None)
                     ty += Label(c, L("$winemaking_book_opens", L(Lore.BiomeToken(w.Biome))), 22f, Muted, FontStyles.Normal, TextAlignmentOptions.TopLeft, tx, ty, ContentW - tx).preferredHeight;
             }
             // The heading block clears at least the 100-unit icon plus 8, or the text column plus
@@ -1506,9 +1508,9 @@ namespace Winemaking.Features.WinemakerTable
                     var rowX = (i % 2) * 324f;
                     if (rows[i].Key != null)
                         Img(c, rows[i].Key, Color.white, x: rowX, y: y, w: rowIcon, h: rowIcon);
-                    Label(c, rows[i].Value, 18f - stepDown, Ink, FontStyles.Normal, TextAlignmentOptions.TopLeft, x: rowX + rowIcon + 6f, y: y + (triple - 24f) / 2f, width: 324f - rowIcon - 10f);
+                    Label(c, rows[i].Value, 18f - stepDown, Ink, FontStyles.Normal, TextAlignmentOptions.TopLeft, x: rowX + rowIcon + 6f, y: y + (rowHeight - 24f) / 2f, width: 324f - rowIcon - 10f);
                     // y moves down once per pair, and after a lone last item.
-                    if (i % 2 == 1 || i == rows.Count - 1) y += triple;
+                    if (i % 2 == 1 || i == rows.Count - 1) y += rowHeight;
                 }
                 if (w.Batch == 12)
                     y += Label(c, L("$winemaking_lore_double"), 16f - stepDown, Muted, FontStyles.Italic, TextAlignmentOptions.TopLeft, x: 0f, y: y, width: ContentW).preferredHeight + 8f - stepDown;
@@ -1517,8 +1519,8 @@ namespace Winemaking.Features.WinemakerTable
                 for (var mark = 0; mark <= 3; mark++)
                 {
                     // Young, then one to three stars for the aging marks.
-                    var tier = mark == 0 ? L("$winemaking_book_young") : new string('★', mark);
-                    Label(c, tier, 17f - stepDown, HeadInk, FontStyles.Bold, TextAlignmentOptions.TopLeft, x: 0f, y: y, width: 96f);
+                    var markLabel = mark == 0 ? L("$winemaking_book_young") : new string('★', mark);
+                    Label(c, markLabel, 17f - stepDown, HeadInk, FontStyles.Bold, TextAlignmentOptions.TopLeft, x: 0f, y: y, width: 96f);
                     y += Label(c, Paper(LoreTooltip.EffectText(w, mark, " · ")), 17f - stepDown, Ink, FontStyles.Normal,
                         TextAlignmentOptions.TopLeft, x: 100f, y: y, width: ContentW - 100f).preferredHeight + 3f;
                 }
@@ -1608,7 +1610,7 @@ namespace Winemaking.Features.WinemakerTable
         }
 
         private TMP_Text Text(RectTransform parent, string text, float size, Color color,
-            FontStyles style = 0, TextAlignmentOptions align = TextAlignmentOptions.Center)
+            FontStyles style = FontStyles.Normal, TextAlignmentOptions align = TextAlignmentOptions.Center)
         {
             var t = Rect("text", parent);
             t.anchorMin = t.anchorMax = new Vector2(0.5f, 0.5f);
@@ -1632,7 +1634,7 @@ namespace Winemaking.Features.WinemakerTable
         // A wrapped text block laid out from the top of its parent column.
         // Returns the laid-out field so callers chain off preferredHeight.
         private TMP_Text Label(RectTransform parent, string text, float size, Color color,
-            FontStyles style = 0, TextAlignmentOptions align = TextAlignmentOptions.TopLeft,
+            FontStyles style = FontStyles.Normal, TextAlignmentOptions align = TextAlignmentOptions.TopLeft,
             float x = 0f, float y = 0f, float width = ContentW)
         {
             var tmp = Text(parent, text, size, color, style, align);

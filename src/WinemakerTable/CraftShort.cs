@@ -58,7 +58,7 @@ internal static class CraftShort
                 break;
             case "press":
             {
-                lines.Add(L("$winemaking_craft_s_press_1", Cost("Winemaking_GrapePress")));
+                lines.Add(L("$winemaking_craft_s_press_1", Cost(PressFeature.PiecePrefabName)));
                 lines.Add(L("$winemaking_craft_s_press_2",
                     PressConfig.Portions12.Value.ToString(), PressConfig.Portions24.Value.ToString(),
                     PressConfig.Portions36.Value.ToString()));
@@ -77,7 +77,7 @@ internal static class CraftShort
             }
             case "aging":
             {
-                lines.Add(L("$winemaking_craft_s_aging_1", Cost("Winemaking_AgingBarrel")));
+                lines.Add(L("$winemaking_craft_s_aging_1", Cost(BarrelPrefabs.AgingPrefab)));
                 var s1 = FermentationConfig.AgingDaysStar1.Value;
                 // Each star's days are raised to at least the previous star's, so the text never
                 // shows a later star arriving sooner.
@@ -123,7 +123,7 @@ internal static class CraftShort
                 break;
             case "ferment":
             {
-                lines.Add(L("$winemaking_craft_s_ferment_1", Cost("Winemaking_FermentBarrel")));
+                lines.Add(L("$winemaking_craft_s_ferment_1", Cost(BarrelPrefabs.FermentPrefab)));
                 lines.Add(L("$winemaking_craft_s_ferment_2",
                     Fmt.GameDays(FermentationConfig.FermentationDays.Value)));
                 break;
@@ -139,7 +139,7 @@ internal static class CraftShort
                 break;
             case "planting":
             {
-                lines.Add(L("$winemaking_craft_s_planting_1", Cost("Winemaking_Trellis")));
+                lines.Add(L("$winemaking_craft_s_planting_1", Cost(PlantingPrefabs.TrellisPrefab)));
                 lines.Add(L("$winemaking_craft_s_planting_2"));
                 lines.Add(L("$winemaking_craft_s_planting_3", L("[$KEY_Use]"), L(AltUse)));
                 // The order Light, Dark, Sun must match the argument order the token expects.

@@ -255,7 +255,7 @@ namespace Winemaking.Features.WinemakerTable
             // With KnownWeight 0.2, an unknown wine is five times as likely as a known one. If
             // KnownWeight is 0 and every wine is known, the sum is 0 and the default last wine is
             // taken.
-            double[] weights = chosen.Wines.Select(v => knows(v) ? (double)s.KnownWeight : 1d).ToArray();
+            double[] weights = chosen.Wines.Select(v => knows(v) ? s.KnownWeight : 1d).ToArray();
             double pick = rng.NextDouble() * weights.Sum();
             WineLore wine = chosen.Wines[chosen.Wines.Count - 1];
             for (int i = 0; i < weights.Length; i++)

@@ -359,7 +359,7 @@ namespace Winemaking.Features.WinemakerTable
                 // Every topic in CraftFindOrder must have a key in CraftTier, or the indexer
                 // throws inside Freeze.
                 int tier = CraftTier[topic];
-                var fillingNote = new LoreNote
+                var craftNote = new LoreNote
                 {
                     Id = CraftPrefix + topic,
                     Craft = true,
@@ -371,15 +371,15 @@ namespace Winemaking.Features.WinemakerTable
                     TextToken = "$winemaking_craft_text_" + topic,
                     FindOrder = i,
                 };
-                crafts.Add(fillingNote);
-                notes[fillingNote.Id] = fillingNote;
+                crafts.Add(craftNote);
+                notes[craftNote.Id] = craftNote;
             }
 
             // The craft notes of other mods come after ours in their tier.
             foreach (var pendingNote in PendingNotes.Where(n => n.Craft).OrderBy(n => n.Seq))
             {
                 string token = NoteToken(pendingNote.Id, false);
-                var fillingNote = new LoreNote
+                var craftNote = new LoreNote
                 {
                     Id = pendingNote.Id,
                     Craft = true,
@@ -390,8 +390,8 @@ namespace Winemaking.Features.WinemakerTable
                     ShortToken = "$winemaking_craft_short_" + token,
                     FindOrder = 1000 + pendingNote.Seq,
                 };
-                crafts.Add(fillingNote);
-                notes[fillingNote.Id] = fillingNote;
+                crafts.Add(craftNote);
+                notes[craftNote.Id] = craftNote;
             }
 
             // Ours and the external craft notes are merged by tier. Within a tier ours come first,

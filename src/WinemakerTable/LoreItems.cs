@@ -209,10 +209,10 @@ namespace Winemaking.Features.WinemakerTable
             // A label plate and an emblem on the front cover.
             Box(attach, "plate", box, paper,
                 new Vector3(0.010f, 0.0455f, 0.070f), new Vector3(0.110f, 0.003f, 0.050f));
-            var pommel = Box(attach, "emblem", box, clasp,
+            var emblem = Box(attach, "emblem", box, clasp,
                 new Vector3(0.010f, 0.0455f, -0.030f), new Vector3(0.045f, 0.003f, 0.045f));
             // The emblem is turned 45 degrees so the square reads as a diamond.
-            pommel.transform.localRotation = Quaternion.Euler(0f, 45f, 0f);
+            emblem.transform.localRotation = Quaternion.Euler(0f, 45f, 0f);
 
             // Back, front and spine all carry BookCover, so one style setup recolours the whole
             // cover.
@@ -332,7 +332,7 @@ namespace Winemaking.Features.WinemakerTable
             // Any variant outside the array falls back to index 10.
             return _bookIcons[variant >= 0 && variant < _bookIcons.Length
                 ? variant
-                : 10];
+                : WineColor.Neutral];
         }
 
         /// <summary>

@@ -256,7 +256,7 @@ internal sealed class TableBook
 		var numbers = fruits.Split('-');
 		// Seven dash-separated numbers are read positionally; with any ':' present the named form
 		// below is used instead.
-		if (numbers.Length == 7 && fruits.IndexOf(':') < 0)
+		if (numbers.Length == Fruit.LegacyCount && fruits.IndexOf(':') < 0)
 		{
 			for (int i = 0; i < numbers.Length; i++)
 			{
@@ -284,7 +284,7 @@ internal sealed class TableBook
 	}
 
 	/// <summary>Есть ли на столе страница о ремесле (основная книга ремесла есть всегда).</summary>
-	public bool HasCraftPage(string pageId) => pageId == "craft.book" || Notes.ContainsKey(pageId);
+	public bool HasCraftPage(string pageId) => pageId == Lore.BookPageId || Notes.ContainsKey(pageId);
 
 	/// <summary>Сколько записок об этом вине лежит в стопке.</summary>
 	public int NotesOf(WineLore w) => w.Notes.Count(n => Notes.ContainsKey(n.Id));

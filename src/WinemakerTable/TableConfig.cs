@@ -38,7 +38,7 @@ internal static class TableConfig
 	/// Default for ChestChance, so each eligible chest has a 20 percent chance of one wine record
 	/// unless configured otherwise.
 	/// </summary>
-	public const float KnownWeight = 0.2f;
+	public const float DefaultChestChance = 0.2f;
 
 	public static void Bind(ConfigFile config)
 	{
@@ -49,7 +49,7 @@ internal static class TableConfig
 		LootEnabled = config.BindConfig(LootSection, "Enabled", true,
 			Texts.Cfg("Recipes and winemaker's notes can be found in location chests (dungeons, ruins, camps, shipwrecks).", "В сундуках локаций (подземелья, руины, лагеря, затонувшие корабли) попадаются рецепты и записки винодела."),
 			synced: true);
-		ChestChance = config.BindConfig(LootSection, "ChestChance", KnownWeight,
+		ChestChance = config.BindConfig(LootSection, "ChestChance", DefaultChestChance,
 			Texts.Cfg("Chance of a wine record in a chest: a recipe book or a winemaker's note, at most one per chest. Rolled once per chest, when it is first opened. Craft notes are rolled separately (CraftNoteChance).", "Шанс записи о вине в сундуке — книжицы рецепта или записки винодела, не больше одной на сундук. Бросок один раз на сундук, при первом открытии. Записки о ремесле разыгрываются отдельно (CraftNoteChance)."),
 			synced: true, acceptableValues: new AcceptableValueRange<float>(0f, 1f));
 		RecipeShare = config.BindConfig(LootSection, "RecipeShare", 0.3f,

@@ -80,7 +80,7 @@ namespace Winemaking.Features.WinemakerTable
             // An empty or fully broken string would make the piece free: fall
             // back to the built-in cost instead.
             if (parts.Count == 0)
-                parts = TableConfig.ParseCost("Wood:10,DeerHide:2,Feathers:2", out _);
+                parts = TableConfig.ParseCost(TableConfig.DefaultCost, out _);
 
             // Amount per level is 0 and recover is true, so dismantling the table returns the full
             // cost.
@@ -204,8 +204,8 @@ namespace Winemaking.Features.WinemakerTable
         {
             // Reuses the meadow wine's bottle meshes; if that prefab or its "attach" child is
             // absent, the bottle is simply left out.
-            var runt = WineItems.Prefab(WineRecipe.ById("meadow"));
-            var stock = runt != null ? runt.transform.Find("attach") : null;
+            var meadowWine = WineItems.Prefab(WineRecipe.ById("meadow"));
+            var stock = meadowWine != null ? meadowWine.transform.Find("attach") : null;
             if (stock == null) return;
 
             var bottle = new GameObject("bottle") { layer = root.layer };

@@ -108,7 +108,7 @@ namespace Winemaking.Features.WinemakerTable
                 // string, hence the second check on the raw text below.
                 if (_book == null || zdo.DataRevision != _bookRevision)
                 {
-                    string raw = zdo.GetString("winemaking_table_book", "");
+                    string raw = zdo.GetString(TableBook.Key, "");
                     // Same text, no reason to reparse; a new one — new Book
                     if (_book == null || raw != _bookRaw)
                     {
@@ -440,7 +440,7 @@ namespace Winemaking.Features.WinemakerTable
         {
             string raw = book.Serialize();
             if (raw == null) return;  // cannot parse the existing text: does not overwrite the piece's data
-            _nview.GetZDO().Set("winemaking_table_book", raw);
+            _nview.GetZDO().Set(TableBook.Key, raw);
 
             // The book is parsed again on the next read
             _bookRaw = null;
