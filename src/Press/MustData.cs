@@ -121,7 +121,7 @@ internal sealed class MustData {
         }
         // The built-in seven always, plus the external counts from version 2 on.
         if (!FruitCounts.TryRead(custom, Prefix, allowExternal: version >= ExternalVersion,
-                max: 36, out int[] counts, out error)) {
+                max: PressRules.Capacity, out int[] counts, out error)) {
             return false;
         }
         Array.Copy(counts, d.Counts, d.Counts.Length);

@@ -117,7 +117,7 @@ internal sealed class PressFeature : Feature
         container.m_name = "$winemaking_press_slots";
         // Eight slots in one row hold the batch; each slot's stack size limits how many fruits
         // fit.
-        container.m_width = 8;
+        container.m_width = PressRules.Slots;
         container.m_height = 1;
         container.m_privacy = Container.PrivacySetting.Public;
         container.m_checkGuardStone = false;

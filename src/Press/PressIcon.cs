@@ -54,13 +54,13 @@ namespace Winemaking.Features.Press
         // re-derived relative to the item prefab.
         private static void AddGrapes(Transform stage)
         {
-            GameObject frutto = GrapeItems.Grapes.TryGetValue(GrapeVariety.Dark.Id, out CustomItem grapeItem)
+            GameObject grapePrefab = GrapeItems.Grapes.TryGetValue(GrapeVariety.Dark.Id, out CustomItem grapeItem)
                 ? grapeItem.ItemPrefab
                 : null;
             MeshFilter donor = null;
-            if (frutto != null)
+            if (grapePrefab != null)
             {
-                foreach (MeshFilter mf in frutto.GetComponentsInChildren<MeshFilter>(true))
+                foreach (MeshFilter mf in grapePrefab.GetComponentsInChildren<MeshFilter>(true))
                 {
                     if (mf.sharedMesh == null || mf.GetComponent<MeshRenderer>() == null) continue;
                     // The mesh with the most vertices is taken as the bunch itself rather than a
@@ -75,7 +75,7 @@ namespace Winemaking.Features.Press
             if (donor == null) return;
 
             Vector3 donorScale = donor.transform.lossyScale;
-            Vector3 prefabScale = frutto.transform.lossyScale;
+            Vector3 prefabScale = grapePrefab.transform.lossyScale;
             // Dividing out the prefab's own scale keeps only the mesh's scale within the item;
             // with a donor at 0.5 under a prefab at 2 this gives 0.25, then times the model scale
             // (2.4 when none is known) gives 0.6.
@@ -84,7 +84,7 @@ namespace Winemaking.Features.Press
                 donorScale.y / prefabScale.y,
                 donorScale.z / prefabScale.z)
                 * (Fruit.ById(GrapeVariety.Dark.Id)?.ModelScale ?? 2.4f);
-            Quaternion relative = Quaternion.Inverse(frutto.transform.rotation) * donor.transform.rotation;
+            Quaternion relative = Quaternion.Inverse(grapePrefab.transform.rotation) * donor.transform.rotation;
             Material[] materials = donor.GetComponent<MeshRenderer>().sharedMaterials;
 
             Vector3[] spots = PressModel.ClusterSpots();

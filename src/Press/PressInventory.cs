@@ -94,14 +94,14 @@ namespace Winemaking.Features.Press
             if (add != null)
             {
                 // A new kind needs one of the two additive slots; the amount has its own ceiling.
-                if (additives[add.Index] == 0 && AdditiveCounts.Kinds(additives) >= 2)
+                if (additives[add.Index] == 0 && AdditiveCounts.Kinds(additives) >= PressRules.MaxAdditiveKinds)
                 {
                     refusal = "$winemaking_press_msg_addkinds";
                     return false;
                 }
                 // Additives share one ceiling of 6 across both kinds; with 2 of one and 3 of the
                 // other, room is 1.
-                room = 6 - AdditiveCounts.Total(additives);
+                room = PressRules.MaxAdditives - AdditiveCounts.Total(additives);
                 if (room <= 0) { refusal = "$winemaking_press_msg_addfull"; return false; }
                 refusal = null;
                 return true;
@@ -113,7 +113,7 @@ namespace Winemaking.Features.Press
                 return false;
             }
             // Fruit of any kind shares a ceiling of 36; with 30 inside, room is 6.
-            room = 36 - fruit;
+            room = PressRules.Capacity - fruit;
             if (room <= 0) { refusal = "$winemaking_press_msg_full"; return false; }
             refusal = null;
             return true;

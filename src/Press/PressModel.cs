@@ -53,18 +53,18 @@ internal static class PressModel
         // A fixed seed gives every press the same stave jitter, so the mesh is identical each time
         // it is built.
         System.Random jitter = new System.Random(20260923);
-        for (int i = 0; i < 40; i++)
+        for (int i = 0; i < PressGeometry.Staves; i++)
         {
             // The 0.0035 rad trimmed off each end leaves a thin seam between neighbouring staves.
-            float a0 = i * Mathf.PI * 2f / 40f + 0.0035f;
-            float a1 = (i + 1) * Mathf.PI * 2f / 40f - 0.0035f;
+            float a0 = i * Mathf.PI * 2f / PressGeometry.Staves + 0.0035f;
+            float a1 = (i + 1) * Mathf.PI * 2f / PressGeometry.Staves - 0.0035f;
             // Bow is within ±0.004 m and height within 1.05 ± 0.006 m.
             float bow = (float)(jitter.NextDouble() - 0.5) * 0.008f;
-            float height = 1.05f + (float)(jitter.NextDouble() - 0.5) * 0.012f;
-            Vector3 p0 = Dir(a0) * (1.95f + bow);
-            Vector3 p1 = Dir(a1) * (1.95f + bow);
-            Vector3 i0 = Dir(a0) * 1.8f;
-            Vector3 i1 = Dir(a1) * 1.8f;
+            float height = PressGeometry.RimY + (float)(jitter.NextDouble() - 0.5) * 0.012f;
+            Vector3 p0 = Dir(a0) * (PressGeometry.OuterR + bow);
+            Vector3 p1 = Dir(a1) * (PressGeometry.OuterR + bow);
+            Vector3 i0 = Dir(a0) * PressGeometry.InnerR;
+            Vector3 i1 = Dir(a1) * PressGeometry.InnerR;
             Vector3 up = Vector3.up;
             Vector3 outward = Dir((a0 + a1) * 0.5f);
             // Which texture strip.
@@ -76,26 +76,26 @@ internal static class PressModel
                 Uv(wr, uu, 0f), Uv(wr, uu, height / 1.1f),
                 Uv(wr, ue, height / 1.1f), Uv(wr, ue, 0f));
             // Inside: from 0.2 m up.
-            float doorY = 0.2f;
+            float innerBottomY = 0.2f;
             // The inner face starts at 0.2 m, just below the 0.25 m floor, so no inner wall shows
             // under the planks.
-            wood.QuadFacing(-outward, i0 + up * doorY, i0 + up * height,
-                i1 + up * height, i1 + up * doorY,
-                Uv(wr, ue, doorY / 1.1f), Uv(wr, ue, height / 1.1f),
-                Uv(wr, uu, height / 1.1f), Uv(wr, uu, doorY / 1.1f));
+            wood.QuadFacing(-outward, i0 + up * innerBottomY, i0 + up * height,
+                i1 + up * height, i1 + up * innerBottomY,
+                Uv(wr, ue, innerBottomY / 1.1f), Uv(wr, ue, height / 1.1f),
+                Uv(wr, uu, height / 1.1f), Uv(wr, uu, innerBottomY / 1.1f));
             // Rim.
             wood.QuadFacing(up, i0 + up * height, p0 + up * height,
                 p1 + up * height, i1 + up * height,
                 Uv(wr, uu, 0.9f), Uv(wr, uu, 0.97f), Uv(wr, ue, 0.97f), Uv(wr, ue, 0.9f));
             // The stave's two side faces.
-            Vector3 o = Vector3.Cross(Vector3.up, Dir(a0));
+            Vector3 tangent0 = Vector3.Cross(Vector3.up, Dir(a0));
             // The side faces close the gap left by the angular trim, so the seam reads as wood
             // instead of a hole.
-            wood.QuadFacing(-o, i0 + up * doorY, p0, p0 + up * height,
+            wood.QuadFacing(-tangent0, i0 + up * innerBottomY, p0, p0 + up * height,
                 i0 + up * height, Uv(wr, uu, 0f), Uv(wr, uu + 0.03f, 0f),
                 Uv(wr, uu + 0.03f, 0.9f), Uv(wr, uu, 0.9f));
-            Vector3 n = Vector3.Cross(Vector3.up, Dir(a1));
-            wood.QuadFacing(n, i1 + up * doorY, p1, p1 + up * height,
+            Vector3 tangent1 = Vector3.Cross(Vector3.up, Dir(a1));
+            wood.QuadFacing(tangent1, i1 + up * innerBottomY, p1, p1 + up * height,
                 i1 + up * height, Uv(wr, ue, 0f), Uv(wr, ue - 0.03f, 0f),
                 Uv(wr, ue - 0.03f, 0.9f), Uv(wr, ue, 0.9f));
         }
@@ -115,10 +115,10 @@ internal static class PressModel
     static void FloorPlanks(MeshBuilder b)
     {
         // 3.72 m / 9 ≈ 0.413 m per plank.
-        const float PlankWidth = 1.86f * 2f / 9f;    // 9 planks across the tub
-        const float Y = 0.25f;                       // floor height
+        const float PlankWidth = PressGeometry.FloorR * 2f / PressGeometry.FloorPlanks;    // 9 planks across the tub
+        const float Y = PressGeometry.FloorY;    // floor height
         // Min(1, 0.9538) is 0.9538, so a 3.72 m span maps to about 0.95 of the region's height.
-        float vScale = Mathf.Min(1f, 0.9538461f) / (1.86f * 2f);
+        float vScale = Mathf.Min(1f, 0.9538461f) / (PressGeometry.FloorR * 2f);
         // Skips degenerate triangles and keeps every one facing up.
         void Tri(Vector3 a, Vector3 s, Vector3 t, Vector2 ua, Vector2 us, Vector2 ut)
         {
@@ -130,20 +130,20 @@ internal static class PressModel
             if (normal.y >= 0f) b.Triangle(a, s, t, ua, us, ut);
             else b.Triangle(a, t, s, ua, ut, us);
         }
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < PressGeometry.FloorPlanks; i++)
         {
-            const float Gap = 0.007f;
+            const float Gap = PressGeometry.FloorSeam;
             // A 7 mm gap is cut on inner edges only, so the outer planks still reach the circle.
-            float x0 = -1.86f + i * PlankWidth + (i > 0 ? Gap : 0f);
-            float x1 = -1.86f + (i + 1) * PlankWidth - (i < 8 ? Gap : 0f);
+            float x0 = -PressGeometry.FloorR + i * PlankWidth + (i > 0 ? Gap : 0f);
+            float x1 = -PressGeometry.FloorR + (i + 1) * PlankWidth - (i < PressGeometry.FloorPlanks - 1 ? Gap : 0f);
             float u0 = (i * 3 % 4) * 0.25f;
             Vector2 At(float x, float z) => Uv(HotTubWood,
                 u0 + (x - x0) / (x1 - x0) * 0.22f,
-                (z + 1.86f) * vScale);
+                (z + PressGeometry.FloorR) * vScale);
             // Each plank is a band of columns subdivided to follow the
             // circular rim.
-            float a0 = Mathf.Asin(Mathf.Clamp(x0 / 1.86f, -1f, 1f));
-            float a1 = Mathf.Asin(Mathf.Clamp(x1 / 1.86f, -1f, 1f));
+            float a0 = Mathf.Asin(Mathf.Clamp(x0 / PressGeometry.FloorR, -1f, 1f));
+            float a1 = Mathf.Asin(Mathf.Clamp(x1 / PressGeometry.FloorR, -1f, 1f));
             // Angular width in degrees over 3, rounded up, with at least 2 columns; for example a
             // span of 0.3 rad (≈17.2°) gives 6 columns.
             int cols = Mathf.Max(2, Mathf.CeilToInt((a1 - a0) * Mathf.Rad2Deg / 3f));
@@ -152,12 +152,12 @@ internal static class PressModel
                 // The first and last columns use the exact plank edges, so the gaps stay true
                 // despite sin round-off.
                 float xA = j == 0 ? x0
-                    : 1.86f * Mathf.Sin(Mathf.Lerp(a0, a1, j / (float)cols));
+                    : PressGeometry.FloorR * Mathf.Sin(Mathf.Lerp(a0, a1, j / (float)cols));
                 float xB = j == cols - 1 ? x1
-                    : 1.86f * Mathf.Sin(Mathf.Lerp(a0, a1, (j + 1) / (float)cols));
+                    : PressGeometry.FloorR * Mathf.Sin(Mathf.Lerp(a0, a1, (j + 1) / (float)cols));
                 // Max(0, …) keeps Sqrt off small negative values at the rim.
-                float zA = Mathf.Sqrt(Mathf.Max(0f, 1.86f * 1.86f - xA * xA));
-                float zB = Mathf.Sqrt(Mathf.Max(0f, 1.86f * 1.86f - xB * xB));
+                float zA = Mathf.Sqrt(Mathf.Max(0f, PressGeometry.FloorR * PressGeometry.FloorR - xA * xA));
+                float zB = Mathf.Sqrt(Mathf.Max(0f, PressGeometry.FloorR * PressGeometry.FloorR - xB * xB));
                 Vector3 p00 = new Vector3(xA, Y, -zA), p01 = new Vector3(xA, Y, zA);
                 Vector3 p11 = new Vector3(xB, Y, -zB), p10 = new Vector3(xB, Y, zB);
                 Tri(p00, p01, p10, At(xA, -zA), At(xA, zA), At(xB, zB));
@@ -170,17 +170,17 @@ internal static class PressModel
         MeshBuilder m = new MeshBuilder();
         // Two iron bands around the outside of the tub.
         const float r = 1.964f;
-        const float wide = 1.94f;
+        const float ledgeInnerR = 1.94f;
         Rect iron = BarrelMetal;
         // Each pair is the band's bottom and top height in metres.
         foreach (float[] band in new float[][] { new[] { 0.13f, 0.22f }, new[] { 0.8f, 0.89f } })
         {
             for (int i = 0; i < 40; i++)
             {
-                float a = i * Mathf.PI * 2f / 40f;
-                float b1 = (i + 1) * Mathf.PI * 2f / 40f;
-                Vector3 v0 = Dir(a), v1 = Dir(b1);
-                Vector3 outward = Dir((a + b1) * 0.5f);
+                float a0 = i * Mathf.PI * 2f / 40f;
+                float a1 = (i + 1) * Mathf.PI * 2f / 40f;
+                Vector3 v0 = Dir(a0), v1 = Dir(a1);
+                Vector3 outward = Dir((a0 + a1) * 0.5f);
                 float uu = (i % 4) * 0.25f;
                 float ue = uu + 0.25f;
                 m.QuadFacing(outward, v0 * r + Vector3.up * band[0],
@@ -189,41 +189,41 @@ internal static class PressModel
                     Uv(iron, 0f, uu), Uv(iron, 1f, uu),
                     Uv(iron, 1f, ue), Uv(iron, 0f, ue));
                 // The top and bottom ledges give the band visible thickness.
-                m.QuadFacing(Vector3.up, v0 * wide + Vector3.up * band[1],
+                m.QuadFacing(Vector3.up, v0 * ledgeInnerR + Vector3.up * band[1],
                     v0 * r + Vector3.up * band[1], v1 * r + Vector3.up * band[1],
-                    v1 * wide + Vector3.up * band[1],
+                    v1 * ledgeInnerR + Vector3.up * band[1],
                     Uv(iron, 0f, uu), Uv(iron, 0.1f, uu),
                     Uv(iron, 0.1f, ue), Uv(iron, 0f, ue));
-                m.QuadFacing(Vector3.down, v0 * wide + Vector3.up * band[0],
+                m.QuadFacing(Vector3.down, v0 * ledgeInnerR + Vector3.up * band[0],
                     v0 * r + Vector3.up * band[0], v1 * r + Vector3.up * band[0],
-                    v1 * wide + Vector3.up * band[0],
+                    v1 * ledgeInnerR + Vector3.up * band[0],
                     Uv(iron, 0f, uu), Uv(iron, 0.1f, uu),
                     Uv(iron, 0.1f, ue), Uv(iron, 0f, ue));
             }
         }
         // A dark two-sided ring on the 1.875 m circle.
-        float portBottom = 1.875f, portTop = 1.035f;
+        float ringRadius = 1.875f, ringHeight = 1.035f;
         Vector2 plugUv = Uv(BarrelDark, 0.5f, 0.5f);
         for (int i = 0; i < 40; i++)
         {
-            float a = i * Mathf.PI * 2f / 40f;
-            float b1 = (i + 1) * Mathf.PI * 2f / 40f;
-            Vector3 p0 = Dir(a) * portBottom, p1 = Dir(b1) * portBottom;
-            Vector3 to = Dir((a + b1) * 0.5f);
-            foreach (Vector3 side in new[] { to, -to }) // seen from inside too
-                m.QuadFacing(side, p0, p0 + Vector3.up * portTop,
-                    p1 + Vector3.up * portTop, p1, plugUv, plugUv, plugUv, plugUv);
+            float a0 = i * Mathf.PI * 2f / 40f;
+            float a1 = (i + 1) * Mathf.PI * 2f / 40f;
+            Vector3 p0 = Dir(a0) * ringRadius, p1 = Dir(a1) * ringRadius;
+            Vector3 outward = Dir((a0 + a1) * 0.5f);
+            foreach (Vector3 side in new[] { outward, -outward }) // seen from inside too
+                m.QuadFacing(side, p0, p0 + Vector3.up * ringHeight,
+                    p1 + Vector3.up * ringHeight, p1, plugUv, plugUv, plugUv, plugUv);
         }
         // A dark upward-facing disc of 1.88 m radius, 0.23 m up.
-        const float holeRadius = 0.23f, holeY = 1.88f;
+        const float discY = 0.23f, discRadius = 1.88f;
         const int n = 48;
         Vector2 holeUv = Uv(BarrelDark, 0.5f, 0.5f);
         for (int i = 0; i < n; i++)
         {
             float a = i * Mathf.PI * 2f / n, b = (i + 1) * Mathf.PI * 2f / n;
-            Vector3 q0 = Dir(a) * holeY + Vector3.up * holeRadius;
-            Vector3 q1 = Dir(b) * holeY + Vector3.up * holeRadius;
-            Vector3 center = Vector3.up * holeRadius;
+            Vector3 q0 = Dir(a) * discRadius + Vector3.up * discY;
+            Vector3 q1 = Dir(b) * discRadius + Vector3.up * discY;
+            Vector3 center = Vector3.up * discY;
             // The winding is checked so the triangle always faces up.
             if (Vector3.Dot(Vector3.Cross(q0 - center, q1 - center), Vector3.up) >= 0f)
                 m.Triangle(center, q0, q1, holeUv, holeUv, holeUv);
@@ -244,7 +244,7 @@ internal static class PressModel
         MeshCollider mc = floor.AddComponent<MeshCollider>();
         // A 24-sided convex prism filling the floor from 0 to 0.25 m. It is convex, so it must
         // stay a closed solid.
-        mc.sharedMesh = PrismMesh(24, 1.95f, 0f, 0.25f);
+        mc.sharedMesh = PrismMesh(24, PressGeometry.OuterR, 0f, PressGeometry.FloorY);
         mc.convex = true;
         // Wall panels on the 1.875 m circle.
         const float r = 1.875f, chord = 0.54113936f;
@@ -256,9 +256,9 @@ internal static class PressModel
             GameObject wall = new GameObject($"wall{i}") { layer = layer };
             wall.transform.SetParent(col.transform, false);
             // The panel sits on the ground and is 1.05 m tall, matching the stave height.
-            wall.transform.localPosition = Dir(angle * Mathf.Deg2Rad) * r + Vector3.up * 1.05f * 0.5f;
+            wall.transform.localPosition = Dir(angle * Mathf.Deg2Rad) * r + Vector3.up * PressGeometry.RimY * 0.5f;
             wall.transform.localRotation = Quaternion.Euler(0f, angle, 0f);
-            wall.AddComponent<BoxCollider>().size = new Vector3(chord, 1.05f, 0.19000009f);
+            wall.AddComponent<BoxCollider>().size = new Vector3(chord, PressGeometry.RimY, 0.19000009f);
         }
         // The step.
         for (int i = 0; i < 3; i++)
@@ -267,7 +267,7 @@ internal static class PressModel
         AddBox(col, "step_inside", PressGeometry.StepInsideCenter,
                 PressGeometry.StepInsideSize, layer);
         // The ramp up onto the step.
-        Vector3 rampFrom = new Vector3(0f, 0f, 3.95f), rampTo = new Vector3(0f, 1.05f, 1.95f);
+        Vector3 rampFrom = new Vector3(0f, 0f, 3.95f), rampTo = new Vector3(0f, PressGeometry.RimY, PressGeometry.OuterR);
         // The ramp rises 1.05 m over 2 m, from outside the tub up to the rim at z 1.95.
         Quaternion rot = Quaternion.LookRotation((rampTo - rampFrom).normalized, Vector3.up);
         GameObject ramp = new GameObject("stair_ramp") { layer = layer };
@@ -277,7 +277,7 @@ internal static class PressModel
         // on the line between the two points.
         ramp.transform.localPosition = (rampTo + rampFrom) * 0.5f
             - rot * Vector3.up * 0.05f; // top surface on the centerline
-        ramp.AddComponent<BoxCollider>().size = new Vector3(1.1f,
+        ramp.AddComponent<BoxCollider>().size = new Vector3(PressGeometry.StairWidth,
             0.1f, (rampTo - rampFrom).magnitude + 0.05f);
     }
     static void AddBox(GameObject parent, string name, Vector3 center, Vector3 size, int layer)
@@ -347,7 +347,7 @@ internal static class PressModel
             GameObject go = new GameObject(part) { layer = layer };
             go.transform.SetParent(fill.transform, false);
             // Placed at floor height (0.25 m); both discs share one mesh.
-            go.transform.localPosition = Vector3.up * 0.25f;
+            go.transform.localPosition = Vector3.up * PressGeometry.FloorY;
             go.AddComponent<MeshFilter>().sharedMesh = disc;
             MeshRenderer mr = go.AddComponent<MeshRenderer>();
             mr.shadowCastingMode =

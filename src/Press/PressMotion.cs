@@ -108,7 +108,7 @@ internal sealed class PressMotion
     private bool TakeRunUp()
     {
         bool ok = _runUp >= PressConfig.RunUpMeters.Value
-                  && Time.time - _lastRunTime <= 0.35f;
+                  && Time.time - _lastRunTime <= PressConfig.RunUpGrace;
         // The run-up is cleared even when it falls short, so every hop must build it up again.
         _runUp = 0f;
         return ok;
@@ -186,21 +186,21 @@ internal sealed class PressMotion
     {
         Vector3 pos = p.transform.position;
         bool onGround = p.IsOnGround();
-        bool catchFloor = onGround && vat.IsFloorCollider(p.GetLastGroundCollider())
+        bool onFloor = onGround && vat.IsFloorCollider(p.GetLastGroundCollider())
                           && vat.InWorkZone(pos, 0f);
         float counted = 0f;
         bool ran = false;
         // Running is counted only between two consecutive samples that are both on this floor.
-        if (_hasPrev && catchFloor && _prevOnFloor) counted += Run(pos - _prevPos, dt, out ran);
+        if (_hasPrev && onFloor && _prevOnFloor) counted += Run(pos - _prevPos, dt, out ran);
         // leaving the floor or a halt starts the take-off run over
-        if (!catchFloor || (!ran && Time.time - _lastRunTime > 0.35f)) _runUp = 0f;
+        if (!onFloor || (!ran && Time.time - _lastRunTime > PressConfig.RunUpGrace)) _runUp = 0f;
         // the flight of a jump charged with run-up is collected as air path
         if (_hasPrev && s_jumpTime > 0f && s_jumpVat == vat && s_jumpRunUp
-            && (!catchFloor || !_prevOnFloor))
+            && (!onFloor || !_prevOnFloor))
         {
             Vector3 flat = pos - _prevPos; flat.y = 0f;
-            float aR = flat.magnitude / Mathf.Max(0.001f, dt);
-            if (aR >= PressConfig.MinRunSpeed.Value && aR <= PressConfig.MaxPlausibleSpeed)
+            float airSpeed = flat.magnitude / Mathf.Max(0.001f, dt);
+            if (airSpeed >= PressConfig.MinRunSpeed.Value && airSpeed <= PressConfig.MaxPlausibleSpeed)
                 _airPath += Mathf.Min(flat.magnitude, PressConfig.MaxCountedRunSpeed.Value * dt);
         }
         // a pending bounce is paid as a landing
@@ -214,7 +214,7 @@ internal sealed class PressMotion
             // The landing time recorded in Tick is used if there is one; otherwise airtime runs to
             // now.
             float air = (s_landTime > 0f ? s_landTime : Time.time) - s_jumpTime;
-            bool genuine = s_jumpVat == vat && catchFloor && air <= MaxAirTime;
+            bool genuine = s_jumpVat == vat && onFloor && air <= MaxAirTime;
             // The jump state is cleared even when the landing does not count, so an off-floor
             // landing cannot be paid later.
             bool withRun = s_jumpRunUp; s_jumpTime = -1f; s_landTime = -1f;
@@ -238,17 +238,17 @@ internal sealed class PressMotion
             _tokens -= credited;
             _recent.Enqueue(new KeyValuePair<float, float>(Time.time, credited));
         }
-        _prevPos = pos; _prevOnFloor = catchFloor; _hasPrev = true;
+        _prevPos = pos; _prevOnFloor = onFloor; _hasPrev = true;
     }
 
     private float Run(Vector3 delta, float dt, out bool ran)
     {
         delta.y = 0f;
         float dist = delta.magnitude;
-        float aboveBase = dist / Mathf.Max(0.001f, dt);
+        float speed = dist / Mathf.Max(0.001f, dt);
         // Too slow is standing; too fast is a teleport or a server move.
-        ran = aboveBase >= PressConfig.MinRunSpeed.Value
-              && aboveBase <= PressConfig.MaxPlausibleSpeed;
+        ran = speed >= PressConfig.MinRunSpeed.Value
+              && speed <= PressConfig.MaxPlausibleSpeed;
         if (!ran) return 0f;
         _runUp += dist;
         _lastRunTime = Time.time;

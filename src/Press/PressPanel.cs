@@ -415,7 +415,7 @@ namespace Winemaking.Features.Press
                 row.Minus.interactable = open && inVat > 0;
                 // 36 is the largest vat load; at 36 both add buttons are disabled even if the
                 // player has fruit. +6 follows +1, so a partial +6 near the cap is left to TryAdd.
-                row.Plus.interactable = open && have > 0 && s.Total < 36;
+                row.Plus.interactable = open && have > 0 && s.Total < PressRules.Capacity;
                 row.PlusSix.interactable = row.Plus.interactable;
             }
 
@@ -482,13 +482,11 @@ namespace Winemaking.Features.Press
         /// Returns the amount actually removed.</summary>
         public static int Remove(Inventory inv, Fruit f, int amount)
         {
-            int left = 0;
+            int removed = 0;
             // Iterates over a copy because RemoveItem changes the inventory list during the loop.
             foreach (ItemDrop.ItemData it in new List<ItemDrop.ItemData>(inv.GetAllItems()))
             {
-                // Despite its name, left counts what has been removed so far; the loop stops once
-                // it reaches amount.
-                if (left >= amount)
+                if (removed >= amount)
                 {
                     break;
                 }
@@ -496,15 +494,15 @@ namespace Winemaking.Features.Press
                 {
                     continue;
                 }
-                int take = Mathf.Min(it.m_stack, amount - left);
+                int take = Mathf.Min(it.m_stack, amount - removed);
                 // A failed removal adds nothing, so the return value reports only what was really
                 // removed.
                 if (inv.RemoveItem(it, take))
                 {
-                    left += take;
+                    removed += take;
                 }
             }
-            return left;
+            return removed;
         }
 
         /// <summary>Adds up to <paramref name="amount"/> fruit in steps of at most one full stack,

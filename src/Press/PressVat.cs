@@ -292,7 +292,7 @@ namespace Winemaking.Features.Press
 
         internal Vector3 FloorPoint
         {
-            get { return transform.TransformPoint(new Vector3(0f, 0.25f, 0f)); }
+            get { return transform.TransformPoint(new Vector3(0f, PressGeometry.FloorY, 0f)); }
         }
 
         // The useful work zone is walkable only: no work accepted outside the
@@ -323,7 +323,7 @@ namespace Winemaking.Features.Press
             }
             // The disc radius is the 1.6 vat radius plus 1.65 of margin, 3.25 in all. The strip is
             // 0.85 to either side of x and runs from z 0 to 4.15.
-            if (new Vector2(local.x, local.z).magnitude < 1.6f + 1.65f)
+            if (new Vector2(local.x, local.z).magnitude < PressGeometry.WorkRadius + 1.65f)
             {
                 return true;
             }
@@ -401,7 +401,7 @@ namespace Winemaking.Features.Press
                     break;
                 case PressPhase.Loading:
                     lines.Add(loc.Localize("$winemaking_press_state_loading") + ": "
-                        + loc.Localize("$winemaking_press_fruits", s.Total.ToString(), "36"));
+                        + loc.Localize("$winemaking_press_fruits", s.Total.ToString(), PressRules.Capacity.ToString()));
                     if (s.AdditiveTotal > 0)
                     {
                         lines.Add(loc.Localize("$winemaking_press_additives", s.AdditiveTotal.ToString()));
@@ -480,7 +480,7 @@ namespace Winemaking.Features.Press
             Localization loc = Localization.instance;
             return s.Phase == PressPhase.Done
                 ? loc.Localize("$winemaking_press_slots")
-                : loc.Localize("$winemaking_press_title", s.Total.ToString(), "36");
+                : loc.Localize("$winemaking_press_title", s.Total.ToString(), PressRules.Capacity.ToString());
         }
 
         // The start button never lies: either it starts a run, or it says why
@@ -728,7 +728,7 @@ namespace Winemaking.Features.Press
         internal bool AcceptsItems(out string refusal)
         {
             ZDO zdo = _nview != null && _nview.IsValid() ? _nview.GetZDO() : null;
-            if (zdo == null || PressSnapshot.VersionOf(zdo) == 1)
+            if (zdo == null || PressSnapshot.VersionOf(zdo) == PressSnapshot.LegacyDataVersion)
             {
                 refusal = "$winemaking_press_msg_notready";
                 return false;
@@ -763,8 +763,8 @@ namespace Winemaking.Features.Press
                 return PressResult.Fail("$winemaking_press_msg_notfruit");
             }
             string refusal;
-            int total;
-            if (!PressInventory.Allows(this, Slots, item, null, out total, out refusal))
+            int room;
+            if (!PressInventory.Allows(this, Slots, item, null, out room, out refusal))
             {
                 return PressResult.Fail(refusal);
             }
@@ -792,7 +792,7 @@ namespace Winemaking.Features.Press
             }
             WinemakingPlugin.Log.LogInfo("press " + _nview.GetZDO().m_uid + ": +1 " + fruit.Id + " -> " + s.Describe());
             return PressResult.Success(loc.Localize("$winemaking_press_msg_added", "1",
-                loc.Localize(fruit.NameToken), s.Total.ToString(), "36"), 1);
+                loc.Localize(fruit.NameToken), s.Total.ToString(), PressRules.Capacity.ToString()), 1);
         }
 
         internal PressResult TryStart(Player player)
@@ -880,20 +880,20 @@ namespace Winemaking.Features.Press
             }
             ReloadSlots();
             MustData data = MustData.FromBatch(s);
-            ItemDrop.ItemData container = VesselItem.Create(data);
+            ItemDrop.ItemData vessel = VesselItem.Create(data);
             // A CrafterId of 0 means no crafter was recorded, and the vessel keeps whatever the
             // template has.
             if (s.CrafterId != 0)
             {
-                container.m_crafterID = s.CrafterId;
-                container.m_crafterName = s.CrafterName;
+                vessel.m_crafterID = s.CrafterId;
+                vessel.m_crafterName = s.CrafterName;
             }
             bool added;
             using (PressInventory.Bypass())
             {
                 // the slots themselves, never the vat's neighbours: a press is
                 // its own protected container now (see PressInventory)
-                added = Slots != null && Slots.AddItem(container);
+                added = Slots != null && Slots.AddItem(vessel);
             }
             // With no room, the batch stays in place and is not cleared, so the vessel can still
             // be produced later.
@@ -918,7 +918,7 @@ namespace Winemaking.Features.Press
             ZDO zdo = _nview.GetZDO();
             // Migration needs the slots. Until the Container has an inventory it waits, and items
             // are refused meanwhile (see AcceptsItems).
-            if (PressSnapshot.VersionOf(zdo) != 1 || Slots == null)
+            if (PressSnapshot.VersionOf(zdo) != PressSnapshot.LegacyDataVersion || Slots == null)
             {
                 return;
             }
@@ -1037,7 +1037,7 @@ namespace Winemaking.Features.Press
             PressSnapshot s = PressSnapshot.Read(zdo, Slots);
             // Work is accepted only on v2 data. A v1 batch still waiting for Migrate is left
             // untouched.
-            if (s.Phase != PressPhase.Pressing || PressSnapshot.VersionOf(zdo) != 2)
+            if (s.Phase != PressPhase.Pressing || PressSnapshot.VersionOf(zdo) != PressSnapshot.DataVersion)
             {
                 return Reject("phase " + s.Phase);
             }
@@ -1090,7 +1090,7 @@ namespace Winemaking.Features.Press
             // Token bucket per sender: refills at MaxPointsPerSecond and caps at two seconds'
             // worth. Example: rate 10 and 3 s idle with 5 tokens gives min(20, 5 + 30) = 20
             // tokens.
-            b.Tokens = Mathf.Min(rate * 2f, b.Tokens + rate * Mathf.Max(0f, now - b.Time));
+            b.Tokens = Mathf.Min(rate * BucketSeconds, b.Tokens + rate * Mathf.Max(0f, now - b.Time));
             b.Time = now;
             // A report larger than the tokens left is cut down to what is left. The remainder is
             // dropped, not carried over.

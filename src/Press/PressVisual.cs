@@ -44,13 +44,13 @@ namespace Winemaking.Features.Press
         /// Indexed by slot, 30 of them; each array here has to match the slot count the constructor
         /// looks up as c0 to c29.
         /// </summary>
-        private readonly Quaternion[] _spin = new Quaternion[30];
-        private readonly Vector3[] _baseScale = new Vector3[30];
+        private readonly Quaternion[] _spin = new Quaternion[PressModel.ClusterSlots];
+        private readonly Vector3[] _baseScale = new Vector3[PressModel.ClusterSlots];
         /// <summary>
         /// Mesh bounds centre of the model in each slot, used so squashing happens about the centre
         /// and not the pivot.
         /// </summary>
-        private readonly Vector3[] _centerOffset = new Vector3[30];
+        private readonly Vector3[] _centerOffset = new Vector3[PressModel.ClusterSlots];
         private readonly GameObject _vessel;
         private readonly MaterialPropertyBlock _mpb = new MaterialPropertyBlock();
 
@@ -101,12 +101,12 @@ namespace Winemaking.Features.Press
             _juice.sharedMaterial = JuiceMaterial();
 
             Transform clusters = fill.Find("clusters");
-            _slots = new Transform[30];
-            _slotFilters = new MeshFilter[30];
-            _slotRenderers = new MeshRenderer[30];
+            _slots = new Transform[PressModel.ClusterSlots];
+            _slotFilters = new MeshFilter[PressModel.ClusterSlots];
+            _slotRenderers = new MeshRenderer[PressModel.ClusterSlots];
             // A stable spin per slot so a loaded vat doesn't jostle itself.
             var spin = new System.Random(7);
-            for (int i = 0; i < 30; i++)
+            for (int i = 0; i < PressModel.ClusterSlots; i++)
             {
                 _slots[i] = clusters.Find($"c{i}");
                 _slotFilters[i] = _slots[i].GetComponent<MeshFilter>();
@@ -172,33 +172,33 @@ namespace Winemaking.Features.Press
         {
             // Scales the count so 36 fruit fill all 30 slots; for 12 fruit that gives round(10) =
             // 10 clusters. It is never below 1 while anything is in.
-            int mixed = Mathf.Clamp(Mathf.RoundToInt(total * 30 / 36f),
-                1, 30);
+            int clusterCount = Mathf.Clamp(Mathf.RoundToInt(total * PressModel.ClusterSlots / (float)PressRules.Capacity),
+                1, PressModel.ClusterSlots);
             var per = new int[Fruit.Count];
             var rem = new float[Fruit.Count];
             int used = 0;
             foreach (Fruit f in Fruit.All)
             {
-                float exact = mixed * s.Counts[f.Index] / (float)total;
+                float exact = clusterCount * s.Counts[f.Index] / (float)total;
                 per[f.Index] = Mathf.FloorToInt(exact);
                 rem[f.Index] = exact - per[f.Index];
                 used += per[f.Index];
             }
             // Hands out the leftover clusters one at a time to the largest fractional remainder;
-            // -1 stops a fruit being picked twice, so the shares always add up to mixed.
-            for (; used < mixed; used++)
+            // -1 stops a fruit being picked twice, so the shares always add up to clusterCount.
+            for (; used < clusterCount; used++)
             {
                 int best = 0;
                 for (int k = 1; k < Fruit.Count; k++) if (rem[k] > rem[best]) best = k;
                 per[best]++;
                 rem[best] = -1f;
             }
-            var tops = new List<Fruit>();
+            var clusterFruits = new List<Fruit>();
             foreach (Fruit f in Fruit.All)
-                for (int k = 0; k < per[f.Index]; k++) tops.Add(f);
+                for (int k = 0; k < per[f.Index]; k++) clusterFruits.Add(f);
 
             var order = new List<int>();
-            for (int i = 0; i < 30; i++) order.Add(i);
+            for (int i = 0; i < PressModel.ClusterSlots; i++) order.Add(i);
             // Fisher–Yates shuffle with a fixed seed, so the same slots fill in the same order
             // every time.
             var rng = new System.Random(1234);
@@ -208,23 +208,23 @@ namespace Winemaking.Features.Press
                 int t = order[k]; order[k] = order[j]; order[j] = t;
             }
 
-            for (int i = 0; i < 30; i++) _slots[i].gameObject.SetActive(false);
-            for (int n = 0; n < tops.Count; n++)
+            for (int i = 0; i < PressModel.ClusterSlots; i++) _slots[i].gameObject.SetActive(false);
+            for (int n = 0; n < clusterFruits.Count; n++)
             {
                 int cell = order[n];
-                ClusterModel m = ClusterFor(tops[n]);
+                ClusterModel m = ClusterFor(clusterFruits[n]);
                 // A fruit without a usable model leaves its slot empty, so VisibleClusters can be
                 // more than the clusters drawn.
                 if (m == null) continue;
                 _slotFilters[cell].sharedMesh = m.Mesh;
                 _slotRenderers[cell].sharedMaterials = m.Materials;
                 _slots[cell].localRotation = _spin[cell] * m.Rotation;
-                _baseScale[cell] = m.Scale * tops[n].ModelScale;
+                _baseScale[cell] = m.Scale * clusterFruits[n].ModelScale;
                 // Recorded for UpdateShape, which uses it to squash each cluster about its centre.
                 _centerOffset[cell] = m.Mesh.bounds.center;
                 _slots[cell].gameObject.SetActive(true);
             }
-            VisibleClusters = tops.Count;
+            VisibleClusters = clusterFruits.Count;
         }
 
         public int VisibleClusters { get; private set; }
@@ -268,8 +268,8 @@ namespace Winemaking.Features.Press
             SetColor(_juice, _juiceColor * 0.9f, 0.45f);
 
             // Descending, not just shrinking: clusters sink as they squash.
-            float cheek = 0.035f * (1 - p);
-            for (int i = 0; i < 30; i++)
+            float lift = 0.035f * (1 - p);
+            for (int i = 0; i < PressModel.ClusterSlots; i++)
             {
                 if (!_slots[i].gameObject.activeSelf) continue;
                 Vector3 b = _baseScale[i];
@@ -282,7 +282,7 @@ namespace Winemaking.Features.Press
                 // cluster squashes about its centre rather than its pivot.
                 Vector3 centre = _slots[i].localRotation * Vector3.Scale(_centerOffset[i], squash);
                 _slots[i].localPosition = _spots[i] + Vector3.up *
-                    (_pulpTop + cheek - 0.02f * p) - centre;
+                    (_pulpTop + lift - 0.02f * p) - centre;
                 // Clusters are hidden once done, and this skips them on later passes; a new Apply
                 // turns them back on.
                 _slots[i].gameObject.SetActive(!done);
@@ -469,14 +469,14 @@ namespace Winemaking.Features.Press
         /// A copy of the vessel item's model, scaled up and without colliders.
         private static void SetupVesselModel(GameObject holder)
         {
-            GameObject barrel = VesselItem.Prefab;
-            if (barrel == null) return;
-            Transform mesh = barrel.transform.Find("must_vessel");
-            if (mesh == null) return;
+            GameObject vesselPrefab = VesselItem.Prefab;
+            if (vesselPrefab == null) return;
+            Transform vesselModel = vesselPrefab.transform.Find(VesselItem.ModelName);
+            if (vesselModel == null) return;
 
-            GameObject model = UnityEngine.Object.Instantiate(mesh.gameObject, holder.transform, false);
+            GameObject model = UnityEngine.Object.Instantiate(vesselModel.gameObject, holder.transform, false);
             model.transform.localPosition = Vector3.zero;
-            model.transform.localScale = mesh.localScale * 1.6f;
+            model.transform.localScale = vesselModel.localScale * 1.6f;
             // Colliders are taken off the copy so the display model doesn't block players standing
             // in the vat.
             foreach (Collider c in model.GetComponentsInChildren<Collider>(true)) UnityEngine.Object.Destroy(c);

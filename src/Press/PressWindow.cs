@@ -126,21 +126,21 @@ namespace Winemaking.Features.Press
             // Below "Take all", spanning from the leftmost to the rightmost
             // edge of "Take all" and "Stack all".
             var self = (RectTransform)go.transform;
-            var keep = (RectTransform)take.transform;
-            var player = (RectTransform)gui.m_stackAllButton.transform;
+            var takeAllRect = (RectTransform)take.transform;
+            var stackAllRect = (RectTransform)gui.m_stackAllButton.transform;
             // Edges come from the anchored position and pivot; this assumes both buttons share
             // anchors with Take all.
-            float left = Mathf.Min(keep.anchoredPosition.x - keep.rect.width * keep.pivot.x,
-                player.anchoredPosition.x - player.rect.width * player.pivot.x);
-            float right = Mathf.Max(keep.anchoredPosition.x + keep.rect.width * (1 - keep.pivot.x),
-                player.anchoredPosition.x + player.rect.width * (1 - player.pivot.x));
-            self.anchorMin = keep.anchorMin;
-            self.anchorMax = keep.anchorMax;
-            self.pivot = new Vector2(0, keep.pivot.y);
-            self.sizeDelta = new Vector2(right - left, keep.sizeDelta.y);
+            float left = Mathf.Min(takeAllRect.anchoredPosition.x - takeAllRect.rect.width * takeAllRect.pivot.x,
+                stackAllRect.anchoredPosition.x - stackAllRect.rect.width * stackAllRect.pivot.x);
+            float right = Mathf.Max(takeAllRect.anchoredPosition.x + takeAllRect.rect.width * (1 - takeAllRect.pivot.x),
+                stackAllRect.anchoredPosition.x + stackAllRect.rect.width * (1 - stackAllRect.pivot.x));
+            self.anchorMin = takeAllRect.anchorMin;
+            self.anchorMax = takeAllRect.anchorMax;
+            self.pivot = new Vector2(0, takeAllRect.pivot.y);
+            self.sizeDelta = new Vector2(right - left, takeAllRect.sizeDelta.y);
             // With a left pivot, left marks the start edge; placed one button height plus a 6-unit
             // gap below Take all.
-            self.anchoredPosition = new Vector2(left, keep.anchoredPosition.y - keep.rect.height - 6f);
+            self.anchoredPosition = new Vector2(left, takeAllRect.anchoredPosition.y - takeAllRect.rect.height - 6f);
         }
 
         private static void OnStart()

@@ -80,11 +80,11 @@ namespace Winemaking.Features.Press
         /// </summary>
         private static void BuildModel(GameObject go)
         {
-            var vessel = PrefabManager.Cache.GetPrefab<GameObject>("Tankard");
+            var tankard = PrefabManager.Cache.GetPrefab<GameObject>("Tankard");
 
             MeshFilter mugFilter = null;
             // No break: if several filters carry a "mug" mesh, the last one found wins.
-            foreach (var filter in vessel.GetComponentsInChildren<MeshFilter>(true))
+            foreach (var filter in tankard.GetComponentsInChildren<MeshFilter>(true))
             {
                 if (filter.sharedMesh != null && filter.sharedMesh.name == "mug")
                 {
@@ -106,12 +106,12 @@ namespace Winemaking.Features.Press
             var mesh = mugFilter.sharedMesh;
 
             var src = mugFilter.GetComponent<MeshRenderer>().sharedMaterials;
-            var liquid = new Material[src.Length];
+            var materials = new Material[src.Length];
             for (var i = 0; i < src.Length; i++)
             {
                 // Only materials whose name starts with "mead" are tinted; the rest of the tankard
                 // keeps its own materials.
-                liquid[i] = src[i] != null && src[i].name.StartsWith("mead")
+                materials[i] = src[i] != null && src[i].name.StartsWith("mead")
                     ? Visuals.Tinted(src[i], MustColor, "winemaking_must_liquid")
                     : src[i];
             }
@@ -124,7 +124,7 @@ namespace Winemaking.Features.Press
             var bounds = mesh.bounds;
             visual.transform.localPosition = new Vector3(-bounds.center.x, -bounds.min.y, -bounds.center.z) * 1.45f;
             visual.AddComponent<MeshFilter>().sharedMesh = mesh;
-            visual.AddComponent<MeshRenderer>().sharedMaterials = liquid;
+            visual.AddComponent<MeshRenderer>().sharedMaterials = materials;
 
             // Бокс по габаритам меша.
             var col = model.AddComponent<BoxCollider>();
