@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Winemaking.Features.Press;
+using Winemaking.Features.Spoilage;
 
 namespace Winemaking.Features.Fermentation
 {
@@ -311,26 +312,26 @@ namespace Winemaking.Features.Fermentation
         {
             // Indices follow Fruit.Legacy order: light, dark, sun, vineberry, raspberry,
             // blueberry, cloudberry. Fruits at index 7 and above play no part in the spoiled kind.
-            int lg = counts[0], dk = counts[1], sunm = counts[2];
+            int lg = counts[0], dk = counts[1], sun = counts[2];
             int vb = counts[3], rb = counts[4], bb = counts[5], cb = counts[6];
 
             string id;
             if (vb > 0 && rb + bb + cb > 0)
-                id = "spoiled_rot";
+                id = SpoiledWine.Rot;
             else if (rb > 0 && bb > 0)
-                id = "spoiled_bitter";
+                id = SpoiledWine.Bitter;
             else if (cb > 0 && rb + bb > 0)
-                id = "spoiled_heavy";
+                id = SpoiledWine.Heavy;
             else if (bb > 0 && rb == 0 && cb == 0)
-                id = "spoiled_misty";
+                id = SpoiledWine.Misty;
             else if (rb > 0 && bb == 0 && cb == 0)
-                id = "spoiled_queasy";
+                id = SpoiledWine.Queasy;
             else if (cb > 0 && rb == 0 && bb == 0)
-                id = "spoiled_clumsy";
-            else if (vb > 0 && lg + dk + sunm > 0 && rb + bb + cb == 0)
-                id = "spoiled_blind_stagger";
+                id = SpoiledWine.Clumsy;
+            else if (vb > 0 && lg + dk + sun > 0 && rb + bb + cb == 0)
+                id = SpoiledWine.BlindStagger;
             else
-                id = "spoiled_sluggish";
+                id = SpoiledWine.Sluggish;
 
             // This gives null if the spoiled ID is absent from SpoiledWine.Ids.
             return ById(id);

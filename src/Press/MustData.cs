@@ -40,7 +40,7 @@ internal sealed class MustData {
     /// <summary>Count per fruit index — see <see cref="Winemaking.Features.Press.Fruit.All"/>.</summary>
     public readonly int[] Counts = new int[Fruit.Count];
 
-    /// <summary>Additive counts — see <see cref="Winemaking.Features.Fermentation.Additive"/>.</summary>
+    /// <summary>Additive counts — see <see cref="Winemaking.Features.Press.Additive"/>.</summary>
     public readonly int[] Adds = AdditiveCounts.New();
 
     public int Portions;

@@ -97,44 +97,44 @@ namespace Winemaking.Features.Spoilage
 
             switch (id)
             {
-                case "spoiled_rot":
+                case SpoiledWine.Rot:
                     effect.Puke = true;
                     // Poison holds the pre-resistance value from the table; the tooltip passes it
                     // through SpoilageEffects.PoisonForecast, so the shown damage and duration can
                     // differ from this number.
                     effect.Poison = RotPoison[level];
                     break;
-                case "spoiled_bitter":
+                case SpoiledWine.Bitter:
                     effect.Poison = BitterPoison[level];
                     break;
-                case "spoiled_heavy":
+                case SpoiledWine.Heavy:
                     // Stored negative so Signed prints it with a minus sign, for example 2 stars
                     // gives -125 for 90 s.
                     effect.CarryWeight = -HeavyWeight[level];
                     effect.CarrySeconds = Seconds[level];
                     break;
-                case "spoiled_misty":
+                case SpoiledWine.Misty:
                     effect.BlindSeconds = Seconds[level];
                     // Smaller circle means darker, so higher stars shrink it: 0.30 at 0 stars down
                     // to 0.18 at 3, shown as 30% and 18%.
                     effect.BlindCircle = BlindCircles[level];
                     break;
-                case "spoiled_queasy":
+                case SpoiledWine.Queasy:
                     effect.Puke = true;
                     effect.Malaise = QueasyMalaise[level];
                     effect.MalaiseSeconds = QueasyMalaiseSeconds[level];
                     break;
-                case "spoiled_clumsy":
+                case SpoiledWine.Clumsy:
                     effect.Speed = -ClumsySpeed[level];
                     effect.SpeedSeconds = Seconds[level];
                     break;
-                case "spoiled_blind_stagger":
+                case SpoiledWine.BlindStagger:
                     effect.BlindSeconds = Seconds[level];
                     effect.BlindCircle = BlindCircles[level];
                     effect.Speed = -StaggerSpeed[level];
                     effect.SpeedSeconds = Seconds[level];
                     break;
-                case "spoiled_sluggish":
+                case SpoiledWine.Sluggish:
                     effect.StaminaRegen = SluggishStamina[level];
                     effect.StaminaSeconds = Seconds[level];
                     break;
@@ -165,14 +165,14 @@ namespace Winemaking.Features.Spoilage
         public static void Add(Dictionary<string, string> en, Dictionary<string, string> ru)
         {
             _en = en; _ru = ru;
-            Wine("spoiled_rot", "Rotten wine", "Гнилое вино", "Rot got into this batch. The stomach throws it out at once, but the poison stays.", "В партию попала гниль. Желудок сразу выбрасывает его, а яд остаётся.");
-            Wine("spoiled_bitter", "Bitter wine", "Горькое вино", "Bitterness that turns into poison.", "Горечь, которая оборачивается отравой.");
-            Wine("spoiled_heavy", "Heavy wine", "Тяжёлое вино", "Sits like a stone: for a while you can carry less.", "Ложится камнем: какое-то время унесёшь меньше.");
-            Wine("spoiled_misty", "Misty wine", "Туманное вино", "A murky wine that darkens the eyes.", "Мутное вино, от которого темнеет в глазах.");
-            Wine("spoiled_queasy", "Queasy wine", "Тошнотворное вино", "Turns the stomach. An aged one leaves you weak for a while afterwards.", "Выворачивает желудок. После выдержанного ещё долго слабость.");
-            Wine("spoiled_clumsy", "Clumsy wine", "Косолапое вино", "Your legs stop listening to you.", "Ноги перестают слушаться.");
-            Wine("spoiled_blind_stagger", "Wayward wine", "Заблудшее вино", "You lose both your sight and your way.", "Теряешь и зрение, и дорогу.");
-            Wine("spoiled_sluggish", "Viscous wine", "Вязкое вино", "Thick and cloying: your breath comes back slowly.", "Густое и приторное: дыхание возвращается медленно.");
+            Wine(SpoiledWine.Rot, "Rotten wine", "Гнилое вино", "Rot got into this batch. The stomach throws it out at once, but the poison stays.", "В партию попала гниль. Желудок сразу выбрасывает его, а яд остаётся.");
+            Wine(SpoiledWine.Bitter, "Bitter wine", "Горькое вино", "Bitterness that turns into poison.", "Горечь, которая оборачивается отравой.");
+            Wine(SpoiledWine.Heavy, "Heavy wine", "Тяжёлое вино", "Sits like a stone: for a while you can carry less.", "Ложится камнем: какое-то время унесёшь меньше.");
+            Wine(SpoiledWine.Misty, "Misty wine", "Туманное вино", "A murky wine that darkens the eyes.", "Мутное вино, от которого темнеет в глазах.");
+            Wine(SpoiledWine.Queasy, "Queasy wine", "Тошнотворное вино", "Turns the stomach. An aged one leaves you weak for a while afterwards.", "Выворачивает желудок. После выдержанного ещё долго слабость.");
+            Wine(SpoiledWine.Clumsy, "Clumsy wine", "Косолапое вино", "Your legs stop listening to you.", "Ноги перестают слушаться.");
+            Wine(SpoiledWine.BlindStagger, "Wayward wine", "Заблудшее вино", "You lose both your sight and your way.", "Теряешь и зрение, и дорогу.");
+            Wine(SpoiledWine.Sluggish, "Viscous wine", "Вязкое вино", "Thick and cloying: your breath comes back slowly.", "Густое и приторное: дыхание возвращается медленно.");
             T("winemaking_spoilage_se_heavy", "Burdened", "Тяжесть");
             T("winemaking_spoilage_se_slow", "Slowed", "Замедление");
             T("winemaking_spoilage_se_sluggish", "Sluggish", "Вялость");

@@ -15,7 +15,7 @@ namespace Winemaking.Features.WinemakerTable;
 internal sealed class TableBook
 {
 	/// <summary>
-	/// Config key under which the serialized stack is stored; Version is the first line of every
+	/// ZDO key under which the serialized stack is stored; Version is the first line of every
 	/// serialized book.
 	/// </summary>
 	public const string Key = "winemaking_table_book";
