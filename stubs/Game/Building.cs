@@ -3,14 +3,14 @@
 // test, place, resources), hover, Use key, hotbar keys and the build tool's remove, the
 // terrain's cultivated ground and the world generator's biomes (settable by the host), wards,
 // shields, no-build locations, dungeons (interiors), global keys, pieces' wear (its visuals) and
-// demolition (dropping its resources), the vanilla Fermenter component, item drops' stacks, drop scaling, Game.Start, and
-// the RPCs sent to a peer outside this process (kept in an outbox).
+// demolition (dropping its resources), the vanilla Fermenter component, item drops' stacks, drop
+// scaling, Game.Start, and the RPCs sent to a peer outside this process (kept in an outbox).
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System;
-using Object = UnityEngine.Object;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 public interface Hoverable
 {
@@ -398,6 +398,11 @@ public partial class WearNTear : MonoBehaviour
     public MaterialType m_materialType;
     public bool m_noRoofWear;
     public bool m_noSupportWear;
+    public GameObject m_new;
+    public GameObject m_worn;
+    public GameObject m_broken;
+    public GameObject m_wet;
+    public GameObject[] m_fragmentRoots;
     public bool m_supports = true;
     public bool m_autoCreateFragments = true;
     public HitData.DamageModifiers m_damages;
@@ -470,15 +475,6 @@ public static partial class ZDOVars
 {
     public static readonly int s_enabled = "enabled".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
-}
-
-public partial class WearNTear
-{
-    public GameObject m_new;
-    public GameObject m_worn;
-    public GameObject m_broken;
-    public GameObject m_wet;
-    public GameObject[] m_fragmentRoots;
 }
 
 public partial class Fermenter : MonoBehaviour { }

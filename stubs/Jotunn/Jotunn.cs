@@ -2,14 +2,14 @@
 // translations into the game stand-in and raise their events in the game's order (the host calls
 // the internal Raise* methods); BindConfig really binds; a config sync from the server sets the
 // synced entries and raises OnConfigurationSynchronized.
+using System;
 using System.Collections.Generic;
 using System.Linq;
-using System;
 using BepInEx.Configuration;
 using Jotunn.Configs;
 using Jotunn.Entities;
-using Object = UnityEngine.Object;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace Jotunn
 {
@@ -162,6 +162,13 @@ namespace Jotunn.Configs
         }
 
         public Piece.Requirement[] GetRequirements() => Requirements.Select(r => r.GetRequirement()).ToArray();
+    }
+
+    /// <summary>The usage tags a piece config lists (kept on the config).</summary>
+    public static class PieceUsages
+    {
+        public const string Misc = "Misc";
+        public const string Crafting = "Crafting";
     }
 }
 
@@ -495,14 +502,5 @@ namespace Jotunn.Managers
                 InitialSynchronization = initial, UpdatedPluginGUIDs = new HashSet<string> { pluginGuid },
             });
         }
-    }
-}
-
-namespace Jotunn.Configs
-{
-    public static class PieceUsages
-    {
-        public const string Misc = "Misc";
-        public const string Crafting = "Crafting";
     }
 }

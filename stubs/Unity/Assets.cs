@@ -1,9 +1,9 @@
 // Stand-in for Unity's assets and render components: Mesh, Material, Shader, Texture2D, Sprite
 // keep what is set on them; renderers, colliders, lights and rigidbodies hold their settings;
 // nothing is drawn.
+using System;
 using System.Collections.Generic;
 using System.Linq;
-using System;
 
 namespace UnityEngine
 {
@@ -161,6 +161,16 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight) =>
             new() { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture?.name ?? "" };
+        public Vector4 border { get; private set; }
+
+        /// <summary>A sprite made with a border (nine-sliced): the border is kept.</summary>
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude,
+            SpriteMeshType meshType, Vector4 border)
+        {
+            Sprite s = Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType);
+            s.border = border;
+            return s;
+        }
     }
 
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
@@ -438,20 +448,4 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum IndexFormat { UInt16, UInt32 }
     public enum GraphicsDeviceType { Null = 4, Direct3D11 = 2, OpenGLCore = 17, Vulkan = 21 }
-}
-
-namespace UnityEngine
-{
-    public partial class Sprite
-    {
-        public Vector4 border { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude,
-            SpriteMeshType meshType, Vector4 border)
-        {
-            Sprite s = Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType);
-            s.border = border;
-            return s;
-        }
-    }
 }
